@@ -36,7 +36,7 @@ public sealed record SummaryReportRequest
 public sealed record SummaryReport
 {
     public string Currency { get; init; } = "";
-    public ReportTotals Totals { get; init; } = new();
+    public ReportTotals Totals { get; init; } = new() { Seconds = 0, BillableSeconds = 0, EntryCount = 0 };
     public ReportResolution Resolution { get; init; }
     public ReportBucket[] Buckets { get; init; } = Array.Empty<ReportBucket>();
     public SummaryGroup[] Groups { get; init; } = Array.Empty<SummaryGroup>();

@@ -20,7 +20,7 @@ public sealed record WeeklyReportRequest
 public sealed record WeeklyReport
 {
     public string Currency { get; init; } = "";
-    public ReportTotals Totals { get; init; } = new();
+    public ReportTotals Totals { get; init; } = new() { Seconds = 0, BillableSeconds = 0, EntryCount = 0 };
     public DateOnly[] Days { get; init; } = [];
     public long[] DayTotals { get; init; } = [];
     public WeeklyRow[] Rows { get; init; } = [];

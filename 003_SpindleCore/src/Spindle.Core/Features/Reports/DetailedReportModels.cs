@@ -103,7 +103,7 @@ public sealed record DetailedReport
     /// <summary>
     /// Gets or sets the raw report totals.
     /// </summary>
-    public ReportTotals Totals { get; init; } = new();
+    public ReportTotals Totals { get; init; } = new() { Seconds = 0, BillableSeconds = 0, EntryCount = 0 };
 
     /// <summary>
     /// Gets or sets the page number.
