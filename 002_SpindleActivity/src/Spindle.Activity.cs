@@ -11,6 +11,12 @@ public sealed record SplitTarget(Guid? ProjectId, AgentRepository? Repository)
 public sealed record SplitSuggestionPart(SplitTarget Target, IReadOnlyList<AgentRepository> Repositories, long Attention, long Unattributed, int Percent)
 {
     public Guid? TaskId { get; init; }
+
+    /// <summary>Whether the part names a project, so it can be taken as it is.</summary>
+    public bool HasTarget => Target.ProjectId is not null;
+
+    /// <summary>The same as <see cref="HasTarget"/>.</summary>
+    public bool Definite => HasTarget;
 }
 public sealed record SplitStretch(SplitTarget Target, long Start, long End);
 public sealed record SplitPiece(SplitTarget Target, long Start, long End, AgentRepository Repository)
@@ -18,3 +24,6 @@ public sealed record SplitPiece(SplitTarget Target, long Start, long End, AgentR
     public Guid? TaskId { get; init; }
 }
 public readonly record struct SplitPrompt(SplitTarget Target, long At);
+
+/// <summary>Where a stretch of attention is placed: a project and, when a branch rule names one, its task.</summary>
+public sealed record SplitPlacement(Guid ProjectId, Guid? TaskId);

@@ -2,14 +2,5 @@ namespace Spindle.Activity;
 
 public enum AgentSource { Claude, Codex, Copilot }
 
-public enum SplitStrength { Strong, Weak }
-
-/// <summary>How an agent's sessions fold into the repositories work is followed in.</summary>
-public enum AgentLogGrouping
-{
-    /// <summary>One repository per session, the working directory it ran in.</summary>
-    Log,
-
-    /// <summary>One repository per project a session ran in, whatever it was made to work on.</summary>
-    ProjectSession,
-}
+/// <summary>How strongly the logs back a split: <see cref="Split"/> is a strong one, worth interrupting for; <see cref="Light"/> a weak one, backed only lightly.</summary>
+public enum SplitStrength { Strong, Weak, Light = Weak, Split = Strong }

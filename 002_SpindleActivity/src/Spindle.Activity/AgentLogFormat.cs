@@ -60,12 +60,12 @@ public sealed record AgentLogFormat(AgentSource Source, string Id, string Label,
     }
 }
 
-/// <summary>How an agent's logs map to sessions.</summary>
+/// <summary>How an agent's logs map to sessions, and so how its sessions fold into the repositories work is followed in.</summary>
 public enum AgentLogGrouping {
 
-    /// <summary>Claude: a session is named by its project folder and session file.</summary>
+    /// <summary>Claude: a session is named by its project folder and session file; one repository per project a session ran in, whatever it was made to work on.</summary>
     ProjectSession,
 
-    /// <summary>Codex and Copilot: every log stands on its own.</summary>
+    /// <summary>Codex and Copilot: every log stands on its own; one repository per session, the working directory it ran in.</summary>
     Log,
 }
