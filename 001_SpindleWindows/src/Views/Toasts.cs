@@ -75,3 +75,6 @@ public static class Toasts
         if (window.CheckAccess()) window.Close();
     }
 }
+
+/// <summary>What a toast is about; one of each kind is shown at a time.</summary>
+public enum ToastKind { Reminder, FocusDone, BreakOver, SplitOffer, SplitSaved, SwitchOffer, DayReview, QuickEntry }

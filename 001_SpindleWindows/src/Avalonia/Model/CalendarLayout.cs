@@ -28,6 +28,7 @@ public static class CalendarLayout
 {
     public const double MinutesPerDay = 1440d;
     public const double Step = 15d;
+    public const double SnapMinutes = Step;
 
     /// <summary>An axis coordinate as the instant it names. 1440 is spelled as next day midnight.</summary>
     public static DateTimeOffset Instant(DateOnly day, double minute, UserTime time) =>

@@ -63,6 +63,16 @@ internal static class Ui
     return control;
   }
 
+  public static T At<T>(this T control, int column, int row) where T : Control
+  {
+    Grid.SetColumn(control, column);
+    Grid.SetRow(control, row);
+    return control;
+  }
+
+  // A text box that reads as plain text until it is clicked into.
+  public static TextBox ClickToEdit(TextBox box) => box.Classed("clickToEdit");
+
   public static T Dock<T>(this T control, Dock dock) where T : Control
   {
     DockPanel.SetDock(control, dock);

@@ -17,6 +17,9 @@ public static class EntryParts
             ? entry.Shares.Select(SplitPart.From).ToArray()
             : [new SplitPart(entry.ProjectId, entry.TaskId, entry.IsBillable, 100)];
 
+    /// <summary>The projects an entry's time goes to, in the order of its parts.</summary>
+    public static Guid?[] Projects(this TimeEntryResponse entry) => [.. entry.Parts().Select(p => p.ProjectId)];
+
     public static bool AnyBillable(this TimeEntryResponse entry) => entry.Parts().Any(p => p.IsBillable);
 
     /// <summary>How long the entry has run. A running entry has no stop, so measure to <paramref name="now"/>.</summary>

@@ -17,7 +17,7 @@ public sealed class EntryRules(WorkspaceSettingsResponse settings, bool isAdmin)
     public bool RequiresTask(ProjectResponse? project) => Settings.RequireTask && project is not null && project.Tasks.Any(t => !t.IsDone);
 
     /// <summary>What a save is missing under the workspace's requirements.</summary>
-    public IReadOnlyList<(string Field, string Message)> Missing(
+    public IReadOnlyList<(string What, string Message)> Missing(
         string description, Guid? projectId, Guid? taskId, Guid[] tagIds, bool isSplit, ProjectResponse? project, bool describesParts = false)
     {
         var problems = new List<(string, string)>();

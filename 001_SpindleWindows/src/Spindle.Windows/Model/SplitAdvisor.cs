@@ -845,7 +845,7 @@ public sealed class SplitAdvisor
 		var catalog = owner.Catalog;
 		var named = parts is not null && parts.Count > 1;
 		var missing = owner.Rules.Missing(description, projectId, taskId, tagIds, named, catalog.Project(projectId), describesParts);
-		if (missing.Count > 0) return NeedsWords(missing[0].Field, catalog.Project(projectId));
+		if (missing.Count > 0) return NeedsWords(missing[0].What, catalog.Project(projectId));
 		if (!named) return null;
 
 		// The first part, in order, that the rules find something missing from.

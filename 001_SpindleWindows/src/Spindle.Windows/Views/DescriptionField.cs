@@ -54,6 +54,12 @@ public sealed class DescriptionField : UserControl
         Content = new Panel { Children = { box, popup } };
     }
 
+    public DescriptionField(MainWindow owner, Action submitted, Action<TimeEntrySuggestion> picked) : this(owner)
+    {
+        Submitted += submitted;
+        Picked += picked;
+    }
+
     public TextBox Box => box;
     public string Text { get => box.Text ?? ""; set => box.Text = value; }
 

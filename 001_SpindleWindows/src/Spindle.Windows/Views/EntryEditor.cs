@@ -60,6 +60,85 @@ public sealed class EntryEditor : UserControl
     // that wrote one.
     public Guid? SavedEntryId { get; private set; }
 
+    /// <summary>
+    /// An entry to edit, or a new one from <paramref name="from"/> to <paramref name="to"/>; stopping asks
+    /// for what the workspace requires before the running timer stops. The start says how it opens.
+    /// </summary>
+    public EntryEditor(MainWindow owner, TimeEntryResponse? entry, DateTimeOffset? from = null, DateTimeOffset? to = null,
+        bool stopping = false, EditorStart? initial = null)
+    {
+        this.owner = owner;
+        this.entry = entry;
+        this.stopping = stopping;
+        initial ??= new EditorStart();
+        proposed = initial.Proposed;
+        var time = owner.Time;
+        var draft = initial.Draft;
+        var now = DateTimeOffset.UtcNow;
+
+        startValue = from ?? proposed?.Start ?? entry?.Start ?? Floor(now.AddHours(-1));
+        endValue = to ?? (proposed is not null ? proposed.Stop : entry is not null ? entry.Stop : Floor(now));
+        projectId = proposed?.ProjectId ?? draft?.ProjectId ?? entry?.ProjectId;
+        taskId = proposed?.TaskId ?? draft?.TaskId ?? entry?.TaskId;
+        tagIds = proposed?.TagIds ?? (draft?.TagIds is { Length: > 0 } drafted ? drafted : null) ?? entry?.TagIds ?? [];
+        locked = owner.ReadOnlyOrganization is not null || entry is not null && owner.Rules.IsLocked(time.Day(entry.Start));
+
+        description = Ui.Named(new TextBox
+        {
+            Text = proposed?.Description ?? initial.Description ?? entry?.Description ?? "",
+            PlaceholderText = "What did you work on?",
+        }, "EditorDescription");
+        descriptionField = new FormField(Label("Description", owner.Rules.Settings.RequireDescription),
+            DescriptionCompletion.Attach(owner, description, () => projectId));
+        reachSlot = new ContentControl { IsVisible = false };
+        descriptionArea = Ui.Stack(6, descriptionField, reachSlot);
+        projectSlot = new ContentControl();
+        tagSlot = new ContentControl();
+        splitSlot = new ContentControl();
+        suggestionSlot = new ContentControl();
+        banner = new ContentControl();
+        pickers = new Grid { ColumnSpacing = 12 };
+        billable = Ui.Named(new ToggleSwitch
+        {
+            OnContent = "Billable",
+            OffContent = "Not billable",
+            IsChecked = proposed?.IsBillable ?? draft?.IsBillable ?? entry?.IsBillable ?? owner.Catalog.Project(projectId)?.IsBillable ?? false,
+        }, "EditorBillable");
+        day = new DayField(time.Day(startValue), owner.Rules.FirstOpenDay);
+        start = Ui.Named(new ClockField(time, time.ClockField(startValue)), "EditorStart");
+        end = endValue is { } ending ? Ui.Named(new ClockField(time, time.ClockField(ending)), "EditorEnd") : null!;
+        duration = Ui.Named(Ui.Classed(new TextBox { Width = 84, HorizontalContentAlignment = HorizontalAlignment.Center }, "mono"), "EditorDuration");
+        timeError = Ui.Named(Ui.Wrapped("", "caption", "critical"), "EditorTimeError");
+        timeError.IsVisible = false;
+        ticking = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        ticking.Tick += (_, _) => { if (endValue is null) ShowDuration(); };
+
+        day.Changed += ChangeDay;
+        start.Committed += _ => CommitStart();
+        if (end is not null) end.Committed += _ => CommitEnd();
+        duration.LostFocus += (_, _) => CommitDuration();
+        duration.KeyDown += (_, e) => { if (e.Key == Key.Enter) CommitDuration(); };
+
+        var shares = proposed?.Shares is { Length: > 1 } proposedShares
+            ? [.. proposedShares.Select(s => new SplitPart(s.ProjectId, s.TaskId, s.IsBillable ?? false, s.Percent, s.Description))]
+            : initial.Parts ?? (entry is not null && proposed is null && entry.IsSplit() ? entry.Parts() : null);
+        if (initial.Stretches is { Length: > 1 } separate) stretches = [.. separate];
+        else if (shares is { Length: > 1 }) ShowSplit(shares);
+        else if (initial.StartSplit && !locked)
+            ShowSplit([new SplitPart(projectId, taskId, billable.IsChecked ?? false, 50), new SplitPart(null, null, false, 50)]);
+
+        Content = Layout();
+        RenderFields();
+        RenderSuggestion();
+        ShowDuration();
+        AttachedToVisualTree += (_, _) =>
+        {
+            ticking.Start();
+            Dispatcher.UIThread.Post(() => description.Focus());
+        };
+        DetachedFromVisualTree += (_, _) => ticking.Stop();
+    }
+
     // The nearest ten minutes at or before the moment — 9:03 and 9:09 both read
     // 9:00.
     private static DateTimeOffset Floor(DateTimeOffset value) => new(value.Ticks - value.Ticks % (TimeSpan.TicksPerMinute * 10), value.Offset);

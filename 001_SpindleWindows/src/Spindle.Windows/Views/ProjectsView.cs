@@ -80,13 +80,13 @@ public sealed class ProjectsView : CatalogPage
             if (project.CanManage)
             {
                 menu.Items.Add(CatalogPage.Item("Edit…", "IconEdit", () => ProjectEditor.Show(owner, project, Render), true));
-                menu.Items.Add(CatalogPage.Item(project.ArchivedAt is null ? "Archive" : "Restore", "IconArchive", () => Change(() => owner.Api.SetProjectArchivedAsync(owner.WorkspaceId, project.Id, project.ArchivedAt is null, default), project.ArchivedAt is null ? $"“{project.Name}” archived" : $"“{project.Name}” restored", "Couldn't change the project."), true));
+                menu.Items.Add(CatalogPage.Item(project.ArchivedAt is null ? "Archive" : "Restore", "IconArchive", () => Change(() => owner.Api.ArchiveProjectAsync(owner.WorkspaceId, project.Id, project.ArchivedAt is not null, default), project.ArchivedAt is null ? $"“{project.Name}” archived" : $"“{project.Name}” restored", "Couldn't change the project."), true));
                 menu.Items.Add(new Separator());
                 menu.Items.Add(CatalogPage.Item("Delete…", "IconDelete", () => DeleteAsync(project), true));
             }
             menu.Items.Add(new Separator());
             menu.Items.Add(CatalogPage.Item("Members and rates on the web…", "IconOpen", () => { owner.OpenWeb($"projects/{project.Id}"); return Task.CompletedTask; }, true));
-            return (cells, menu, () => ProjectTasks.Show(owner, project.Id, Render));
+            return (cells, menu, (Func<Task>)(() => ProjectTasks.Show(owner, project.Id, Render)));
         }).ToList());
     }
 

@@ -292,7 +292,7 @@ public sealed class SettingsView : UserControl, ILivePage
             var row = Ui.Columns("2*,Auto,3*,Auto,Auto", 10,
                 Ui.Centered(name), Ui.Centered(arrow), Ui.Centered(picker), rules != null ? Ui.Centered(rules) : null,
                 link.ProjectId is { } linked ? Ui.Centered(BranchRulesButton.Create(
-                    owner, link.Repository, editable: true, Render)) : null);
+                    owner, link.Repository, @short: true, Render)) : null);
             row.Margin = new(0, 6);
             row.Background = Brushes.Transparent;
             if (link.ProjectId is { } linkedTo)

@@ -234,7 +234,7 @@ public sealed class TrayFlyout : Window
 
     private Control Recent()
     {
-        var recent = owner.Entries.Where(e => e.IsRunning == false).OrderByDescending(e => e.Start)
+        var recent = owner.Entries.Where(e => e.IsRunning() == false).OrderByDescending(e => e.Start)
             .DistinctBy(e => (e.Description, e.ProjectId, e.TaskId, string.Join(',', e.TagIds), string.Join(',', e.Shares.Select(s => $"{s.ProjectId}{s.Percent}"))))
             .Take(5).ToArray();
         var column = Ui.Stack(0, Ui.Margin(Ui.Text("Recent", "sectionHeader"), 4, 0, 0, 4));

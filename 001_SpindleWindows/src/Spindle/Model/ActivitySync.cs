@@ -4,6 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using Spindle.Activity;
 using Spindle.Core;
+using Spindle.Platform;
 
 namespace Spindle.Windows.Model;
 

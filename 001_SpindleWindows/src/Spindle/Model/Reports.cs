@@ -130,3 +130,9 @@ public static class ReportFormat
         ? null!
         : Catalog.Colors[index % Catalog.Colors.Length]);
 }
+
+/// <summary>The named periods a report covers, and a range chosen by hand.</summary>
+public enum ReportPeriod { Today, Yesterday, ThisWeek, LastWeek, ThisMonth, LastMonth, ThisYear, LastYear, Custom }
+
+/// <summary>The three reports, in the order the view's switch shows them.</summary>
+public enum ReportKind { Summary, Detailed, Weekly }

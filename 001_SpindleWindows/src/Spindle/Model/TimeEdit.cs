@@ -10,7 +10,7 @@ namespace Spindle.Windows.Model;
 public sealed record ReviewResult(
     DateTimeOffset Start,
     DateTimeOffset End,
-    IReadOnlyList<(SplitTarget Target, long Elapsed)> Parts);
+    IReadOnlyList<(SplitTarget Target, long Seconds)> Parts);
 
 /// <summary>Taking time off an activity: the parts it lands as, and the stretches taken, by mark
 /// and start.</summary>

@@ -434,6 +434,8 @@ public sealed class DesktopService
     public List<ReviewItem> Review(IEnumerable<DateOnly> days)
         => owner.Splits.Review(days, Proposed());
 
+    public List<ReviewItem> Review(DateOnly day) => Review([day]);
+
     /// The untracked blocks in the days given, with the agents' pending proposals counted as tracked time.
     public List<UntrackedBlock> Untracked(IEnumerable<DateOnly> days)
         => owner.Splits.Untracked(days, Proposed());

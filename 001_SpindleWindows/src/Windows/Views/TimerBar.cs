@@ -41,7 +41,7 @@ public sealed class TimerBar : UserControl
                     _ = StartSafelyAsync();
             },
             suggestion => _ = Run(() => owner.StartAsync(EntryParts.Starting(suggestion)), cleared: true));
-        mode = Segmented.Create(owner, ["Use timer", "Manual"],
+        mode = new Segmented([("Use timer", "Use timer"), ("Manual", "Manual")],
             owner.Preferences.ManualEntry ? 1 : 0,
             index => { owner.SavePreferences(owner.Preferences with { ManualEntry = index == 1 }); Refresh(); });
 

@@ -7,7 +7,6 @@ using Avalonia.Threading;
 using Spindle.Activity;
 using Spindle.Core;
 using Spindle.Windows.Model;
-using static Spindle.Windows.Model.Ux;
 
 namespace Spindle.Windows.Views;
 

@@ -13,7 +13,6 @@ using Spindle.Activity;
 using Spindle.Core;
 using Spindle.Windows.Model;
 using Spindle.Windows.Views.Shell;
-using static Spindle.Windows.Model.Ux;
 
 namespace Spindle.Windows.Views;
 

@@ -1,6 +1,5 @@
 using Spindle.Core;
 using Spindle.Windows.Model;
-using Spindle.Windows.ViewModels;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;

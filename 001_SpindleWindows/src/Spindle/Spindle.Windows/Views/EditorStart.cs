@@ -17,11 +17,11 @@ namespace Spindle.Windows.Views;
 /// </summary>
 public sealed record EditorStart(
     bool StartSplit = false,
-    SplitPart[]? Split = null,
+    SplitPart[]? Parts = null,
     // (id, oldEnd) per stretched entry (§9.1) — restoring a snapshot with a day
     // retimed by the bump asks each of them back (§4.10) so a preview's move of
     // a later entry is undone with it, relative gap and all
     (Guid Id, DateTimeOffset OldEnd)[]? Stretches = null,
-    EntryDraft? Details = null,
+    EntryDraft? Draft = null,
     string? Description = null,
     TimeEntryRequest? Proposed = null);

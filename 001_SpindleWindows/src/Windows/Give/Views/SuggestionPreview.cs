@@ -42,7 +42,7 @@ internal static class SuggestionPreview
         MainWindow owner, TimeEntryResponse entry, SplitSuggestion suggestion, Func<Task> take)
     {
         var imagined = suggestion.Strength == SplitStrength.Weak;
-        var icon = Classed(
+        var icon = Ui.Classed(
             Icon(imagined ? "IconSparkle" : "IconSparkleFilled", imagined ? "secondary" : "brand"),
             "small");
         var spark = new Button
@@ -59,7 +59,7 @@ internal static class SuggestionPreview
             VerticalContentAlignment = VerticalAlignment.Center,
             Cursor = new Cursor(StandardCursorType.Hand)
         };
-        var button = Ui.Spoken(Named(Classed(spark, "subtle"), "CalendarSuggestion"),
+        var button = Ui.Spoken(Ui.Named(Ui.Classed(spark, "subtle"), "CalendarSuggestion"),
             Spoken(owner, entry, suggestion));
         AutomationProperties.SetHelpText(button, EvidenceStrip.Spoken(owner, suggestion));
         ToolTip.SetTip(button, Tip(owner, suggestion));
@@ -177,7 +177,7 @@ internal static class SuggestionPreview
         };
         Border Form(string words, string? color, params string[] classes)
         {
-            var form = Res(new Border
+            var form = Ui.Res(new Border
             {
                 Child = Text(words, new[] { "caption", "mono" }.Concat(classes).ToArray()),
                 CornerRadius = new CornerRadius(6),
@@ -186,7 +186,7 @@ internal static class SuggestionPreview
                 BorderBrush = ProjectBrush(color, weak ? 0.5 : 0.9)
             }, Border.BackgroundProperty, "SolidCardBackgroundBrush");
             if (form.BorderBrush == null)
-                Res(form, Border.BorderBrushProperty, "TextSecondaryBrush");
+                Ui.Res(form, Border.BorderBrushProperty, "TextSecondaryBrush");
             return form;
         }
         // The hint sits at the right edge, at the top, or at the bottom when the

@@ -512,7 +512,7 @@ public sealed class DayReviewView : UserControl
                             if (project is { } id) await owner.Splits.LinkAsync(repository, id);
                             else await RepositoryLinkButton.UnlinkAsync(owner, repository);
                         },
-                        allowNone: true, title: $"Which project is {repository.Name} for?"));
+                        placeholder: $"Which project is {repository.Name} for?"));
                 column.Children.Add(link);
             }
         }

@@ -99,7 +99,7 @@ public sealed class AgentSettings : UserControl
         if (working is { } step)
         {
             var status = Ui.Wrapped(
-                step == AgentConnector.Step.Register ? "Adding to " + name + "…" : "Finish signing in in your browser.", "caption");
+                step == AgentConnector.Step.Adding ? "Adding to " + name + "…" : "Finish signing in in your browser.", "caption");
 
             return SettingsView.Card("IconBot", name, connected ? "Added" : null, action, Ui.Stack(6, body, status));
         }

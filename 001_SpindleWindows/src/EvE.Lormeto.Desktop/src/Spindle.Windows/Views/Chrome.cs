@@ -440,5 +440,5 @@ internal sealed record PickerRow(string Id, Control Content, bool Checked = fals
 
     /// A section heading row; not a choice.
     public static PickerRow Header(string id, string text) => new(id,
-        Margin(Ui.Text(text, "sectionHeader"), 8, 8, 0, 2));
+        Ui.Margin(Ui.Text(text, "sectionHeader"), 8, 8, 0, 2));
 }

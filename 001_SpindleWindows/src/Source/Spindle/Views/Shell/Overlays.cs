@@ -8,15 +8,13 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Spindle.Platform;
-using Spindle.Platform.ViewModels;
-using Spindle.Core.Services.Abstractions;
 
 namespace Spindle.Windows.Views.Shell;
 
 public sealed class NoticeHost : Border
 {
     private readonly DispatcherTimer hiding = new();
-    private readonly TextBlock text = Ui.Named(Ui.Wrapped(), "NoticeText");
+    private readonly TextBlock text = Ui.Named(Ui.Wrapped(""), "NoticeText");
     private readonly Avalonia.Controls.ContentControl icon = new();
     private readonly Avalonia.Controls.ContentControl action = new();
 
@@ -37,11 +35,11 @@ public sealed class NoticeHost : Border
 
     public string? Current => IsVisible ? text.Text : null;
 
-    public Spindle.Platform.ViewModels.NoticeKind Kind { get; private set; }
+    public NoticeKind Kind { get; private set; }
 
     public string? Action => IsVisible ? (action.Content as Button)?.Content as string : null;
 
-    public void Show(string message, Spindle.Platform.ViewModels.NoticeKind kind, (string Label, Func<Task> Run)? button = null)
+    public void Show(string message, NoticeKind kind, (string Label, Func<Task> Run)? button = null)
     {
         Kind = kind;
         action.Content = button is null ? null : Ui.Named(Ui.Button(button.Value.Label, () =>
@@ -50,12 +48,12 @@ public sealed class NoticeHost : Border
             return button.Value.Run();
         }, _ => { }, "link"), "NoticeAction");
         text.Text = message;
-        icon.Content = kind == Spindle.Platform.ViewModels.NoticeKind.Error
+        icon.Content = kind == NoticeKind.Error
             ? Ui.Centered(Ui.Icon("IconWarningFilled", "critical"))
             : Ui.Centered(Ui.Icon("IconCheckmarkCircleFilled", "brand"));
         IsVisible = true;
         hiding.Stop();
-        hiding.Interval = TimeSpan.FromSeconds(button is not null ? 8 : kind == Spindle.Platform.ViewModels.NoticeKind.Error ? 6 : 3);
+        hiding.Interval = TimeSpan.FromSeconds(button is not null ? 8 : kind == NoticeKind.Error ? 6 : 3);
         hiding.Start();
     }
 
@@ -127,7 +125,7 @@ public sealed class DialogHost : Panel
         }
     }
 
-    public void Close(object? result) => waiting?.TrySetResult(result);
+    public void Close(object? result = null) => waiting?.TrySetResult(result);
 
     public async Task<bool> ConfirmAsync(string title, string message, string confirm = "Confirm",
         bool destructive = false, string cancel = "Cancel")

@@ -42,7 +42,7 @@ public sealed partial class ReportsView : UserControl, ILoadable
     internal ReportGrouping? SubGroupBy { get; private set; } = ReportGrouping.Client;
     internal ReportGrouping WeeklyGroupBy { get; private set; } = ReportGrouping.Project;
 
-    internal ReportSort Sort { get; private set; } = ReportSort.DateStarted;
+    internal ReportSort Sort { get; private set; } = ReportSort.Date;
     internal bool Descending { get; private set; } = true;
     internal int Page { get; private set; } = 1;
 
@@ -262,11 +262,11 @@ public sealed partial class ReportsView : UserControl, ILoadable
 
     private Button RoundingButton()
     {
-        var label = (Rounding switch { RoundingMode.None => "No rounding", RoundingMode.RoundUp => "Round up", RoundingMode.RoundDown => "Round down", _ => "Round to nearest" })
+        var label = (Rounding switch { RoundingMode.None => "No rounding", RoundingMode.Up => "Round up", RoundingMode.Down => "Round down", _ => "Round to nearest" })
             + (Rounding == RoundingMode.None ? "" : RoundingMinutes == 60 ? " hour" : $" {RoundingMinutes} min");
 
         var menu = new MenuFlyout();
-        foreach (var (name, value) in new[] { ("No rounding", RoundingMode.None), ("Round up", RoundingMode.RoundUp), ("Round to nearest", RoundingMode.Nearest), ("Round down", RoundingMode.RoundDown) })
+        foreach (var (name, value) in new[] { ("No rounding", RoundingMode.None), ("Round up", RoundingMode.Up), ("Round to nearest", RoundingMode.Nearest), ("Round down", RoundingMode.Down) })
         {
             var choice = new MenuItem { Header = name, Icon = Rounding == value ? Ui.Icon("IconCheckmark") : null };
             choice.Click += (_, _) => { Rounding = value; Changed(); };
@@ -568,7 +568,7 @@ public sealed partial class ReportsView : UserControl, ILoadable
         return Ui.Margin(Ui.Columns("*,Auto", 6, bar, label), 12, 0, 0, 0);
     }
 
-    private static string Grouping(ReportGrouping grouping) => grouping == ReportGrouping.Member ? "Member" : grouping.ToString();
+    private static string Grouping(ReportGrouping grouping) => grouping == ReportGrouping.User ? "Member" : grouping.ToString();
 
     // A drop-down of the given values that reports a pick other than the current one.
     private static ComboBox Choice<T>(T[] values, T selected, Action<T> changed, Func<T, string> label)
@@ -623,7 +623,7 @@ public sealed partial class ReportsView : UserControl, ILoadable
         var button = Ui.Button(content, () =>
         {
             if (Sort == key) Descending = !Descending;
-            else { Sort = key; Descending = key is ReportSort.DateStarted or ReportSort.Earned; }
+            else { Sort = key; Descending = key is ReportSort.Date or ReportSort.Earned; }
             Page = 1;
             Changed();
         }, "subtle");

@@ -1,5 +1,3 @@
-using Spindle.Core.Model;
-
 namespace Spindle.Windows.Model;
 
 // The idle-reminder window: which local minutes of which weekdays are work

@@ -1,5 +1,3 @@
-using Spindle.Core.Model;
-
 namespace Spindle.Windows.Model;
 
 // What a review covers: one local day, or a full time-context week containing

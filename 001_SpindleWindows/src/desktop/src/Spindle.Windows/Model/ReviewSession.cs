@@ -1,9 +1,7 @@
-using Spindle.Core.Model;
-
 namespace Spindle.Windows.Model;
 
 // How a reviewed item was decided.
-public enum ReviewOutcome { Done, Skipped }
+public enum ReviewOutcome { Done, Skipped, Taken, Changed, Materialized, NotNow }
 
 // One triaged item, in the order it was triaged. `Title` is the activity name
 // at the time; `Changes` is what the decision wrote.

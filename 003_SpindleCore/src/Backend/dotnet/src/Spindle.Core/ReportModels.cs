@@ -27,4 +27,5 @@ public enum ReportSort
     Description = 2,
     User = 3,
     Project = 4,
+    Earned = 5,
 }

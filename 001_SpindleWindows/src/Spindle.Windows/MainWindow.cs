@@ -1,0 +1,557 @@
+using System.Net;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Threading;
+using Spindle.Activity;
+using Spindle.Core;
+using Spindle.Platform;
+using Spindle.Windows.Desktop;
+using Spindle.Windows.Model;
+using Spindle.Windows.Views;
+using Spindle.Windows.Views.Shell;
+
+namespace Spindle.Windows;
+
+/// <summary>
+/// The window and the state every view reads through it: the account, the workspace, its catalog and
+/// entries, the desktop's preferences, and the parts that act on them. Signs in, keeps the session,
+/// and writes entries through the <see cref="Tracker"/> so a change made offline waits and syncs.
+/// </summary>
+public sealed class MainWindow : Window
+{
+    private readonly string dataDirectory;
+    private readonly PreferencesStore store;
+    private readonly ContentControl content = new();
+    private readonly DispatcherTimer ticking = new() { Interval = TimeSpan.FromSeconds(1) };
+    private readonly List<TimeEntryResponse> entries = [];
+    private (DateTimeOffset From, DateTimeOffset To)? loaded;
+    private ShellView? shell;
+    private LiveSync? live;
+    private TrayIcon? trayIcon;
+    private TrayFlyout? tray;
+    private bool quitting;
+    private int ticks;
+
+    public MainWindow(string? dataDirectory = null)
+    {
+        this.dataDirectory = dataDirectory ?? Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Spindle");
+        store = new PreferencesStore(Path.Combine(this.dataDirectory, "preferences.json"));
+        Preferences = store.Load();
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+
+        Title = "Spindle";
+        Width = 1180;
+        Height = 780;
+        MinWidth = 900;
+        MinHeight = 600;
+        Content = new Panel { Children = { content, Dialogs, Notices } };
+
+        Splits = new SplitAdvisor(this);
+        Desktop = new DesktopService(this);
+        Proposals = new ProposalInbox(this);
+        Activity = new AgentActivityService(home) { Sources = AgentSources };
+        ActivitySync = new ActivitySync(this, this.dataDirectory, home);
+        AgentConnector = new AgentConnector(() => Api?.ServerUri);
+        Updates = new AppUpdates();
+        Updates.Start();
+
+        ticking.Tick += async (_, _) => await TickAsync();
+        Opened += async (_, _) => await StartAsync();
+    }
+
+    // MARK: - State
+
+    public SpindleApiClient? Api { get; private set; }
+    public MeResponse? Me { get; private set; }
+    public WorkspaceSummary? Workspace { get; private set; }
+    public Guid WorkspaceId => Workspace?.Id ?? Guid.Empty;
+    public bool IsAdmin => Workspace?.Role == WorkspaceRole.Admin;
+
+    /// <summary>The organization of the workspace shown, when its plan has ended and its time is read-only.</summary>
+    public OrganizationSummary? ReadOnlyOrganization => Me?.Organizations.FirstOrDefault(o =>
+        o.Id == Workspace?.OrganizationId && o.Access == OrganizationAccess.ReadOnly);
+
+    public DesktopPreferences Preferences { get; private set; }
+
+    public void SavePreferences(DesktopPreferences preferences)
+    {
+        var sources = AgentSources;
+        Preferences = preferences;
+        store.Save(preferences);
+        if (!AgentSources.SetEquals(sources)) Activity.Sources = AgentSources;
+    }
+
+    public void SaveSplitStatements(SplitStatements statements) => SavePreferences(Preferences with { SplitStatements = statements });
+
+    public UserTime Time { get; private set; } = new(TimeZoneInfo.Local, new PreferencesResponse());
+    public TimeZoneInfo Zone => Time.Zone;
+    public int WeekStart => Time.WeekStart;
+
+    public Catalog Catalog { get; private set; } = Catalog.Empty;
+    public EntryRules Rules { get; private set; } = new(new WorkspaceSettingsResponse(), false);
+
+    /// <summary>The workspace's entries loaded so far, newest first, with what waits on this PC laid over them.</summary>
+    public IReadOnlyList<TimeEntryResponse> Entries => entries;
+    public TimeEntryResponse? Running => entries.FirstOrDefault(e => e.Stop is null);
+
+    public SplitAdvisor Splits { get; }
+    public DesktopService Desktop { get; }
+    public ProposalInbox Proposals { get; }
+    public AgentActivityService Activity { get; }
+    public ActivitySync ActivitySync { get; }
+    public AgentConnector AgentConnector { get; }
+    public AppUpdates Updates { get; }
+    public DialogHost Dialogs { get; } = new();
+    public NoticeHost Notices { get; } = new();
+    public Tracker? Tracker { get; private set; }
+
+    public bool AgentLogsEnabled => Preferences.AgentLogsEnabled;
+    public HashSet<AgentSource> AgentSources => [.. Enum.GetValues<AgentSource>().Where(Preferences.Reads)];
+
+    public int PendingCount => Tracker?.PendingChanges.Count ?? 0;
+    public bool IsOffline => Tracker?.IsOffline ?? false;
+
+    /// <summary>When the Pomodoro break ends, while one runs.</summary>
+    public DateTimeOffset? BreakEnds { get; set; }
+
+    /// <summary>Why the shortcuts that work from any app can't be set here, or null.</summary>
+    public string? ShortcutProblem => OperatingSystem.IsWindows() ? null : "Shortcuts that work from any app need Windows.";
+
+    /// <summary>A timer stopped, with the entry as it ended.</summary>
+    public event Action<TimeEntryResponse>? Stopped;
+
+    /// <summary>The running timer started, stopped or changed.</summary>
+    public event Action? TimerChanged;
+
+    /// <summary>The entries or the catalog were read again.</summary>
+    public event Action? Refreshed;
+
+    public void Notify(string message) => Notify(message, NoticeKind.Error);
+
+    public void Notify(string message, NoticeKind kind) => Notices.Show(message, kind);
+
+    public Task<bool> ConfirmAsync(string title, string message, string confirm = "Confirm", bool destructive = false)
+        => Dialogs.ConfirmAsync(title, message, confirm, destructive);
+
+    // MARK: - Signing in
+
+    private async Task StartAsync()
+    {
+        if (Uri.TryCreate(Preferences.ServerUrl, UriKind.Absolute, out var server))
+        {
+            Connect(server);
+            try
+            {
+                if (await Api!.RestoreSessionAsync())
+                {
+                    await OpenAccountAsync();
+                    return;
+                }
+            }
+            catch (Exception error) when (error is HttpRequestException or TaskCanceledException)
+            {
+                ShowSignIn("Spindle can't reach " + server.Authority + ". Check the address, or try again.");
+                return;
+            }
+        }
+        ShowSignIn(null);
+    }
+
+    private void Connect(Uri server)
+    {
+        if (Api?.ServerUri == server) return;
+        if (Api is { } old) old.SessionChanged -= SessionChanged;
+        Api = new SpindleApiClient(new HttpClient { BaseAddress = server, Timeout = TimeSpan.FromSeconds(20) },
+            new SessionStore(Path.Combine(dataDirectory, "credentials.json")));
+        Api.SessionChanged += SessionChanged;
+        Tracker = new Tracker(Api, Path.Combine(dataDirectory, "pending-changes.json"));
+    }
+
+    /// <summary>A session the server no longer takes ends here too.</summary>
+    private void SessionChanged(object? sender, EventArgs e)
+    {
+        if (sender is SpindleApiClient { IsAuthenticated: false } && Me is not null)
+            Dispatcher.UIThread.Post(() => _ = CloseAccountAsync("Your session has ended. Sign in again."));
+    }
+
+    private void ShowSignIn(string? message)
+    {
+        shell = null;
+        content.Content = new SignInView(this, Preferences.ServerUrl, message);
+    }
+
+    /// <summary>Signs in, or creates the account, on the server given; the address is kept for the next start.</summary>
+    public async Task SignInAsync(string server, Func<SpindleApiClient, Task> signIn)
+    {
+        if (!Uri.TryCreate(server.Trim(), UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https"))
+            throw new InvalidOperationException("Enter the server's address, such as https://spindle.example.");
+        Connect(uri);
+        if (Preferences.ServerUrl != uri.AbsoluteUri.TrimEnd('/'))
+            SavePreferences(Preferences with { ServerUrl = uri.AbsoluteUri.TrimEnd('/') });
+        await signIn(Api!);
+        await OpenAccountAsync();
+    }
+
+    public async Task SignOutAsync()
+    {
+        if (Api is { } api) await api.LogoutAsync();
+        await CloseAccountAsync(null);
+    }
+
+    private async Task CloseAccountAsync(string? message)
+    {
+        ticking.Stop();
+        Desktop.Stop();
+        if (live is { } sync) { live = null; await sync.DisposeAsync(); }
+        Me = null;
+        Workspace = null;
+        entries.Clear();
+        loaded = null;
+        Catalog = Catalog.Empty;
+        Proposals.Clear();
+        Splits.Clear();
+        ActivitySync.Forget();
+        TimerChanged?.Invoke();
+        ShowSignIn(message);
+    }
+
+    /// <summary>Loads the account and its workspace, then shows the shell.</summary>
+    private async Task OpenAccountAsync()
+    {
+        await ReloadAccountAsync();
+        var me = Me!;
+        var workspace = me.Workspaces.FirstOrDefault(w => w.Id == Preferences.WorkspaceId)
+            ?? me.Workspaces.FirstOrDefault(w => w.Id == me.DefaultWorkspaceId)
+            ?? me.Workspaces.FirstOrDefault();
+        if (workspace is null)
+        {
+            shell = null;
+            content.Content = new NoWorkspaceView(() => OpenWeb("settings"), SignOutAsync);
+            return;
+        }
+        live = new LiveSync(Api!);
+        live.Changed += change => Dispatcher.UIThread.Post(() => _ = ChangedElsewhereAsync(change));
+        live.Reconnected += () => Dispatcher.UIThread.Post(() => _ = RefreshSafelyAsync());
+        await OpenWorkspaceAsync(workspace);
+        ticking.Start();
+        Desktop.Start();
+        if (AgentLogsEnabled && !Preferences.AgentLogsDecided && Activity.HasLogs) _ = ShowLogsFoundAsync();
+    }
+
+    private async Task OpenWorkspaceAsync(WorkspaceSummary workspace)
+    {
+        Workspace = workspace;
+        if (Preferences.WorkspaceId != workspace.Id) SavePreferences(Preferences with { WorkspaceId = workspace.Id });
+        Rules = new EntryRules(await Api!.GetWorkspaceSettingsAsync(workspace.Id), IsAdmin);
+        await ReloadCatalogAsync();
+        entries.Clear();
+        loaded = null;
+        var today = Time.Today();
+        await LoadEntriesAsync(Time.StartOf(Time.WeekStartDay(today).AddDays(-21)), Time.StartOf(today.AddDays(1)));
+        try { await live!.StartAsync(workspace.Id); }
+        catch (Exception error) when (error is HttpRequestException or ApiException or InvalidOperationException) { }
+        await Proposals.LoadAsync();
+        shell = new ShellView(this);
+        content.Content = shell;
+        await shell.NavigateAsync(Section.Timer);
+    }
+
+    public async Task SwitchWorkspaceAsync(WorkspaceSummary workspace)
+    {
+        if (workspace.Id == WorkspaceId) return;
+        Proposals.Clear();
+        await OpenWorkspaceAsync(workspace);
+        TimerChanged?.Invoke();
+    }
+
+    /// <summary>Reads the account again: its profile, preferences and workspaces.</summary>
+    public async Task ReloadAccountAsync()
+    {
+        Me = await Api!.GetMeAsync();
+        Time = new UserTime(ZoneOf(Me.TimeZone), Me.Preferences);
+        if (Workspace is { } shown) Workspace = Me.Workspaces.FirstOrDefault(w => w.Id == shown.Id) ?? shown;
+        shell?.Refresh();
+    }
+
+    private static TimeZoneInfo ZoneOf(string id)
+    {
+        try { return TimeZoneInfo.FindSystemTimeZoneById(id); }
+        catch (Exception e) when (e is TimeZoneNotFoundException or InvalidTimeZoneException or ArgumentException) { return TimeZoneInfo.Local; }
+    }
+
+    // MARK: - Reading
+
+    public async Task ReloadCatalogAsync()
+    {
+        var api = Api!;
+        var projects = api.GetProjectsAsync(WorkspaceId, includeArchived: true);
+        var clients = api.GetClientsAsync(WorkspaceId, includeArchived: true);
+        var tags = api.GetTagsAsync(WorkspaceId);
+        Catalog = new Catalog(await projects, await clients, await tags);
+        RefreshViews();
+    }
+
+    /// <summary>Reads the entries that start in a range, and the running one, widening what is loaded.</summary>
+    public async Task LoadEntriesAsync(DateTimeOffset from, DateTimeOffset to)
+    {
+        var api = Api!;
+        var read = await api.GetTimeEntriesAsync(WorkspaceId, from, to);
+        var current = await api.GetCurrentTimeEntryAsync();
+        entries.RemoveAll(e => e.Start >= from && e.Start < to || e.Id == current?.Id || read.Any(r => r.Id == e.Id));
+        entries.AddRange(read);
+        if (current is not null && current.WorkspaceId == WorkspaceId) entries.Add(current);
+        loaded = loaded is { } range ? (from < range.From ? from : range.From, to > range.To ? to : range.To) : (from, to);
+        Show(entries);
+        RefreshViews();
+    }
+
+    /// <summary>Reads everything loaded again; says nothing when the server can't be reached.</summary>
+    public async Task RefreshSafelyAsync()
+    {
+        if (Api is null || Workspace is null || loaded is not { } range) return;
+        try
+        {
+            if (Tracker is { PendingChanges.Count: > 0 } tracker) await tracker.SyncAsync();
+            await LoadEntriesAsync(range.From, range.To);
+            await Proposals.RefreshAsync();
+        }
+        catch (Exception error) when (error is HttpRequestException or TaskCanceledException) { RefreshViews(); }
+        catch (ApiException error) { Notify(error.Message); }
+    }
+
+    /// <summary>Redraws the shell and tells the open views the data moved.</summary>
+    public void RefreshViews()
+    {
+        shell?.Refresh();
+        Refreshed?.Invoke();
+    }
+
+    /// <summary>Lays what waits on this PC over the entries, newest first.</summary>
+    private void Show(IEnumerable<TimeEntryResponse> list)
+    {
+        var shown = Tracker?.Apply(list, WorkspaceId) ?? [.. list];
+        entries.Clear();
+        entries.AddRange(shown.Where(e => e.WorkspaceId == WorkspaceId).OrderByDescending(e => e.Start));
+    }
+
+    /// <summary>Another client changed the workspace: the entry or the catalog is read again.</summary>
+    private async Task ChangedElsewhereAsync(SyncChange change)
+    {
+        if (change.WorkspaceId != WorkspaceId || Api is not { } api) return;
+        try
+        {
+            if (change.Kind != "entry") { await ReloadCatalogAsync(); return; }
+            var running = Running?.Id;
+            var entry = change.Id is { } id ? await api.GetTimeEntryAsync(WorkspaceId, id) : null;
+            entries.RemoveAll(e => e.Id == change.Id);
+            if (entry is not null) entries.Add(entry);
+            Show([.. entries]);
+            RefreshViews();
+            if (Running?.Id != running) TimerChanged?.Invoke();
+        }
+        catch (Exception error) when (error is HttpRequestException or TaskCanceledException or ApiException) { }
+    }
+
+    // MARK: - Writing
+
+    /// <summary>
+    /// Runs a change to the entries and redraws. A change refused as out of date reads the entries
+    /// again, so the page shows the server's answer, and the refusal goes on to the caller.
+    /// </summary>
+    public async Task MutateAsync(Func<Task> change)
+    {
+        try { await change(); }
+        catch (ApiException error) when (error.StatusCode is HttpStatusCode.Conflict or HttpStatusCode.PreconditionFailed)
+        {
+            await RefreshSafelyAsync();
+            throw;
+        }
+        finally { RefreshViews(); }
+    }
+
+    private void Put(TimeEntryResponse entry)
+    {
+        entries.RemoveAll(e => e.Id == entry.Id);
+        entries.Add(entry);
+        Show([.. entries]);
+    }
+
+    public async Task<TimeEntryResponse> CreateEntryAsync(CreateTimeEntryRequest request)
+    {
+        ReadOnly();
+        var created = await Tracker!.CreateAsync(WorkspaceId, request);
+        Put(created);
+        return created;
+    }
+
+    public async Task<TimeEntryResponse> UpdateEntryAsync(TimeEntryResponse entry, TimeEntryRequest request)
+    {
+        ReadOnly();
+        var wasRunning = entry.Stop is null;
+        var updated = await Tracker!.UpdateAsync(entry, request);
+        Put(updated);
+        if (wasRunning) Timer(wasRunning && updated.Stop is not null ? updated : null);
+        return updated;
+    }
+
+    public async Task DeleteEntryAsync(TimeEntryResponse entry)
+    {
+        ReadOnly();
+        await Tracker!.DeleteAsync(entry);
+        entries.RemoveAll(e => e.Id == entry.Id);
+        if (entry.Stop is null) Timer(null);
+    }
+
+    /// <summary>Starts a timer, stopping the running one where the new one starts.</summary>
+    public async Task StartAsync(CreateTimeEntryRequest request)
+    {
+        var start = request.Start ?? DateTimeOffset.UtcNow;
+        if (Running is not null) await StopAsync(start > Running.Start ? start : DateTimeOffset.UtcNow);
+        await MutateAsync(() => CreateEntryAsync(request with { Start = start, Stop = null }));
+        Timer(null);
+    }
+
+    public Task ContinueAsync(TimeEntryResponse entry) => StartAsync(entry.Continuing(DateTimeOffset.UtcNow));
+
+    public async Task StopAsync(DateTimeOffset? at = null)
+    {
+        if (Running is not { } running) return;
+        ReadOnly();
+        TimeEntryResponse stopped = running;
+        await MutateAsync(async () => Put(stopped = await Tracker!.StopAsync(running, at ?? DateTimeOffset.UtcNow)));
+        Timer(stopped);
+    }
+
+    /// <summary>Changes the running timer through a request built from it.</summary>
+    public async Task UpdateRunningAsync(Func<TimeEntryRequest, TimeEntryRequest> change)
+    {
+        if (Running is not { } running) return;
+        await MutateAsync(() => UpdateEntryAsync(running, change(running.Request())));
+    }
+
+    private void Timer(TimeEntryResponse? stopped)
+    {
+        TimerChanged?.Invoke();
+        if (stopped is not null) Stopped?.Invoke(stopped);
+    }
+
+    private void ReadOnly()
+    {
+        if (ReadOnlyOrganization is { } organization)
+            throw new InvalidOperationException($"{organization.Name} is read-only: time can't be added or changed.");
+    }
+
+    public async Task<ProjectResponse> CreateProjectAsync(string name)
+    {
+        var project = await Api!.CreateProjectAsync(WorkspaceId, new ProjectRequest { Name = name, Color = Catalog.NextColor });
+        await ReloadCatalogAsync();
+        return project;
+    }
+
+    public async Task<TagResponse> CreateTagAsync(string name)
+    {
+        var tag = await Api!.CreateTagAsync(WorkspaceId, new TagRequest { Name = name });
+        await ReloadCatalogAsync();
+        return tag;
+    }
+
+    // MARK: - Dialogs and pages
+
+    /// <summary>Opens an entry, or a new one, in the editor. True when it was saved.</summary>
+    public async Task<bool> EditAsync(TimeEntryResponse? entry, DateTimeOffset? start = null, DateTimeOffset? end = null,
+        bool stopping = false, EditorStart? initial = null)
+    {
+        var editor = new EntryEditor(this, entry, start, end, stopping, initial);
+        return await Dialogs.ShowAsync(editor, 600) is true || editor.Saved;
+    }
+
+    /// <summary>Brings the window up on the timer, ready to type.</summary>
+    public async Task FocusNewEntryAsync()
+    {
+        Show();
+        WindowState = WindowState.Normal;
+        Activate();
+        if (shell is null) return;
+        if (shell.Section != Section.Timer) await shell.NavigateAsync(Section.Timer);
+        shell.TimerView?.FocusDescription();
+    }
+
+    public async Task NavigateSafelyAsync(Section section)
+    {
+        try { if (shell is not null) await shell.NavigateAsync(section); }
+        catch (Exception error) { Notify(error.Message); }
+    }
+
+    /// <summary>Reviews days; a row to change opens its editor, then the review again.</summary>
+    public async Task OpenReviewAsync(ReviewScope scope)
+    {
+        Show();
+        Activate();
+        var session = new ReviewSession();
+        while (await Dialogs.ShowAsync(new DayReviewView(this, scope, session), 760) is DayReviewView.Changing changing)
+        {
+            await Desktop.ChangeAsync(changing.Item);
+            scope = changing.Scope;
+        }
+    }
+
+    /// <summary>Reviews the agents' proposals; one to edit opens in the editor, then the review again.</summary>
+    public async Task ReviewProposalsAsync()
+    {
+        while (await Dialogs.ShowAsync(new ProposalReview(this), 720) is AgentProposal proposal)
+        {
+            var entry = Proposals.Entry(proposal.EntryId);
+            var request = Proposals.Request(proposal);
+            var editor = new EntryEditor(this, entry, request.Start, request.Stop, false, new EditorStart(Proposed: request));
+            if (await Dialogs.ShowAsync(editor, 600) is true || editor.Saved)
+                await Proposals.SavedInEditorAsync(proposal, editor.SavedEntryId);
+        }
+        Proposals.EndReview();
+    }
+
+    /// <summary>What the agents' logs hold, the first time they are found or when asked.</summary>
+    public async Task ShowLogsFoundAsync()
+    {
+        if (await Dialogs.ShowAsync(new AgentLogsOnboarding(this), 640) is ReviewScope scope)
+            await OpenReviewAsync(scope);
+    }
+
+    /// <summary>Opens a page of Spindle on the web in the browser.</summary>
+    public void OpenWeb(string path)
+    {
+        if (Api is { } api) _ = Launcher.LaunchUriAsync(new Uri(api.ServerUri, path));
+    }
+
+    // MARK: - The desktop
+
+    private async Task TickAsync()
+    {
+        shell?.Tick();
+        if (++ticks % 15 != 0 || Tracker is not { } tracker || tracker.PendingChanges.Count == 0
+            || tracker.PendingChanges.All(c => c.Error is not null)) return;
+        if (await tracker.SyncAsync()) await RefreshSafelyAsync();
+        else RefreshViews();
+    }
+
+    /// <summary>Ends Spindle, taking a downloaded update on the way out.</summary>
+    public void Quit()
+    {
+        quitting = true;
+        Updates.OnExit();
+        trayIcon?.Dispose();
+        (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
+    }
+
+    protected override void OnClosing(WindowClosingEventArgs e)
+    {
+        // Minimized to the tray, Spindle keeps tracking; Quit ends it.
+        if (!quitting && Preferences.MinimizeToTray && trayIcon is not null && e.CloseReason == WindowCloseReason.WindowClosing)
+        {
+            e.Cancel = true;
+            Hide();
+        }
+        base.OnClosing(e);
+    }
+}

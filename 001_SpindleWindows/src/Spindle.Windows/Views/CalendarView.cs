@@ -1,0 +1,10 @@
+using Avalonia.Controls;
+
+namespace Spindle.Windows.Views;
+
+public sealed class CalendarView : UserControl
+{
+    public CalendarView(MainWindow owner)
+    {
+    }
+}
