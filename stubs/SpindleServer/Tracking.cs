@@ -368,8 +368,8 @@ public static class Tracking
     private static ProjectResponse Fill(ProjectResponse p, ProjectRequest r) => p with
     {
         Name = r.Name.Trim(), ClientId = r.ClientId, Color = r.Color, IsPrivate = r.IsPrivate, IsBillable = r.IsBillable,
-        SeparateBilledTime = r.SeparateBilledTime, EstimateSeconds = r.EstimateSeconds, HourlyRate = r.HourlyRate,
-        BillingMode = r.BillingMode, DailyHours = r.DailyHours,
+        SeparateBilledTime = r.SeparateBilledTime ?? p.SeparateBilledTime, EstimateSeconds = r.EstimateSeconds, HourlyRate = r.HourlyRate,
+        BillingMode = r.BillingMode ?? p.BillingMode, DailyHours = r.DailyHours,
     };
 
     private static ClientResponse Archive(ClientResponse client, bool? archived) => archived switch

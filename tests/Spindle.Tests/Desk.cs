@@ -1,0 +1,85 @@
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.AspNetCore.Builder;
+using Spindle.Core;
+using Spindle.Windows;
+
+namespace Spindle.Tests;
+
+/// <summary>
+/// The program as a user runs it: a stand-in server started here, and Spindle's own MainWindow over a
+/// scratch data folder, shown headless. <see cref="SignInAsync"/> registers and signs in, as the sign-in
+/// view does.
+/// </summary>
+public sealed class Desk : IAsyncDisposable
+{
+    private Desk(WebApplication server, string folder)
+    {
+        Server = server;
+        Folder = folder;
+    }
+
+    public WebApplication Server { get; }
+    public string Folder { get; }
+    public string Url => Server.Urls.First();
+    public MainWindow Window { get; private set; } = null!;
+
+    /// <summary>A fresh server, and the program's window opened on it, still signed out.</summary>
+    public static async Task<Desk> OpenAsync(params string[] serverArgs)
+    {
+        var server = await SpindleServer.Server.StartAsync(["--urls=http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", .. serverArgs]);
+        var desk = new Desk(server, Directory.CreateTempSubdirectory("spindle-desk").FullName);
+        File.WriteAllText(Path.Combine(desk.Folder, "preferences.json"), $$"""{ "ServerUrl": "{{desk.Url}}", "ReadCopilotLogs": false }""");
+        await desk.RestartAsync();
+        return desk;
+    }
+
+    /// <summary>A fresh server, and the program signed in to a new account on it.</summary>
+    public static async Task<Desk> SignedInAsync(string name = "Ann Example", string email = "ann@example.com")
+    {
+        var desk = await OpenAsync();
+        await desk.SignInAsync(name, email);
+        return desk;
+    }
+
+    /// <summary>Closes the window and opens the program again over the same data folder, as a new start does.</summary>
+    public async Task RestartAsync()
+    {
+        Window?.Close();
+        Window = new MainWindow(Folder);
+        Window.Show();
+        await Until(() => Window.Me is not null || Find<TextBox>("EmailField") is not null);
+    }
+
+    public async Task SignInAsync(string name = "Ann Example", string email = "ann@example.com")
+    {
+        await Window.SignInAsync(Url, api => api.RegisterAsync(new RegisterRequest
+        {
+            Email = email, Password = "secret123", FullName = name, TimeZone = "UTC", DeviceName = "Tests", AcceptTerms = true,
+        }));
+        await Until(() => Window.Me is not null);
+    }
+
+    /// <summary>Runs the dispatcher until the condition holds, or fails after a few seconds.</summary>
+    public static async Task Until(Func<bool> condition, int seconds = 10)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            if (waited > seconds * 1000) throw new TimeoutException("The program never got there.");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+
+    /// <summary>The control of a type and name anywhere in the window, dialogs included.</summary>
+    public T? Find<T>(string name) where T : Control =>
+        Window.GetVisualDescendants().OfType<T>().FirstOrDefault(c => c.Name == name);
+
+    public async ValueTask DisposeAsync()
+    {
+        Window?.Close();
+        await Server.DisposeAsync();
+        try { Directory.Delete(Folder, true); } catch (IOException) { }
+    }
+}
