@@ -33,3 +33,19 @@ public sealed class StartTests
         Assert.NotNull(desk.Find<TextBox>("EmailField"));
     }
 }
+
+public sealed class ShellTests
+{
+    [AvaloniaFact]
+    public async Task EveryPageOpensFromTheShell()
+    {
+        await using var desk = await Desk.SignedInAsync();
+        var shell = desk.Window.GetVisualDescendants().OfType<Spindle.Windows.Views.Shell.ShellView>().Single();
+        foreach (var section in Enum.GetValues<Spindle.Windows.Views.Shell.Section>())
+        {
+            await shell.NavigateAsync(section);
+            Assert.Equal(section, shell.Section);
+            Assert.Null(desk.Window.Notices.Current);
+        }
+    }
+}
