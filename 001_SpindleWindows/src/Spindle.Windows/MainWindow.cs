@@ -237,7 +237,12 @@ public sealed class MainWindow : Window
         await OpenWorkspaceAsync(workspace);
         ticking.Start();
         Desktop.Start();
-        if (AgentLogsEnabled && !Preferences.AgentLogsDecided && Activity.HasLogs) _ = ShowLogsFoundAsync();
+        // The first time logs are found with consent given, what they hold is shown once.
+        if (AgentLogsEnabled && !Preferences.AgentLogsDecided && Activity.HasLogs)
+        {
+            SavePreferences(Preferences with { AgentLogsDecided = true });
+            _ = ShowLogsFoundAsync();
+        }
     }
 
     private async Task OpenWorkspaceAsync(WorkspaceSummary workspace)
