@@ -10,12 +10,15 @@ namespace Spindle.Tests;
 
 [CollectionDefinition(nameof(AgentConnectionTests), DisableParallelization = true)]
 [Collection(nameof(AgentConnectionTests))]
-public sealed class AgentConnectionTests
+public sealed class AgentConnectionTests : IDisposable
 {
+    readonly string home = Directory.CreateTempSubdirectory("spindle-home").FullName;
+
+    public void Dispose() => Directory.Delete(home, true);
+
     [Fact]
     public void EachAgentsConfigurationSaysWhetherSpindleIsRegisteredForThisServer()
     {
-        var home = Directory.CreateTempSubdirectory("spindle-agents").FullName;
         var url = new Uri("http://127.0.0.1:5080/mcp");
         File.WriteAllText(Path.Combine(home, ".claude.json"), """{ "mcpServers": { "other": { "url": "http://127.0.0.1:5080/mcp" } } }""");
         File.WriteAllText(Path.Combine(home, "config.toml"), "[mcp_servers.other]\nurl = \"http://127.0.0.1:5080/mcp\"\n");
@@ -37,7 +40,6 @@ public sealed class AgentConnectionTests
         var stubs = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(stubs, "stubs", "agents"))) stubs = Path.GetDirectoryName(stubs)!;
         Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs", "agents") + Path.PathSeparator + saved["PATH"]);
-        var home = Directory.CreateTempSubdirectory("spindle-home").FullName;
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("CODEX_HOME", null);
         try
