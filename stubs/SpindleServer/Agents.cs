@@ -154,6 +154,17 @@ public static class Agents
             organization.Access = OrganizationAccess.ReadOnly;
             return Results.NoContent();
         });
+
+        // Adds another account, by its email, to a workspace the caller runs: that account then has a second workspace.
+        app.MapPost("/stand-in/workspaces/{id:guid}/members", (HttpContext c, Guid id, string email) =>
+        {
+            if (store.Workspaces.FirstOrDefault(w => w.Id == id && w.Members.TryGetValue(c.Me().User.Id, out var m) && m.Role == WorkspaceRole.Admin) is not { } workspace)
+                return Http.Fail(404, "You run no workspace with this id.");
+            if (store.Users.FirstOrDefault(u => u.Email.Equals(email.Trim(), StringComparison.OrdinalIgnoreCase)) is not { } user)
+                return Http.Fail(404, "There's no account with this email.");
+            workspace.Members.TryAdd(user.Id, (WorkspaceRole.Member, DateTimeOffset.UtcNow));
+            return Results.NoContent();
+        });
     }
 
     private static Proposal? Pending(HttpContext c, Workspace ws, Guid id) =>

@@ -134,6 +134,7 @@ public static class Server
             if (r.CurrentPassword != user.Password) return Http.Fail(400, "The current password is wrong.");
             if (r.NewPassword.Length < 8) return Http.Fail(400, "Choose a new password of at least 8 characters.");
             user.Password = r.NewPassword;
+            store.Sessions.RemoveAll(s => s.UserId == user.Id && s != c.Me().Session);
             return Results.NoContent();
         });
 

@@ -250,7 +250,7 @@ public sealed class MainWindow : Window
         loaded = null;
         var today = Time.Today();
         await LoadEntriesAsync(Time.StartOf(Time.WeekStartDay(today).AddDays(-21)), Time.StartOf(today.AddDays(1)));
-        try { await live!.StartAsync(workspace.Id); }
+        try { await (live!.IsConnected ? live.WatchAsync(workspace.Id) : live.StartAsync(workspace.Id)); }
         catch (Exception error) when (error is HttpRequestException or ApiException or InvalidOperationException) { }
         await Proposals.LoadAsync();
         shell = new ShellView(this);

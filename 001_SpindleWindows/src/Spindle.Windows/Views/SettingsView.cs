@@ -430,6 +430,7 @@ public sealed class SettingsView : UserControl, ILivePage
     /// <summary>Click, then press the keys; Escape cancels; the X clears the shortcut.</summary>
     Control Shortcut(string? value, Action<string?> changed)
     {
+        if (string.IsNullOrEmpty(value)) value = null;
         var recorder = Ui.Classed(new Button { Content = value ?? "Record shortcut", MinWidth = 150 }, "mono");
         recorder.Click += (_, _) => { recorder.Content = "Press the keys…"; recorder.Focus(); };
         recorder.KeyDown += (_, e) =>
