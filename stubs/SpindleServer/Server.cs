@@ -20,6 +20,7 @@ public static class Server
         builder.Services.AddSignalR();
         var app = builder.Build();
         var store = app.Services.GetRequiredService<Store>();
+        store.Load();
         var hub = app.Services.GetRequiredService<IHubContext<SyncHub>>();
 
         app.Use(async (context, next) =>
@@ -39,6 +40,7 @@ public static class Server
                 }
                 context.Items["caller"] = caller;
                 if (!live) await next();
+                if (!live && !HttpMethods.IsGet(context.Request.Method)) store.Save();
             }
             finally { store.Gate.Release(); }
 

@@ -1,13 +1,14 @@
-// A stand-in for the Spindle server: what it keeps (in memory only) and who is asking.
+// A stand-in for the Spindle server: what it keeps (in memory, and with --DataFile in a file too) and who is asking.
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Spindle.Core;
 
 namespace SpindleServer;
 
 public sealed class User
 {
-    public Guid Id { get; } = Guid.NewGuid();
+    public Guid Id { get; init; } = Guid.NewGuid();
     public required string Email { get; set; }
     public required string Password { get; set; }
     public required string FullName { get; set; }
@@ -22,7 +23,7 @@ public sealed class User
 /// <summary>One signed-in device: a refresh-token family whose token turns over at each refresh.</summary>
 public sealed class Session
 {
-    public Guid Id { get; } = Guid.NewGuid();
+    public Guid Id { get; init; } = Guid.NewGuid();
     public required Guid UserId { get; init; }
     public required string DeviceName { get; init; }
     public DateTimeOffset LastActiveAt { get; set; }
@@ -32,7 +33,7 @@ public sealed class Session
 
 public sealed class Organization
 {
-    public Guid Id { get; } = Guid.NewGuid();
+    public Guid Id { get; init; } = Guid.NewGuid();
     public required string Name { get; init; }
     public required Guid OwnerId { get; init; }
     public OrganizationAccess Access { get; set; }
@@ -40,7 +41,7 @@ public sealed class Organization
 
 public sealed class Workspace
 {
-    public Guid Id { get; } = Guid.NewGuid();
+    public Guid Id { get; init; } = Guid.NewGuid();
     public required Guid OrganizationId { get; init; }
     public required WorkspaceSettingsResponse Settings { get; init; }
     public Dictionary<Guid, (WorkspaceRole Role, DateTimeOffset Joined)> Members { get; } = [];
@@ -111,6 +112,33 @@ public sealed class Store(IConfiguration config)
             AccessToken = access, AccessTokenExpiresAt = now + AccessLifetime,
             RefreshToken = session.RefreshToken, RefreshTokenExpiresAt = session.RefreshExpiresAt,
         };
+    }
+
+    private static readonly JsonSerializerOptions Saving = new(SpindleApiClient.JsonOptions)
+    {
+        IncludeFields = true, PreferredObjectCreationHandling = JsonObjectCreationHandling.Populate,
+    };
+
+    private sealed record Saved(List<User> Users, List<Session> Sessions, Dictionary<string, (Guid Session, DateTimeOffset Expires)> AccessTokens,
+        List<Organization> Organizations, List<Workspace> Workspaces);
+
+    /// <summary>Reads back, from <c>--DataFile</c>, what the server kept before it last stopped.</summary>
+    public void Load()
+    {
+        if (config["DataFile"] is not { } file || !File.Exists(file)) return;
+        var kept = JsonSerializer.Deserialize<Saved>(File.ReadAllText(file), Saving)!;
+        Users.AddRange(kept.Users);
+        Sessions.AddRange(kept.Sessions);
+        foreach (var (token, access) in kept.AccessTokens) AccessTokens[token] = access;
+        Organizations.AddRange(kept.Organizations);
+        Workspaces.AddRange(kept.Workspaces);
+    }
+
+    /// <summary>Writes everything to <c>--DataFile</c>, when one is given.</summary>
+    public void Save()
+    {
+        if (config["DataFile"] is { } file)
+            File.WriteAllText(file, JsonSerializer.Serialize(new Saved(Users, Sessions, AccessTokens, Organizations, Workspaces), Saving));
     }
 
     public IEnumerable<Workspace> WorkspacesOf(User user) => Workspaces.Where(w => w.Members.ContainsKey(user.Id));

@@ -20,7 +20,7 @@ public sealed class Desk : IAsyncDisposable
         Folder = folder;
     }
 
-    public WebApplication Server { get; }
+    public WebApplication Server { get; private set; }
     public string Folder { get; }
     public string Url => Server.Urls.First();
     public MainWindow Window { get; private set; } = null!;
@@ -28,8 +28,10 @@ public sealed class Desk : IAsyncDisposable
     /// <summary>A fresh server, and the program's window opened on it, still signed out.</summary>
     public static async Task<Desk> OpenAsync(params string[] serverArgs)
     {
-        var server = await SpindleServer.Server.StartAsync(["--urls=http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", .. serverArgs]);
-        var desk = new Desk(server, Directory.CreateTempSubdirectory("spindle-desk").FullName);
+        var folder = Directory.CreateTempSubdirectory("spindle-desk").FullName;
+        var server = await SpindleServer.Server.StartAsync(["--urls=http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning",
+            $"--DataFile={Path.Combine(folder, "server.json")}", .. serverArgs]);
+        var desk = new Desk(server, folder);
         File.WriteAllText(Path.Combine(desk.Folder, "preferences.json"), $$"""{ "ServerUrl": "{{desk.Url}}", "ReadCopilotLogs": false }""");
         await desk.RestartAsync();
         return desk;
@@ -50,6 +52,15 @@ public sealed class Desk : IAsyncDisposable
         Window = new MainWindow(Folder);
         Window.Show();
         await Until(() => Window.Me is not null || Find<TextBox>("EmailField") is not null);
+    }
+
+    /// <summary>Stops the server, runs what happens while it is away, and starts it again on the same port with what it kept.</summary>
+    public async Task ServerAwayAsync(Func<Task> meanwhile)
+    {
+        var url = Url;
+        await Server.DisposeAsync();
+        await meanwhile();
+        Server = await SpindleServer.Server.StartAsync([$"--urls={url}", "--Logging:LogLevel:Default=Warning", $"--DataFile={Path.Combine(Folder, "server.json")}"]);
     }
 
     public async Task SignInAsync(string name = "Ann Example", string email = "ann@example.com")

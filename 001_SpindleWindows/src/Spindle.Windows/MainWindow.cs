@@ -152,7 +152,10 @@ public sealed class MainWindow : Window
             }
             catch (Exception error) when (error is HttpRequestException or TaskCanceledException)
             {
-                ShowSignIn("Spindle can't reach " + server.Authority + ". Check the address, or try again.");
+                // The session and the changes waiting on this PC are kept; the start is tried again until the server answers.
+                var waiting = PendingCount > 0 ? $" Changes waiting to sync on this PC: {PendingCount}." : "";
+                if (content.Content is not SignInView) ShowSignIn("Spindle can't reach " + server.Authority + ". Check the address, or try again." + waiting);
+                DispatcherTimer.RunOnce(() => { if (IsVisible && Me is null && content.Content is SignInView) _ = StartAsync(); }, TimeSpan.FromSeconds(15));
                 return;
             }
         }
@@ -167,6 +170,12 @@ public sealed class MainWindow : Window
             new SessionStore(Path.Combine(dataDirectory, "credentials.json")));
         Api.SessionChanged += SessionChanged;
         Tracker = new Tracker(Api, Path.Combine(dataDirectory, "pending-changes.json"));
+        Tracker.Discarded += change =>
+        {
+            entries.RemoveAll(e => e.Id == change.EntryId);
+            if (change.Baseline is { } entry) entries.Add(entry);
+            Show([.. entries]);
+        };
     }
 
     /// <summary>A session the server no longer takes ends here too.</summary>
@@ -299,9 +308,10 @@ public sealed class MainWindow : Window
         var api = Api!;
         var read = await api.GetTimeEntriesAsync(WorkspaceId, from, to);
         var current = await api.GetCurrentTimeEntryAsync();
+        if (Tracker is { } tracker) tracker.IsOffline = false;
         entries.RemoveAll(e => e.Start >= from && e.Start < to || e.Id == current?.Id || read.Any(r => r.Id == e.Id));
         entries.AddRange(read);
-        if (current is not null && current.WorkspaceId == WorkspaceId) entries.Add(current);
+        if (current is not null && current.WorkspaceId == WorkspaceId && read.All(r => r.Id != current.Id)) entries.Add(current);
         loaded = loaded is { } range ? (from < range.From ? from : range.From, to > range.To ? to : range.To) : (from, to);
         Show(entries);
         RefreshViews();

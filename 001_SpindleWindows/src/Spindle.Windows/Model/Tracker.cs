@@ -12,12 +12,13 @@ namespace Spindle.Windows.Model;
 public sealed class Tracker(SpindleApiClient api, string file)
 {
     private List<PendingChange> pending = Load(file);
+    private readonly SemaphoreSlim sending = new(1, 1);
 
     /// <summary>The changes waiting for the server, oldest first.</summary>
     public IReadOnlyList<PendingChange> PendingChanges => pending;
 
-    /// <summary>The last write or sync could not reach the server.</summary>
-    public bool IsOffline { get; private set; }
+    /// <summary>The last write or sync could not reach the server (a read that reaches it clears this).</summary>
+    public bool IsOffline { get; set; }
 
     public async Task<TimeEntryResponse> CreateAsync(Guid workspaceId, CreateTimeEntryRequest request)
     {
@@ -75,15 +76,25 @@ public sealed class Tracker(SpindleApiClient api, string file)
     /// </summary>
     public async Task<bool> SyncAsync()
     {
+        await sending.WaitAsync();
+        try { return await SendPendingAsync(); }
+        finally { sending.Release(); }
+    }
+
+    private async Task<bool> SendPendingAsync()
+    {
         var sent = false;
         var blocked = new HashSet<Guid>();
-        foreach (var change in pending.ToArray())
+        foreach (var id in pending.Select(c => c.Id).ToArray())
         {
+            var change = pending.Single(c => c.Id == id);
             if (change.Error is not null || blocked.Contains(change.EntryId)) { blocked.Add(change.EntryId); continue; }
             try
             {
-                await Online(() => SendAsync(change));
+                var entry = await Online(() => SendAsync(change));
                 pending.Remove(change);
+                // The entry's later changes now build on the server's answer.
+                pending = [.. pending.Select(c => c.EntryId == entry.Id ? c with { Baseline = entry } : c)];
                 sent = true;
             }
             catch (HttpRequestException) { break; }
@@ -106,17 +117,23 @@ public sealed class Tracker(SpindleApiClient api, string file)
         await SyncAsync();
     }
 
+    /// <summary>A change was discarded: its entry is back as it was before it (its baseline; none for a create).</summary>
+    public event Action<PendingChange>? Discarded;
+
     /// <summary>Drops a change and the later ones to the same entry, so the server's entry shows again.</summary>
-    public Task DiscardPendingAsync(Guid id)
+    public async Task DiscardPendingAsync(Guid id)
     {
-        var index = pending.FindIndex(c => c.Id == id);
-        if (index >= 0)
+        await sending.WaitAsync();
+        try
         {
-            var entry = pending[index].EntryId;
-            pending = [.. pending.Where((c, i) => i < index || c.EntryId != entry)];
+            var index = pending.FindIndex(c => c.Id == id);
+            if (index < 0) return;
+            var change = pending[index];
+            pending = [.. pending.Where((c, i) => i < index || c.EntryId != change.EntryId)];
             Save();
+            Discarded?.Invoke(change);
         }
-        return Task.CompletedTask;
+        finally { sending.Release(); }
     }
 
     private Task<TimeEntryResponse> SendAsync(PendingChange change) => change.Kind switch
