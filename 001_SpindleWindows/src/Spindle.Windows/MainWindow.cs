@@ -301,7 +301,7 @@ public sealed class MainWindow : Window
         var current = await api.GetCurrentTimeEntryAsync();
         entries.RemoveAll(e => e.Start >= from && e.Start < to || e.Id == current?.Id || read.Any(r => r.Id == e.Id));
         entries.AddRange(read);
-        if (current is not null && current.WorkspaceId == WorkspaceId) entries.Add(current);
+        if (current is not null && current.WorkspaceId == WorkspaceId && read.All(r => r.Id != current.Id)) entries.Add(current);
         loaded = loaded is { } range ? (from < range.From ? from : range.From, to > range.To ? to : range.To) : (from, to);
         Show(entries);
         RefreshViews();
