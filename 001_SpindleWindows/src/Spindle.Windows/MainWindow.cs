@@ -559,6 +559,15 @@ public sealed class MainWindow : Window
         (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
     }
 
+    /// <summary>A closed window stops its clocks and its live connection.</summary>
+    protected override void OnClosed(EventArgs e)
+    {
+        ticking.Stop();
+        Desktop.Stop();
+        if (live is { } sync) { live = null; _ = sync.DisposeAsync().AsTask(); }
+        base.OnClosed(e);
+    }
+
     protected override void OnClosing(WindowClosingEventArgs e)
     {
         // Minimized to the tray, Spindle keeps tracking; Quit ends it.
