@@ -100,13 +100,13 @@ public sealed class Reports(Store store, Workspace ws, User user)
         var client = ws.Clients.FirstOrDefault(c => c.Id == r.Project?.ClientId);
         return by switch
         {
-            ReportGrouping.Project => [r.Project is { } p ? new(p.Id.ToString(), p.Id, p.Name, client?.Name, p.Color) : new("", null, "No project", null, null)],
-            ReportGrouping.Client => [client is null ? new("", null, "No client", null, null) : new(client.Id.ToString(), client.Id, client.Name, null, null)],
+            ReportGrouping.Project => [r.Project is { } p ? new(p.Id.ToString(), p.Id, p.Name, client?.Name, p.Color) : new("none", null, "No project", null, null)],
+            ReportGrouping.Client => [client is null ? new("none", null, "No client", null, null) : new(client.Id.ToString(), client.Id, client.Name, null, null)],
             ReportGrouping.User => [new(r.User.Id.ToString(), r.User.Id, r.User.FullName, r.User.Email, null)],
-            ReportGrouping.Tag => r.Entry.TagIds.Length == 0 ? [new("", null, "No tag", null, null)]
+            ReportGrouping.Tag => r.Entry.TagIds.Length == 0 ? [new("none", null, "No tag", null, null)]
                 : r.Entry.TagIds.Select(id => new Label(id.ToString(), id, ws.Tags.FirstOrDefault(t => t.Id == id)?.Name ?? "", null, null)),
             ReportGrouping.Task => r.Project?.Tasks.FirstOrDefault(t => t.Id == r.TaskId) is { } task
-                ? [new(task.Id.ToString(), task.Id, task.Name, r.Project.Name, r.Project.Color)] : [new("", null, "No task", null, null)],
+                ? [new(task.Id.ToString(), task.Id, task.Name, r.Project.Name, r.Project.Color)] : [new("none", null, "No task", null, null)],
             _ => [new(r.Description, null, r.Description.Length == 0 ? "No description" : r.Description, null, null)],
         };
     }
@@ -170,6 +170,7 @@ public sealed class Reports(Store store, Workspace ws, User user)
             ReportSort.Description => e => e.Description,
             ReportSort.User => e => e.UserName,
             ReportSort.Project => e => e.ProjectName ?? "",
+            ReportSort.Earned => e => e.Amount ?? 0,
             _ => e => e.Start,
         };
         var sorted = q.Descending ? entries.OrderByDescending(key) : entries.OrderBy(key);

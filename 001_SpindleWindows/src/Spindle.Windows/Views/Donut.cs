@@ -45,7 +45,8 @@ public sealed class Donut : Avalonia.Controls.Control
 
             double sweep = hours / totalHours * Math.PI * 2;
             double from = start + gap;
-            double to = start + sweep - gap;
+            // An arc that ends where it starts draws nothing, so a whole ring stops just short.
+            double to = start + Math.Min(sweep, Math.PI * 2 - 0.001) - gap;
             if (to > from)
             {
                 var geometry = new StreamGeometry();

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
+using Avalonia.Styling;
 using Avalonia.Threading;
 using Spindle.Core;
 using Spindle.Windows.Model;
@@ -20,7 +21,8 @@ public sealed partial class ReportsView
         filters = new WrapPanel();
         content = Ui.Stack(16);
         description = Ui.Named(new TextBox { PlaceholderText = "Description", Width = 180 }, "FilterDescription");
-        description.TextChanged += DescriptionChanged;
+        // Changing a filter rebuilds the bar the box sits in, which takes the focus from it: typing goes on there.
+        description.TextChanged += (sender, e) => { DescriptionChanged(sender, e); description.Focus(); };
         debounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
         debounce.Tick += DebounceElapsed;
 
@@ -35,6 +37,8 @@ public sealed partial class ReportsView
         var body = Ui.Stack(16, header, content);
         body.Margin = new Thickness(32, 20, 32, 32);
         Content = new ScrollViewer { Content = body };
+        // The custom range's two calendars side by side are wider than a flyout is by default.
+        Styles.Add(new Style(x => x.OfType<FlyoutPresenter>()) { Setters = { new Setter(MaxWidthProperty, double.PositiveInfinity) } });
     }
 
     /// <summary>Each entry of the period, a page at a time, sorted as its headers say.</summary>
@@ -132,9 +136,9 @@ public sealed partial class ReportsView
                 Ui.Dot(colors[index], 9), name.Centered(), Right(Ui.Text(Duration(group.Seconds), "mono")), Share(group.Seconds, total, 1));
             var row = new Button { Content = line, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch };
             Ui.Named(Ui.Classed(row, "subtle"), "Group");
-            row.IsEnabled = group.SubGroups.Length > 0;
             row.Click += (_, _) =>
             {
+                if (group.SubGroups.Length == 0) return;
                 if (!expanded.Remove(group.Key)) expanded.Add(group.Key);
                 ShowSummary(report);
             };

@@ -153,7 +153,8 @@ public sealed partial class ReportsView : UserControl, ILoadable
         button.Click += (_, _) =>
         {
             var list = new PickerList("Search", term => rows(term), _ => "Nothing matches.", 300, 340);
-            PickerList.Show(button, list).Closed += (_, _) => RenderHeader();
+            // Posted: a tick rebuilds the bar, which closes this flyout from inside that rebuild.
+            PickerList.Show(button, list).Closed += (_, _) => Dispatcher.UIThread.Post(RenderHeader);
         };
         return button;
     }
@@ -451,21 +452,21 @@ public sealed partial class ReportsView : UserControl, ILoadable
         var storage = TopLevel.GetTopLevel(this)?.StorageProvider;
         if (storage is null || !storage.CanSave) throw new InvalidOperationException("Saving files isn't available here.");
 
-        var file = await storage.SaveFilePickerAsync(new()
-        {
-            Title = "Export report",
-            SuggestedFileName = $"spindle-{Kind.ToString().ToLowerInvariant()}-{Range.From:yyyy-MM-dd}.{format}",
-            DefaultExtension = format,
-            FileTypeChoices = [new Avalonia.Platform.Storage.FilePickerFileType(format.ToUpperInvariant()) { Patterns = ["*." + format] }]
-        });
-        if (file is null) return;
-
         ExportFile export = Kind switch
         {
             ReportKind.Summary => await api.ExportSummaryReportAsync(owner.WorkspaceId, SummaryRequest(), format),
             ReportKind.Detailed => await api.ExportDetailedReportAsync(owner.WorkspaceId, DetailedRequest(), format),
             _ => await api.ExportWeeklyReportAsync(owner.WorkspaceId, WeeklyRequest(), format)
         };
+        var file = await storage.SaveFilePickerAsync(new()
+        {
+            Title = "Export report",
+            SuggestedFileName = export.FileName,
+            DefaultExtension = format,
+            FileTypeChoices = [new Avalonia.Platform.Storage.FilePickerFileType(format.ToUpperInvariant()) { Patterns = ["*." + format] }]
+        });
+        if (file is null) return;
+
         await using var stream = await file.OpenWriteAsync();
         stream.SetLength(0);
         await stream.WriteAsync(export.Content);
