@@ -2,6 +2,7 @@ using System.Net;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Spindle.Activity;
 using Spindle.Core;
@@ -56,6 +57,7 @@ public sealed class MainWindow : Window
         AgentConnector = new AgentConnector(() => Api?.ServerUri);
         Updates = new AppUpdates();
         Updates.Start();
+        if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime) ShowTray();
 
         ticking.Tick += async (_, _) => await TickAsync();
         Opened += async (_, _) => await StartAsync();
@@ -301,7 +303,7 @@ public sealed class MainWindow : Window
         var current = await api.GetCurrentTimeEntryAsync();
         entries.RemoveAll(e => e.Start >= from && e.Start < to || e.Id == current?.Id || read.Any(r => r.Id == e.Id));
         entries.AddRange(read);
-        if (current is not null && current.WorkspaceId == WorkspaceId) entries.Add(current);
+        if (current is not null && current.WorkspaceId == WorkspaceId && !read.Any(r => r.Id == current.Id)) entries.Add(current);
         loaded = loaded is { } range ? (from < range.From ? from : range.From, to > range.To ? to : range.To) : (from, to);
         Show(entries);
         RefreshViews();
@@ -533,6 +535,23 @@ public sealed class MainWindow : Window
             || tracker.PendingChanges.All(c => c.Error is not null)) return;
         if (await tracker.SyncAsync()) await RefreshSafelyAsync();
         else RefreshViews();
+    }
+
+    /// <summary>The tray icon, drawn from the logo; a click opens the tray flyout.</summary>
+    private void ShowTray()
+    {
+        tray = new TrayFlyout(this, () => new QuickSheet(this).Show(), Quit);
+        var mark = new Border { Width = 32, Height = 32, Child = Ui.LogoMark(32) };
+        foreach (var key in new[] { "LogoInkBrush", "LogoAccentBrush" }) mark.Resources[key] = Application.Current!.FindResource(key);
+        mark.Measure(new Size(32, 32));
+        mark.Arrange(new Rect(0, 0, 32, 32));
+        var image = new RenderTargetBitmap(new PixelSize(32, 32));
+        image.Render(mark);
+        trayIcon = new TrayIcon();
+        TrayIcon.SetIcons(Application.Current!, new TrayIcons { trayIcon });
+        trayIcon.Icon = new WindowIcon(image);
+        trayIcon.ToolTipText = "Spindle";
+        trayIcon.Clicked += (_, _) => tray.Toggle();
     }
 
     /// <summary>Ends Spindle, taking a downloaded update on the way out.</summary>
