@@ -118,7 +118,7 @@ public static class Tracking
     private static void MapCatalog(RouteGroupBuilder ws, Store store)
     {
         ws.MapGet("/projects", (HttpContext c, Guid wid, bool? includeArchived) =>
-            store.Refuse(c, wid, out var w) ?? Results.Ok(w.Projects.Where(p => includeArchived == true || p.ArchivedAt is null).Select(p => Project(w, p))));
+            store.Refuse(c, wid, out var w) ?? Results.Ok(w.Projects.Where(p => includeArchived == true || p.ArchivedAt is null).Select(p => Project(c, w, p))));
 
         ws.MapPost("/projects", (HttpContext c, Guid wid, ProjectRequest r) =>
         {
@@ -127,7 +127,7 @@ public static class Tracking
             var project = Fill(new ProjectResponse { Id = Guid.NewGuid() }, r);
             w.Projects.Add(project);
             c.Changed(wid, "project", project.Id);
-            return Results.Ok(Project(w, project));
+            return Results.Ok(Project(c, w, project));
         });
 
         ws.MapPut("/projects/{id:guid}", (HttpContext c, Guid wid, Guid id, ProjectRequest r) =>
@@ -350,7 +350,7 @@ public static class Tracking
         c.Changed(ws.Id, kind, id);
         return Results.Ok(value switch
         {
-            ProjectResponse project => Project(ws, project),
+            ProjectResponse project => Project(c, ws, project),
             ClientResponse client => Client(ws, client),
             _ => (object)value,
         });
@@ -379,11 +379,11 @@ public static class Tracking
         null => client,
     };
 
-    private static ProjectResponse Project(Workspace ws, ProjectResponse p) => p with
+    private static ProjectResponse Project(HttpContext c, Workspace ws, ProjectResponse p) => p with
     {
         TrackedSeconds = Tracked(ws, a => a.ProjectId == p.Id),
         Tasks = [.. p.Tasks.Select(t => t with { TrackedSeconds = Tracked(ws, a => a.TaskId == t.Id) })],
-        CanManage = true,
+        CanManage = ws.Members[c.Me().User.Id].Role == WorkspaceRole.Admin,
     };
 
     private static ClientResponse Client(Workspace ws, ClientResponse client) =>

@@ -51,6 +51,7 @@ public sealed class ProjectsView : CatalogPage
         }
         string term = search?.Text?.Trim() ?? "";
         ProjectResponse[] shown = catalog.Projects
+            .Where(p => status is null || status.Selected == 2 || (p.ArchivedAt is null) == (status.Selected == 0))
             .Where(p => term.Length == 0 || p.Name.Contains(term, StringComparison.CurrentCultureIgnoreCase)
                 || (catalog.Client(p.ClientId)?.Name.Contains(term, StringComparison.CurrentCultureIgnoreCase) ?? false))
             .Where(p => client is null || client.SelectedIndex <= 0 || Equals(p.ClientId, clientChoices[client.SelectedIndex]))

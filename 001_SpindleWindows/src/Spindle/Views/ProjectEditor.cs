@@ -166,7 +166,7 @@ internal static class ProjectEditor
         var sheet = new DockPanel();
         sheet.Children.Add(Ui.Dock(footer, Dock.Bottom));
         sheet.Children.Add(new ScrollViewer { Content = form, MaxHeight = 600 });
-        return owner.Dialogs.ShowAsync(sheet, width);
+        return owner.Dialogs.ShowOverAsync(sheet, width);
     }
 
     internal static Control ToggleRow(string label, string hint, ToggleSwitch toggle) => Ui.Columns("*,Auto", 12,
