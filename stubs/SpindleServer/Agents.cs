@@ -70,6 +70,9 @@ public static class Agents
             return Results.NoContent();
         });
 
+        // The uploaded sessions the account holds, read back.
+        api.MapGet("/me/agent-activity/sessions", (HttpContext c) => c.Me().User.AgentSessions.Values);
+
         api.MapGet("/me/agent-activity/dismissals", (HttpContext c) => c.Me().User.Dismissed);
 
         api.MapPost("/workspaces/{wid:guid}/time-entries/{id:guid}/split-suggestion/dismiss", (HttpContext c, Guid wid, Guid id) =>

@@ -23,6 +23,8 @@ public sealed class Desk : IAsyncDisposable
     public WebApplication Server { get; }
     public string Folder { get; }
     public string Url => Server.Urls.First();
+    /// <summary>The user's home the program reads agents' logs under.</summary>
+    public string Home => Path.Combine(Folder, "home");
     public MainWindow Window { get; private set; } = null!;
 
     /// <summary>A fresh server, and the program's window opened on it, still signed out.</summary>
@@ -47,7 +49,7 @@ public sealed class Desk : IAsyncDisposable
     public async Task RestartAsync()
     {
         Window?.Close();
-        Window = new MainWindow(Folder);
+        Window = new MainWindow(Folder, Home);
         Window.Show();
         await Until(() => Window.Me is not null || Find<TextBox>("EmailField") is not null);
     }

@@ -33,13 +33,13 @@ public sealed class MainWindow : Window
     private bool quitting;
     private int ticks;
 
-    public MainWindow(string? dataDirectory = null)
+    public MainWindow(string? dataDirectory = null, string? home = null)
     {
         this.dataDirectory = dataDirectory ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Spindle");
         store = new PreferencesStore(Path.Combine(this.dataDirectory, "preferences.json"));
         Preferences = store.Load();
-        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        home ??= Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
         Title = "Spindle";
         Width = 1180;
@@ -80,7 +80,9 @@ public sealed class MainWindow : Window
         var sources = AgentSources;
         Preferences = preferences;
         store.Save(preferences);
-        if (!AgentSources.SetEquals(sources)) Activity.Sources = AgentSources;
+        if (AgentSources.SetEquals(sources)) return;
+        Activity.Sources = AgentSources;
+        Splits.ForgetActivity();
     }
 
     public void SaveSplitStatements(SplitStatements statements) => SavePreferences(Preferences with { SplitStatements = statements });

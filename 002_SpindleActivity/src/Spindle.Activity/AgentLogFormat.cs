@@ -17,8 +17,9 @@ public sealed record AgentLogFormat(AgentSource Source, string Id, string Label,
     /// <summary>How the sources read in a sentence: "Claude Code, Codex and GitHub Copilot CLI".</summary>
     public static string Names => string.Join(", ", All.SkipLast(1).Select(f => f.Label)) + " and " + All[^1].Label;
 
-    /// <summary>The folder this agent keeps its data in.</summary>
-    public string Root(string home) => Path.Combine(home, Folder);
+    /// <summary>The folder this agent keeps its data in: for Codex, CODEX_HOME where it is set.</summary>
+    public string Root(string home) =>
+        Source == AgentSource.Codex && Environment.GetEnvironmentVariable("CODEX_HOME") is { Length: > 0 } codex ? codex : Path.Combine(home, Folder);
 
     /// <summary>The directory under <see cref="Root"/> that holds the logs.</summary>
     public string LogsPath(string home) => Path.Combine(Root(home), Logs);

@@ -144,7 +144,12 @@ public sealed class BranchRulesEditor : UserControl
             (p, t) => { draft.ProjectId = p; draft.TaskId = t; }), "BranchRuleProject");
         var remove = Ui.Tip(Ui.IconButton("IconDismiss", "Remove the rule for " + (draft.Trimmed.Length == 0 ? "these branches" : draft.Trimmed),
             () => { drafts.Remove(draft); if (drafts.Count == 0) drafts.Add(new Draft()); Render(); }, "subtle"), "Remove this rule");
-        return Ui.Columns("Auto,Auto,*,Auto", 10, pattern, Arrow(), project, Ui.Centered(remove));
+        // The first rule that matches wins, so a rule can be moved above the one before it.
+        var at = drafts.IndexOf(draft);
+        var up = Ui.Named(Ui.Tip(Ui.Spoken(Ui.Button("↑", () => { drafts.Reverse(at - 1, 2); Render(); }, "subtle"),
+            "Move the rule up"), "Move this rule up: the first rule that matches wins"), "BranchRuleUp");
+        up.IsEnabled = at > 0;
+        return Ui.Columns("Auto,Auto,*,Auto,Auto", 10, pattern, Arrow(), project, Ui.Centered(up), Ui.Centered(remove));
     }
 
     void Refresh()

@@ -44,13 +44,18 @@ public sealed class SettingsView : UserControl, ILivePage
         AttachedToVisualTree += async (_, _) =>
         {
             owner.Updates.Changed += Refresh;
+            owner.ActivitySync.Changed += Refresh;
             if (Preferences.AgentLogsEnabled && owner.Workspace != null)
             {
                 await owner.Splits.LoadAsync([]);
                 Refresh();
             }
         };
-        DetachedFromVisualTree += (_, _) => owner.Updates.Changed -= Refresh;
+        DetachedFromVisualTree += (_, _) =>
+        {
+            owner.Updates.Changed -= Refresh;
+            owner.ActivitySync.Changed -= Refresh;
+        };
     }
 
     /// <summary>Switches tab and shows it.</summary>

@@ -245,7 +245,6 @@ public sealed class AgentLogsOnboarding : UserControl
     private Control RepositoryRow(RepositoryFinding found, long most)
     {
         var repository = found.Repository;
-        var projects = owner.Catalog.Projects.Where(p => p.ArchivedAt is null).ToArray();
         var selected = choices.GetValueOrDefault(repository.Identity);
         var color = owner.Catalog.Project(selected)?.Color ?? ActivityColors.Of(repository.Identity);
 
@@ -270,18 +269,12 @@ public sealed class AgentLogsOnboarding : UserControl
             Ui.Centered(new Border { Width = 120, Child = bar }),
             Ui.Text(Durations.HoursMinutes(found.Attention / 1000.0), "caption", "secondary", "mono"));
 
-        var picker = Ui.Spoken(new ComboBox
+        // An existing project, a new one, or none; what is picked here is linked at once.
+        var picker = RepositoryLinkButton.Create(owner, repository, selected, () =>
         {
-            Width = 180,
-            ItemsSource = new[] { "No project" }.Concat(projects.Select(p => p.Name)).ToArray(),
-            Name = "RepositoryProject",
-        }, "Project for " + repository.Name);
-        picker.SelectedIndex = selected is null ? 0 : Array.FindIndex(projects, p => p.Id == selected) + 1;
-        picker.SelectionChanged += (_, _) =>
-        {
-            choices[repository.Identity] = picker.SelectedIndex <= 0 ? null : projects[picker.SelectedIndex - 1].Id;
+            choices[repository.Identity] = owner.Splits.ProjectOf(repository);
             Render();
-        };
+        });
 
         var rules = BranchRulesButton.Create(owner, repository, true, () =>
         {
