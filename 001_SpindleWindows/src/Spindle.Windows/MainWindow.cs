@@ -51,6 +51,7 @@ public sealed class MainWindow : Window
         Splits = new SplitAdvisor(this);
         Desktop = new DesktopService(this);
         Proposals = new ProposalInbox(this);
+        Proposals.Changed += RefreshViews;
         Activity = new AgentActivityService(home) { Sources = AgentSources };
         ActivitySync = new ActivitySync(this, this.dataDirectory, home);
         AgentConnector = new AgentConnector(() => Api?.ServerUri);
@@ -341,12 +342,13 @@ public sealed class MainWindow : Window
         entries.AddRange(shown.Where(e => e.WorkspaceId == WorkspaceId).OrderByDescending(e => e.Start));
     }
 
-    /// <summary>Another client changed the workspace: the entry or the catalog is read again.</summary>
+    /// <summary>Another client changed the workspace: the entry, the proposals or the catalog is read again.</summary>
     private async Task ChangedElsewhereAsync(SyncChange change)
     {
         if (change.WorkspaceId != WorkspaceId || Api is not { } api) return;
         try
         {
+            if (change.Kind == "proposal") { await Proposals.LoadAsync(); return; }
             if (change.Kind != "entry") { await ReloadCatalogAsync(); return; }
             var running = Running?.Id;
             var entry = change.Id is { } id ? await api.GetTimeEntryAsync(WorkspaceId, id) : null;
