@@ -2,6 +2,7 @@ using System.Net;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Spindle.Activity;
 using Spindle.Core;
@@ -58,6 +59,15 @@ public sealed class MainWindow : Window
         Updates.Start();
 
         ticking.Tick += async (_, _) => await TickAsync();
+        KeyDown += async (_, e) =>
+        {
+            // Ctrl+Shift+N adds time by hand in the entry editor, from what the timer bar holds.
+            if (e is not { Key: Key.N, KeyModifiers: KeyModifiers.Control | KeyModifiers.Shift } || !Preferences.ManualEntry || shell is null) return;
+            e.Handled = true;
+            var bar = shell.TimerView?.Bar;
+            var (draft, text) = (bar?.Draft ?? new EntryDraft(), bar?.DraftDescription ?? "");
+            if (await EditAsync(null, initial: new EditorStart(Draft: draft, Description: text))) bar?.Clear(draft, text);
+        };
         Opened += async (_, _) => await StartAsync();
     }
 
@@ -390,7 +400,8 @@ public sealed class MainWindow : Window
     {
         ReadOnly();
         var wasRunning = entry.Stop is null;
-        var updated = await Tracker!.UpdateAsync(entry, request);
+        // A request carries the whole entry: no project or task is sent as Guid.Empty, which clears it.
+        var updated = await Tracker!.UpdateAsync(entry, request with { ProjectId = request.ProjectId ?? Guid.Empty, TaskId = request.TaskId ?? Guid.Empty });
         Put(updated);
         if (wasRunning) Timer(wasRunning && updated.Stop is not null ? updated : null);
         return updated;

@@ -78,8 +78,8 @@ public sealed class EntryEditor : UserControl
 
         startValue = from ?? proposed?.Start ?? entry?.Start ?? Floor(now.AddHours(-1));
         endValue = to ?? (proposed is not null ? proposed.Stop : entry is not null ? entry.Stop : Floor(now));
-        projectId = proposed?.ProjectId ?? draft?.ProjectId ?? entry?.ProjectId;
-        taskId = proposed?.TaskId ?? draft?.TaskId ?? entry?.TaskId;
+        projectId = proposed is not null ? proposed.ProjectId : draft?.ProjectId ?? entry?.ProjectId;
+        taskId = proposed is not null ? proposed.TaskId : draft is not null ? draft.TaskId : entry?.TaskId;
         tagIds = proposed?.TagIds ?? (draft?.TagIds is { Length: > 0 } drafted ? drafted : null) ?? entry?.TagIds ?? [];
         locked = owner.ReadOnlyOrganization is not null || entry is not null && owner.Rules.IsLocked(time.Day(entry.Start));
 
@@ -111,7 +111,7 @@ public sealed class EntryEditor : UserControl
         timeError = Ui.Named(Ui.Wrapped("", "caption", "critical"), "EditorTimeError");
         timeError.IsVisible = false;
         ticking = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        ticking.Tick += (_, _) => { if (endValue is null) ShowDuration(); };
+        ticking.Tick += (_, _) => { if (endValue is null) ShowDuration(); split?.Tick(); };
 
         day.Changed += ChangeDay;
         start.Committed += _ => CommitStart();

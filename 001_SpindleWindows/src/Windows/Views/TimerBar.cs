@@ -66,6 +66,7 @@ public sealed class TimerBar : UserControl
         Content = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto,Auto"),
+            RowDefinitions = new RowDefinitions("Auto,Auto"),
             Children =
             {
                 Ui.At(Ui.Centered(lead), 0, 0),
@@ -96,6 +97,12 @@ public sealed class TimerBar : UserControl
             trailing.Content = RunningControls(running);
         else
             trailing.Content = Manual ? (manual ??= new ManualTimes(owner, this)) : StartControls();
+        // The manual times take a line of their own under the bar, so the description keeps its width.
+        Grid.SetRow(trailing, Manual ? 1 : 0);
+        Grid.SetColumn(trailing, Manual ? 0 : 3);
+        Grid.SetColumnSpan(trailing, Manual ? 4 : 1);
+        trailing.HorizontalAlignment = Manual ? HorizontalAlignment.Right : HorizontalAlignment.Stretch;
+        trailing.Margin = new Thickness(0, Manual ? 8 : 0, 0, 0);
         Tick();
     }
 
