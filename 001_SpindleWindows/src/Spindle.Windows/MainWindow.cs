@@ -421,8 +421,7 @@ public sealed class MainWindow : Window
     {
         ReadOnly();
         var wasRunning = entry.Stop is null;
-        // A request carries the whole entry: no project or task is sent as Guid.Empty, which clears it.
-        var updated = await Tracker!.UpdateAsync(entry, request with { ProjectId = request.ProjectId ?? Guid.Empty, TaskId = request.TaskId ?? Guid.Empty });
+        var updated = await Tracker!.UpdateAsync(entry, request);
         Put(updated);
         if (wasRunning) Timer(wasRunning && updated.Stop is not null ? updated : null);
         return updated;

@@ -34,6 +34,7 @@ public sealed class Tracker(SpindleApiClient api, string file)
 
     public async Task<TimeEntryResponse> UpdateAsync(TimeEntryResponse current, TimeEntryRequest request)
     {
+        request = Whole(request);
         if (!Waits(current.Id))
             try { return await Online(() => api.UpdateTimeEntryAsync(current.WorkspaceId, current, request)); }
             catch (HttpRequestException) { }
@@ -139,7 +140,7 @@ public sealed class Tracker(SpindleApiClient api, string file)
     private Task<TimeEntryResponse> SendAsync(PendingChange change) => change.Kind switch
     {
         PendingChangeKind.Create => api.CreateTimeEntryAsync(change.WorkspaceId, Request(change.Desired!)),
-        PendingChangeKind.Update => api.UpdateTimeEntryAsync(change.WorkspaceId, change.Baseline!, change.Desired!.Request()),
+        PendingChangeKind.Update => api.UpdateTimeEntryAsync(change.WorkspaceId, change.Baseline!, Whole(change.Desired!.Request())),
         PendingChangeKind.Stop => api.StopTimeEntryAsync(change.WorkspaceId, change.EntryId, change.Desired!.Stop, version: change.Baseline!.Version),
         _ => DeletedAsync(change),
     };
@@ -217,6 +218,13 @@ public sealed class Tracker(SpindleApiClient api, string file)
             Stop = request.Stop,
         };
     }
+
+    /// <summary>
+    /// The program's requests carry the whole entry, so no project or task is sent as Guid.Empty, which
+    /// clears it; null would leave the server's as it was.
+    /// </summary>
+    private static TimeEntryRequest Whole(TimeEntryRequest request) =>
+        request with { ProjectId = request.ProjectId ?? Guid.Empty, TaskId = request.TaskId ?? Guid.Empty };
 
     /// <summary>An entry as a request leaves it: null fields stay as they are, an empty id clears.</summary>
     public static TimeEntryResponse Applied(TimeEntryResponse entry, TimeEntryRequest request) => entry with

@@ -237,8 +237,6 @@ public sealed class ProposalInbox(MainWindow owner)
 		if (item.Before is { } before)
 			await this.owner.UpdateEntryAsync(current, EntryParts.Request(before) with
 			{
-				ProjectId = before.ProjectId ?? Guid.Empty,
-				TaskId = before.TaskId ?? Guid.Empty,
 				DescribeParts = before.Shares.Length > 1 ? SplitMath.DescribesParts(before) : null,
 			});
 		else
