@@ -16,7 +16,7 @@ public sealed class AgentLogsTests
 
     static string At(int minute) => Day.AddMinutes(minute).ToString("O");
 
-    static void Log(string home, string relative, params object[] lines)
+    internal static void Log(string home, string relative, params object[] lines)
     {
         var path = Path.Combine(home, relative);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

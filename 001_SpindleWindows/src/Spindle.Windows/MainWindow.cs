@@ -24,6 +24,8 @@ public sealed class MainWindow : Window
     private readonly string dataDirectory;
     private readonly PreferencesStore store;
     private readonly ContentControl content = new();
+    private readonly ContentControl offer = new() { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
+        VerticalAlignment = Avalonia.Layout.VerticalAlignment.Bottom, Margin = new Thickness(20, 0, 20, 20) };
     private readonly DispatcherTimer ticking = new() { Interval = TimeSpan.FromSeconds(1) };
     private readonly List<TimeEntryResponse> entries = [];
     private (DateTimeOffset From, DateTimeOffset To)? loaded;
@@ -47,10 +49,15 @@ public sealed class MainWindow : Window
         Height = 780;
         MinWidth = 900;
         MinHeight = 600;
-        Content = new Panel { Children = { content, Dialogs, Notices } };
+        Content = new Panel { Children = { content, offer, Dialogs, Notices } };
 
         Splits = new SplitAdvisor(this);
+        // What the logs say has moved on: the chips and counts are drawn again.
+        Splits.Changed += () => Dispatcher.UIThread.Post(RefreshViews);
         Desktop = new DesktopService(this);
+        // The split or drift offer after a stop stays in the window until it is acted on or withdrawn.
+        Desktop.OfferChanged += () => offer.Content = Desktop.Offer is { } split ? new SplitOfferCard(this, split)
+            : Desktop.DriftOffer is { } drift ? new DriftOfferCard(this, drift) : null;
         Proposals = new ProposalInbox(this);
         Activity = new AgentActivityService(home) { Sources = AgentSources };
         ActivitySync = new ActivitySync(this, this.dataDirectory, home);
@@ -511,7 +518,8 @@ public sealed class MainWindow : Window
         var session = new ReviewSession();
         while (await Dialogs.ShowAsync(new DayReviewView(this, scope, session), 760) is DayReviewView.Changing changing)
         {
-            await Desktop.ChangeAsync(changing.Item);
+            // Saved in the editor, the row counts as handled when the review opens again.
+            if (await Desktop.ChangeAsync(changing.Item)) session.Mark(changing.Item, ReviewOutcome.Changed, "Changed in the editor");
             scope = changing.Scope;
         }
     }

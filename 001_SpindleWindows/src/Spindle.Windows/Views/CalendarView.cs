@@ -124,8 +124,24 @@ public sealed class CalendarView : UserControl, ILoadable, ILivePage
                 Ui.Text(owner.Time.Span(entry.Start, entry.Stop), "caption", "secondary", "mono")) },
         };
         if (!owner.Rules.IsLocked(owner.Time.Day(entry.Start)) && owner.Splits.Suggestion(entry) is { } suggestion)
+        {
+            // The suggested shares over the tile's own span, under its words, with their names over them.
+            var from = CalendarLayout.Instant(segment.Day, segment.StartMinute, owner.Time).ToUnixTimeMilliseconds();
+            var to = CalendarLayout.Instant(segment.Day, segment.EndMinute, owner.Time).ToUnixTimeMilliseconds();
+            var words = face.Children[0];
+            face.SizeChanged += (_, e) =>
+            {
+                face.Children.RemoveAll([.. face.Children.Where(c => c.Tag is Spindle.Activity.SplitSuggestion)]);
+                var (parts, dividers) = SuggestionPreview.Layout(suggestion, entry, from, to, e.NewSize);
+                face.Children.Insert(0, new SuggestionPreview.Fill(owner, parts, dividers,
+                    suggestion.Strength == Spindle.Activity.SplitStrength.Weak, new Rect(words.DesiredSize)) { Tag = suggestion });
+                var labels = SuggestionPreview.Labels(owner, suggestion, entry, parts, dividers, e.NewSize, new Rect(words.DesiredSize), 0);
+                labels.Tag = suggestion;
+                face.Children.Insert(2, labels);
+            };
             face.Children.Add(SuggestionPreview.Spark(owner, entry, suggestion, () => SuggestionPreview.Takeable(suggestion)
                 ? owner.Splits.ApplyAsync(entry, suggestion) : owner.Splits.ReviewAsync(entry)));
+        }
         var tile = new Border
         {
             Child = face,

@@ -251,6 +251,20 @@ internal static class SuggestionPreview
             this.weak = weak;
             IsHitTestVisible = false;
         }
+
+        /// <summary>Each share's area, lighter for a weak suggestion and clear of the words, and each seam
+        /// in the card's own colour.</summary>
+        public override void Render(DrawingContext context)
+        {
+            using var clip = context.PushGeometryClip(new CombinedGeometry(GeometryCombineMode.Exclude,
+                new RectangleGeometry(new Rect(Bounds.Size)), new RectangleGeometry(words)));
+            using (context.PushOpacity(weak ? 0.2 : 0.35))
+                foreach (var (part, brush) in parts)
+                    context.DrawRectangle(brush, null, part.Area);
+            if (this.TryFindResource("SolidCardBackgroundBrush", ActualThemeVariant, out var card) && card is IBrush seam)
+                foreach (var (at, end, _) in dividers)
+                    context.DrawLine(new Pen(seam, 1.5), at, end);
+        }
     }
 
     /// <summary>Absolutely placed labels over a tile that does not know them: the
