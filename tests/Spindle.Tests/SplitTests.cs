@@ -98,4 +98,11 @@ public sealed class SplitTests
         Assert.Equal((Day, Day.AddMinutes(70)), (added.Start, added.Stop!.Value));
         Assert.Equal([(site.Id, 71), (api.Id, 29)], added.Shares.Select(s => (s.ProjectId!.Value, s.Percent)));
     }
+
+    [Fact]
+    public void AnUntrackedStretchNeverRunsOverTrackedTime()
+    {
+        var work = new AttentionSegment(new AgentRepository("origin:github.com/acme/web", "web"), 0, 20 * 60_000);
+        Assert.Empty(UntrackedActivity.Stretches([work], [new TimeRange(2 * 60_000, 18 * 60_000)], new TimeRange(0, 60 * 60_000), 60 * 60_000));
+    }
 }

@@ -76,7 +76,8 @@ public static class UntrackedActivity
             reach.AddRange(Subtract(blocks, run));
         }
 
-        return Merge(reach, JoinGap).Where(s => s.Duration >= Shortest).ToList();
+        // Joined across short gaps, but never over time that is tracked.
+        return Merge(reach, JoinGap).SelectMany(s => Subtract(blocks, s)).Where(s => s.Duration >= Shortest).ToList();
     }
 
     /// <summary>
