@@ -17,7 +17,6 @@ public sealed class CalendarTests
     {
         await using var desk = await Desk.SignedInAsync();
         var window = desk.Window;
-        window.Dialogs.Close(); // what the agents' logs found on this machine, shown after sign-in where there are any
         var time = window.Time;
         var days = time.Week(time.Today());
         Task<TimeEntryResponse> Add(string description, DateOnly day, int hour) =>

@@ -155,14 +155,7 @@ public sealed class CatalogTests
         Assert.Equal(Catalog.Colors[0], new Catalog([.. Enumerable.Range(0, 15).Select(i => P($"{i}", null))], [], []).NextColor);
     }
 
-    /// <summary>Signed in with this machine's own agents' logs left unread, so no onboarding sheet comes up.</summary>
-    private static async Task<Desk> SignedIn()
-    {
-        var desk = await Desk.OpenAsync();
-        desk.Window.SavePreferences(desk.Window.Preferences with { AgentLogsEnabled = false });
-        await desk.SignInAsync();
-        return desk;
-    }
+    private static Task<Desk> SignedIn() => Desk.SignedInAsync();
 
     private static async Task<Desk> Open(Section section)
     {

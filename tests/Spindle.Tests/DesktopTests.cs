@@ -11,12 +11,11 @@ namespace Spindle.Tests;
 public sealed class DesktopTests
 {
     /// <summary>The program signed in, its own desktop ticks stopped so the test chooses the times, and the
-    /// agents' logs (the first-found dialog closed) left out.</summary>
+    /// agents' logs left out.</summary>
     private static async Task<Desk> DeskAsync()
     {
         var desk = await Desk.SignedInAsync();
         desk.Window.Desktop.Stop();
-        desk.Window.Dialogs.Close();
         desk.Window.SavePreferences(desk.Window.Preferences with { AgentLogsEnabled = false, ReminderDayMask = 0b1111111 });
         return desk;
     }

@@ -26,12 +26,7 @@ public sealed class ProposalTests
         desk.Find<Button>(name)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     }
 
-    /// <summary>Opens the review, once the agent logs found at the start (in this machine's home) are put aside.</summary>
-    private static void Review(Desk desk)
-    {
-        if (desk.Find<Control>("AgentLogsOnboarding") is not null) desk.Window.Dialogs.Close();
-        _ = desk.Window.ReviewProposalsAsync();
-    }
+    private static void Review(Desk desk) => _ = desk.Window.ReviewProposalsAsync();
 
     private static async Task<TimeEntryResponse[]> OnServerAsync(Desk desk)
         => await desk.Window.Api!.GetTimeEntriesAsync(desk.Window.WorkspaceId, Start.AddDays(-1), Start.AddDays(1));

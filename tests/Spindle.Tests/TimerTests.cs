@@ -19,9 +19,6 @@ public sealed class TimerTests
     private static async Task<Desk> OpenAsync()
     {
         var desk = await Desk.SignedInAsync();
-        // Agent logs on the machine running the tests would bring up their onboarding over what these tests open.
-        desk.Window.SavePreferences(desk.Window.Preferences with { AgentLogsEnabled = false, AgentLogsDecided = true });
-        await desk.RestartAsync();
         await Get<TextBox>(desk, "TimerDescription");
         return desk;
     }
