@@ -117,4 +117,20 @@ public sealed class DesktopTests
         await Desk.Until(() => window.Running is { Description: "Answer emails" } && window.Entries.Count == 2);
         tray.Close();
     }
+
+    [AvaloniaFact]
+    public async Task QuickEntryReadsTheProjectAndTheStartTyped()
+    {
+        await using var desk = await DeskAsync();
+        var window = desk.Window;
+        var acme = await window.CreateProjectAsync("Acme");
+        var start = DateTimeOffset.UtcNow.Date.AddHours(9).AddMinutes(40);
+        if (start > DateTimeOffset.UtcNow) start = start.AddDays(-1);
+
+        await QuickSheet.Rows(window, "Review PR @Acme since 9:40").First().Run();
+        Assert.Equal(("Review PR", acme.Id, start), (window.Running!.Description, window.Running.ProjectId, window.Running.Start));
+
+        await QuickSheet.Rows(window, "Call @Nobody").First().Run();
+        Assert.Equal(("Call @Nobody", null), (window.Running!.Description, window.Running.ProjectId));
+    }
 }

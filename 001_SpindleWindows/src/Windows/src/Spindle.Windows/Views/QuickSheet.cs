@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
@@ -67,16 +68,40 @@ public sealed class QuickSheet : Window
     public static IEnumerable<QuickRow> Rows(MainWindow owner, string typed)
     {
         var blocked = owner.ReadOnlyOrganization is not null;
+        var (description, named, start) = Read(owner, typed);
         if (typed.Length > 0)
-            yield return new QuickRow("start", typed, "New timer", "Start",
-                () => owner.StartAsync(new CreateTimeEntryRequest { Description = typed }), Leading: Ui.Icon("IconPlayFilled", "brand"), Blocked: blocked);
-        foreach (var entry in owner.Entries.Where(e => e.Stop is not null && e.Description.Contains(typed, StringComparison.OrdinalIgnoreCase))
+            yield return new QuickRow("start", description.Length == 0 ? "No description" : description,
+                string.Join(" · ", new[] { "New timer", named?.Name, start is { } at ? "since " + owner.Time.Clock(at) : null }.OfType<string>()), "Start",
+                () => owner.StartAsync(new CreateTimeEntryRequest { Description = description, ProjectId = named?.Id, IsBillable = named?.IsBillable, Start = start }),
+                Leading: Ui.Icon("IconPlayFilled", "brand"), Blocked: blocked);
+        foreach (var entry in owner.Entries.Where(e => e.Stop is not null && e.Description.Contains(description, StringComparison.OrdinalIgnoreCase))
             .DistinctBy(e => (e.Description, e.ProjectId, e.TaskId)).Take(5))
         {
             var project = owner.Catalog.Project(entry.ProjectId);
             yield return new QuickRow(entry.Id.ToString(), entry.Description.Length == 0 ? "No description" : entry.Description,
                 project?.Name ?? "No project", "Continue", () => owner.ContinueAsync(entry), "Recent", Ui.Dot(project?.Color), Blocked: blocked);
         }
+    }
+
+    /// <summary>
+    /// "Review PR @Acme since 9:40": the project named after @ (an unknown name stays in the text), the start
+    /// after "since", read as a start field reads it, and what remains as the description.
+    /// </summary>
+    private static (string Description, ProjectResponse? Project, DateTimeOffset? Start) Read(MainWindow owner, string typed)
+    {
+        ProjectResponse? project = null;
+        foreach (var candidate in owner.Catalog.Projects.Where(p => p.ArchivedAt is null).OrderByDescending(p => p.Name.Length))
+        {
+            var named = Regex.Match(typed, $@"(?<!\S)@{Regex.Escape(candidate.Name)}(?!\S)", RegexOptions.IgnoreCase);
+            if (!named.Success) continue;
+            (project, typed) = (candidate, typed.Remove(named.Index, named.Length));
+            break;
+        }
+        DateTimeOffset? start = null;
+        var since = Regex.Match(typed, @"(?<!\S)since\s+(\S+(?:\s*[ap]\.?m\.?)?)(?!\S)", RegexOptions.IgnoreCase);
+        if (since.Success && owner.Time.ReadStartField(since.Groups[1].Value) is { } at)
+            (start, typed) = (at, typed.Remove(since.Index, since.Length));
+        return (Regex.Replace(typed, @"\s+", " ").Trim(), project, start);
     }
 
     private void Render()
