@@ -1,4 +1,8 @@
 // A stand-in for the Spindle server: its start, sign-in and tokens, the account, and the live-sync hub.
+// It also stands in for the one outside sign-in provider it lists (google): a page asking for an email.
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Encodings.Web;
 using Microsoft.AspNetCore.SignalR;
 using Spindle.Core;
 
@@ -63,7 +67,7 @@ public static class Server
 
     private static void MapAccount(RouteGroupBuilder api, Store store)
     {
-        api.MapGet("/server", () => new ServerInfo(Hosted: false, store.RegistrationOpen, TermsUrl: "", PrivacyUrl: ""));
+        api.MapGet("/server", () => new ServerInfo(Hosted: false, store.RegistrationOpen, TermsUrl: "", PrivacyUrl: "", [new("google", "Google")]));
 
         api.MapPost("/auth/register", (RegisterRequest r) =>
         {
@@ -73,15 +77,7 @@ public static class Server
             if (r.Password.Length < 8) return Http.Fail(400, "Choose a password of at least 8 characters.");
             if (store.Users.Any(u => u.Email.Equals(email, StringComparison.OrdinalIgnoreCase)))
                 return Http.Fail(409, "There's already an account with this email. Sign in instead.");
-            var name = string.IsNullOrWhiteSpace(r.FullName) ? email.Split('@')[0] : r.FullName.Trim();
-            var user = new User { Email = email, Password = r.Password, FullName = name, TimeZone = string.IsNullOrWhiteSpace(r.TimeZone) ? "UTC" : r.TimeZone };
-            var organization = new Organization { Name = $"{name}'s organization", OwnerId = user.Id };
-            var workspace = new Workspace { OrganizationId = organization.Id, Settings = new() { Name = $"{name}'s workspace", Currency = "EUR" } };
-            workspace.Members[user.Id] = (WorkspaceRole.Admin, DateTimeOffset.UtcNow);
-            store.Users.Add(user);
-            store.Organizations.Add(organization);
-            store.Workspaces.Add(workspace);
-            return Results.Ok(store.SignIn(user, r.DeviceName));
+            return Results.Ok(store.SignIn(Open(store, email, r.Password, r.FullName, r.TimeZone), r.DeviceName));
         });
 
         api.MapPost("/auth/login", (LoginRequest r) =>
@@ -103,9 +99,37 @@ public static class Server
         // No mail leaves the stand-in; the answer is the same whether or not the address has an account.
         api.MapPost("/auth/forgot-password", () => Results.NoContent());
 
-        // The stand-in offers no outside sign-in provider, so no code it is handed was issued by one.
+        // The provider's side: without an email, a page asking for one; with it, back to the redirect with a
+        // one-time code bound to the PKCE challenge.
+        api.MapGet("/auth/external/{provider}", (string provider, string code_challenge, string redirect_uri, string? email) =>
+        {
+            if (provider != "google") return Http.Fail(404, "This server doesn't offer that sign-in.");
+            if (string.IsNullOrWhiteSpace(email) || !email.Contains('@'))
+                return Results.Content($"""
+                    <form><h1>Sign in with Google</h1><input name="email" type="email" placeholder="you@example.com" autofocus>
+                    <input type="hidden" name="code_challenge" value="{HtmlEncoder.Default.Encode(code_challenge)}">
+                    <input type="hidden" name="redirect_uri" value="{HtmlEncoder.Default.Encode(redirect_uri)}">
+                    <button>Continue</button></form>
+                    """, "text/html");
+            var code = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+            store.ExternalCodes[code] = (email.Trim(), code_challenge);
+            return Results.Redirect($"{redirect_uri}?code={code}");
+        });
+
         api.MapPost("/auth/external/exchange", (ExternalExchangeRequest r) =>
-            Http.Fail(400, "This sign-in has expired or wasn't started here. Try again.", "invalid_code"));
+        {
+            var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(r.CodeVerifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            if (!store.ExternalCodes.Remove(r.Code, out var issued) || issued.Challenge != challenge)
+                return Http.Fail(400, "This sign-in has expired or wasn't started here. Try again.", "invalid_code");
+            var user = store.Users.FirstOrDefault(u => u.Email.Equals(issued.Email, StringComparison.OrdinalIgnoreCase));
+            if (user is null && !store.RegistrationOpen) return Http.Fail(403, "This server doesn't take new accounts.");
+            var tokens = store.SignIn(user ?? Open(store, issued.Email, null, null, null), r.DeviceName);
+            return Results.Ok(new ExternalSignInResponse
+            {
+                AccessToken = tokens.AccessToken, AccessTokenExpiresAt = tokens.AccessTokenExpiresAt,
+                RefreshToken = tokens.RefreshToken, RefreshTokenExpiresAt = tokens.RefreshTokenExpiresAt, NewAccount = user is null,
+            });
+        });
 
         api.MapGet("/me", (HttpContext c) => Me(store, c.Me().User));
 
@@ -168,6 +192,20 @@ public static class Server
             store.Refuse(c, wid, out _) ?? Results.Ok(Array.Empty<GroupResponse>()));
     }
 
+    /// <summary>A new account (without a password where it signs in through a provider), with its own organization and workspace.</summary>
+    private static User Open(Store store, string email, string? password, string? fullName, string? timeZone)
+    {
+        var name = string.IsNullOrWhiteSpace(fullName) ? email.Split('@')[0] : fullName.Trim();
+        var user = new User { Email = email, Password = password, FullName = name, TimeZone = string.IsNullOrWhiteSpace(timeZone) ? "UTC" : timeZone };
+        var organization = new Organization { Name = $"{name}'s organization", OwnerId = user.Id };
+        var workspace = new Workspace { OrganizationId = organization.Id, Settings = new() { Name = $"{name}'s workspace", Currency = "EUR" } };
+        workspace.Members[user.Id] = (WorkspaceRole.Admin, DateTimeOffset.UtcNow);
+        store.Users.Add(user);
+        store.Organizations.Add(organization);
+        store.Workspaces.Add(workspace);
+        return user;
+    }
+
     private static MeResponse Me(Store store, User user)
     {
         var workspaces = store.WorkspacesOf(user).ToArray();
@@ -175,7 +213,7 @@ public static class Server
         {
             Id = user.Id, Email = user.Email, EmailConfirmed = true, FullName = user.FullName, TimeZone = user.TimeZone,
             Preferences = user.Preferences, DefaultWorkspaceId = workspaces.FirstOrDefault()?.Id,
-            AgentActivity = user.Agent, HasPassword = true,
+            AgentActivity = user.Agent, HasPassword = user.Password is not null,
             Organizations = [.. store.Organizations.Where(o => workspaces.Any(w => w.OrganizationId == o.Id)).Select(o => new OrganizationSummary
             {
                 Id = o.Id, Name = o.Name, Access = o.Access,

@@ -10,7 +10,8 @@ public sealed class User
 {
     public Guid Id { get; init; } = Guid.NewGuid();
     public required string Email { get; set; }
-    public required string Password { get; set; }
+    /// <summary>None for an account that signs in through a provider.</summary>
+    public required string? Password { get; set; }
     public required string FullName { get; set; }
     public required string TimeZone { get; set; }
     public PreferencesResponse Preferences { get; set; } = new();
@@ -79,6 +80,8 @@ public sealed class Store(IConfiguration config)
     public Dictionary<string, (Guid Session, DateTimeOffset Expires)> AccessTokens { get; } = [];
     public List<Organization> Organizations { get; } = [];
     public List<Workspace> Workspaces { get; } = [];
+    /// <summary>Codes the provider's page handed out, each with the email it signs in and the PKCE challenge it is bound to.</summary>
+    public Dictionary<string, (string Email, string Challenge)> ExternalCodes { get; } = [];
 
     public static string NewVersion() => Guid.NewGuid().ToString("N");
     private static string Token() => Convert.ToHexString(RandomNumberGenerator.GetBytes(32));

@@ -1,6 +1,11 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Web;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Spindle.Core;
 using Spindle.Windows.Views;
 using Avalonia.VisualTree;
 
@@ -31,6 +36,32 @@ public sealed class StartTests
         await desk.Window.SignOutAsync();
         await desk.RestartAsync();
         Assert.NotNull(desk.Find<TextBox>("EmailField"));
+    }
+
+    [AvaloniaFact]
+    public async Task ContinueWithGoogleSignsInThroughTheBrowserAndACodeWorksOnce()
+    {
+        await using var desk = await Desk.OpenAsync();
+        await Desk.Until(() => desk.Find<Button>("SignInWithgoogle") is not null);
+        desk.Find<Button>("SignInWithgoogle")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        // No browser opens here, so the view names the start address and the test takes the browser's part.
+        await Desk.Until(() => desk.Find<TextBlock>("SignInMessage")!.Text!.Contains("http"));
+        var start = Regex.Match(desk.Find<TextBlock>("SignInMessage")!.Text!, @"http\S+").Value;
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var back = (await browser.GetAsync(start + "&email=bea@example.com")).Headers.Location!;
+        var answered = browser.GetStringAsync(back);
+        await Desk.Until(() => desk.Window.Me is not null && answered.IsCompleted);
+        Assert.Equal(("bea@example.com", false), (desk.Window.Me!.Email, desk.Window.Me.HasPassword));
+
+        // Signing in again the same way opens the same account; the code it used is refused a second time.
+        var verifier = "a-verifier-of-the-tests-own-that-is-long-enough-to-count";
+        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var again = (await browser.GetAsync($"{desk.Url}/api/auth/external/google?code_challenge={challenge}&redirect_uri=http://127.0.0.1:9/&email=bea@example.com")).Headers.Location!;
+        var exchange = new ExternalExchangeRequest { Code = HttpUtility.ParseQueryString(again.Query)["code"]!, CodeVerifier = verifier, DeviceName = "Tests" };
+        var api = new SpindleApiClient(new HttpClient { BaseAddress = new Uri(desk.Url) }, new Spindle.Windows.SessionStore(Path.GetTempFileName()));
+        Assert.False(await api.ExchangeExternalSignInAsync(exchange));
+        Assert.Equal(desk.Window.Me.Id, (await api.GetMeAsync()).Id);
+        await Assert.ThrowsAsync<ApiException>(() => api.ExchangeExternalSignInAsync(exchange));
     }
 }
 
