@@ -1,9 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using Spindle.Core;
 using Spindle.Windows;
+using Spindle.Windows.Desktop;
 using Spindle.Windows.Model;
 using Spindle.Windows.Views;
 using Spindle.Windows.Views.Shell;
@@ -35,6 +37,17 @@ public sealed class SettingsTests
         await desk.Window.NavigateSafelyAsync(Section.Settings);
         Assert.False((await Shown<ToggleSwitch>("MinimizeToTray")).IsChecked);
         Assert.False((await Shown<ToggleSwitch>("DetectIdle")).IsChecked);
+    }
+
+    [Fact]
+    public void EveryShortcutSettingsCanSaveReadsBackAndOtherTextDoesNot()
+    {
+        foreach (var modifiers in new[] { KeyModifiers.Control | KeyModifiers.Alt, KeyModifiers.Control | KeyModifiers.Shift, KeyModifiers.Meta,
+            KeyModifiers.Alt | KeyModifiers.Shift | KeyModifiers.Meta | KeyModifiers.Control })
+            foreach (var key in Enum.GetValues<Key>())
+                Assert.Equal(new NativeShortcut(modifiers, key), NativeShortcut.Parse(HotKeyText.Format(modifiers, key)));
+        foreach (var text in new[] { null, "", "Ctrl+", "Hyper+K", "Ctrl+Nothing", "Ctrl+12", "Ctrl+A,B" })
+            Assert.Null(NativeShortcut.Parse(text));
     }
 
     [Fact]

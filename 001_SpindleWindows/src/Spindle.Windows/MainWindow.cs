@@ -36,6 +36,7 @@ public sealed class MainWindow : Window
     private TrayFlyout? tray;
     private bool quitting;
     private int ticks;
+    private string? shortcutProblem;
 
     public MainWindow(string? dataDirectory = null, string? home = null)
     {
@@ -79,6 +80,21 @@ public sealed class MainWindow : Window
             if (await EditAsync(null, initial: new EditorStart(Draft: draft, Description: text))) bar?.Clear(draft, text);
         };
         Opened += async (_, _) => await StartAsync();
+        if (!OperatingSystem.IsWindows()) return;
+        WindowsDesktop.SetLaunchAtLogin(Preferences.LaunchAtLogin);
+        // A shortcut from any app arrives as WM_HOTKEY with the id it was registered under.
+        Win32Properties.AddWndProcHookCallback(this, (IntPtr _, uint message, IntPtr id, IntPtr _, ref bool handled) =>
+        {
+            if (message != WindowsDesktop.HotKeyMessage || (int)id is < 1 or > 3) return IntPtr.Zero;
+            handled = true;
+            var run = Shortcuts[(int)id - 1].Run;
+            Dispatcher.UIThread.Post(async () =>
+            {
+                try { await run(); }
+                catch (Exception error) { Notify(error.Message); }
+            });
+            return IntPtr.Zero;
+        });
     }
 
     // MARK: - State
@@ -98,8 +114,11 @@ public sealed class MainWindow : Window
     public void SavePreferences(DesktopPreferences preferences)
     {
         var sources = AgentSources;
+        var (launch, shortcuts) = (Preferences.LaunchAtLogin, Shortcuts.Select(s => s.Text).ToArray());
         Preferences = preferences;
         store.Save(preferences);
+        if (OperatingSystem.IsWindows() && launch != preferences.LaunchAtLogin) WindowsDesktop.SetLaunchAtLogin(preferences.LaunchAtLogin);
+        if (Me is not null && !shortcuts.SequenceEqual(Shortcuts.Select(s => s.Text))) RegisterShortcuts(true);
         if (AgentSources.SetEquals(sources)) return;
         Activity.Sources = AgentSources;
         Splits.ForgetActivity();
@@ -139,7 +158,7 @@ public sealed class MainWindow : Window
     public DateTimeOffset? BreakEnds { get; set; }
 
     /// <summary>Why the shortcuts that work from any app can't be set here, or null.</summary>
-    public string? ShortcutProblem => OperatingSystem.IsWindows() ? null : "Shortcuts that work from any app need Windows.";
+    public string? ShortcutProblem => OperatingSystem.IsWindows() ? shortcutProblem : "Shortcuts that work from any app need Windows.";
 
     /// <summary>A timer stopped, with the entry as it ended.</summary>
     public event Action<TimeEntryResponse>? Stopped;
@@ -233,6 +252,7 @@ public sealed class MainWindow : Window
 
     private async Task CloseAccountAsync(string? message)
     {
+        RegisterShortcuts(false);
         ticking.Stop();
         Desktop.Stop();
         if (live is { } sync) { live = null; await sync.DisposeAsync(); }
@@ -252,6 +272,7 @@ public sealed class MainWindow : Window
     private async Task OpenAccountAsync()
     {
         await ReloadAccountAsync();
+        RegisterShortcuts(true);
         var me = Me!;
         var workspace = me.Workspaces.FirstOrDefault(w => w.Id == Preferences.WorkspaceId)
             ?? me.Workspaces.FirstOrDefault(w => w.Id == me.DefaultWorkspaceId)
@@ -591,10 +612,33 @@ public sealed class MainWindow : Window
         trayIcon.Clicked += (_, _) => tray.Toggle();
     }
 
+    /// <summary>The shortcuts from any app, in the order of their ids, with what each does.</summary>
+    private (string? Text, Func<Task> Run)[] Shortcuts =>
+    [
+        (Preferences.QuickEntryShortcut, () => { new QuickSheet(this).Show(); return Task.CompletedTask; }),
+        (Preferences.ToggleTimerShortcut, () => Running is null ? StartAsync(new CreateTimeEntryRequest()) : StopAsync()),
+        (Preferences.NewEntryShortcut, FocusNewEntryAsync),
+    ];
+
+    /// <summary>Registers the shortcuts from any app with Windows, or none; those Windows refuses are named in <see cref="ShortcutProblem"/>.</summary>
+    private void RegisterShortcuts(bool on)
+    {
+        if (!OperatingSystem.IsWindows() || TryGetPlatformHandle()?.Handle is not { } window) return;
+        var refused = new List<string?>();
+        for (var id = 1; id <= 3; id++)
+        {
+            WindowsDesktop.UnregisterShortcut(window, id);
+            var text = Shortcuts[id - 1].Text;
+            if (on && NativeShortcut.Parse(text) is { } keys && !WindowsDesktop.RegisterShortcut(window, id, keys)) refused.Add(text);
+        }
+        shortcutProblem = refused.Count == 0 ? null : $"Another app already uses {string.Join(", ", refused)}. Choose other keys.";
+    }
+
     /// <summary>Ends Spindle, taking a downloaded update on the way out.</summary>
     public void Quit()
     {
         quitting = true;
+        RegisterShortcuts(false);
         Updates.OnExit();
         trayIcon?.Dispose();
         (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
