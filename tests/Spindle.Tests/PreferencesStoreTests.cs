@@ -37,9 +37,9 @@ public sealed class PreferencesStoreTests : IDisposable
     }
 
     [Fact]
-    public void FileFromBeforeCopilotSwitchDerivesItOnceAndWritesItBack()
+    public void FileFromBeforeCopilotSwitchDerivesItFromConsentOnceAndWritesItBack()
     {
-        System.IO.File.WriteAllText(File, """{ "AgentLogsEnabled": false }""");
+        System.IO.File.WriteAllText(File, """{ "AgentLogsEnabled": true }""");
 
         var loaded = new PreferencesStore(File).Load();
 

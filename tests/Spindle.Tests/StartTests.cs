@@ -4,7 +4,10 @@ using System.Text.RegularExpressions;
 using System.Web;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Spindle.Core;
 using Spindle.Windows.Views;
 using Avalonia.VisualTree;
@@ -62,6 +65,51 @@ public sealed class StartTests
         Assert.False(await api.ExchangeExternalSignInAsync(exchange));
         Assert.Equal(desk.Window.Me.Id, (await api.GetMeAsync()).Id);
         await Assert.ThrowsAsync<ApiException>(() => api.ExchangeExternalSignInAsync(exchange));
+    }
+
+    [AvaloniaFact]
+    public async Task TheServerFieldOffersEachProviderOnceAndPassesOverAnAddressWithoutItsScheme()
+    {
+        await using var desk = await Desk.OpenAsync();
+        var server = desk.Find<TextBox>("ServerField")!;
+        int Offered() => desk.Window.GetVisualDescendants().OfType<Button>().Count(b => b.Name == "SignInWithgoogle");
+        // Two lookups under way at once, as showing the view and leaving the field can make.
+        server.RaiseEvent(new FocusChangedEventArgs(InputElement.LostFocusEvent));
+        server.RaiseEvent(new FocusChangedEventArgs(InputElement.LostFocusEvent));
+        await Desk.Until(() => Offered() > 0);
+        await Task.Delay(500);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal(1, Offered());
+
+        // Host and port alone: no server is asked, and the sign-in view stays.
+        server.Text = new Uri(desk.Url).Authority.Replace("127.0.0.1", "localhost");
+        server.RaiseEvent(new FocusChangedEventArgs(InputElement.LostFocusEvent));
+        await Task.Delay(500);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal(0, Offered());
+    }
+
+    [AvaloniaFact]
+    public async Task AServerAnsweringWithAnErrorAtTheStartIsToldInTheSignInView()
+    {
+        var folder = Directory.CreateTempSubdirectory("spindle-start").FullName;
+        await using var down = WebApplication.Create(["--urls=http://127.0.0.1:0"]);
+        down.Run(context =>
+        {
+            context.Response.StatusCode = 503;
+            return context.Response.WriteAsJsonAsync(new { title = "Down for maintenance" });
+        });
+        await down.StartAsync();
+        File.WriteAllText(Path.Combine(folder, "preferences.json"), $$"""{ "ServerUrl": "{{down.Urls.First()}}" }""");
+        File.WriteAllText(Path.Combine(folder, "credentials.json"), """{ "RefreshToken": "kept" }""");
+
+        var window = new Spindle.Windows.MainWindow(folder, folder);
+        window.Show();
+        TextBlock? Message() => window.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Name == "SignInMessage");
+        await Desk.Until(() => Message() is { IsVisible: true });
+        Assert.Equal(("Down for maintenance", null), (Message()!.Text, window.Me));
+        window.Close();
+        Directory.Delete(folder, true);
     }
 }
 

@@ -45,6 +45,32 @@ public sealed class SyncTests
     }
 
     [AvaloniaFact]
+    public async Task AnEditMadeWhileItsWaitingChangeIsSentWaitsBehindItWhetherTheServerTakesOrRefusesIt()
+    {
+        await using var desk = await Desk.SignedInAsync();
+        var window = desk.Window;
+        await desk.ServerAwayAsync(() => window.StartAsync(new CreateTimeEntryRequest { Description = "Started offline" }));
+        var sending = window.Tracker!.SyncAsync();
+        await window.UpdateRunningAsync(r => r with { Description = "Renamed while sending" });
+        await sending;
+        await window.Tracker.SyncAsync();
+        Assert.Empty(window.Tracker.PendingChanges);
+        Assert.Equal("Renamed while sending", Assert.Single(OnServer(desk)).Description);
+
+        // The server's copy moves on elsewhere, so the next change sent from here is refused.
+        await window.RefreshSafelyAsync();
+        var store = desk.Server.Services.GetRequiredService<Store>();
+        var kept = store.Workspaces.SelectMany(w => w.Entries).Single();
+        kept.Value = kept.Value with { Description = "Changed elsewhere", Version = Store.NewVersion() };
+        store.Save();
+        await desk.ServerAwayAsync(() => window.UpdateRunningAsync(r => r with { Description = "Edited offline" }));
+        var refused = window.Tracker.SyncAsync();
+        await window.UpdateRunningAsync(r => r with { Description = "Edited again" });
+        await refused;
+        Assert.Equal([true, false], window.Tracker.PendingChanges.Select(c => c.Error is not null));
+    }
+
+    [AvaloniaFact]
     public async Task AnotherClientsChangesAppearLiveAndAfterTheServerComesBack()
     {
         await using var desk = await Desk.SignedInAsync();

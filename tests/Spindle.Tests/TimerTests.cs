@@ -201,7 +201,7 @@ public sealed class TimerTests
     }
 
     [AvaloniaFact]
-    public async Task DeletingFromTheEditorAsksFirst()
+    public async Task DeletingFromTheEditorAsksFirstAndARefusalIsToldInTheWindow()
     {
         await using var desk = await OpenAsync();
         var entry = await EntryAsync(desk, "Mistake", Today(desk, 9).AddDays(-1), 1);
@@ -214,6 +214,15 @@ public sealed class TimerTests
 
         await Desk.Until(() => desk.Window.Entries.All(e => e.Id != entry.Id));
         Assert.Null(await OnServerAsync(desk, entry.Id));
+
+        // Changed elsewhere since the editor opened it: the server keeps it, and the window says so once the editor is closed.
+        var stale = await EntryAsync(desk, "Kept", Today(desk, 11).AddDays(-1), 1);
+        await desk.Window.Api!.UpdateTimeEntryAsync(desk.Window.WorkspaceId, stale, stale.Request() with { Description = "Theirs" });
+        _ = desk.Window.EditAsync(stale);
+        Click(await Get<Button>(desk, "EditorDelete"));
+        Click(await Get<Button>(desk, "ConfirmButton"));
+        await Desk.Until(() => desk.Window.Notices.Current is not null && desk.Window.Notices.Kind == Spindle.Windows.Views.Shell.NoticeKind.Error);
+        Assert.NotNull(await OnServerAsync(desk, stale.Id));
     }
 
     [AvaloniaFact]

@@ -185,6 +185,7 @@ public sealed class AgentConnector
         cancel = null;
         Working = null;
         Last = outcome;
+        Changed?.Invoke();
 
         await RefreshAsync();
     }

@@ -199,6 +199,12 @@ public sealed class MainWindow : Window
                 DispatcherTimer.RunOnce(() => { if (IsVisible && Me is null && content.Content is SignInView) _ = StartAsync(); }, TimeSpan.FromSeconds(15));
                 return;
             }
+            catch (ApiException error)
+            {
+                // The server answered, but with an error: what was loaded of the account is let go and the answer shown.
+                await CloseAccountAsync(error.Message);
+                return;
+            }
         }
         ShowSignIn(null);
     }
@@ -283,6 +289,7 @@ public sealed class MainWindow : Window
             content.Content = new NoWorkspaceView(() => OpenWeb("settings"), SignOutAsync);
             return;
         }
+        if (live is { } earlier) await earlier.DisposeAsync();
         live = new LiveSync(Api!);
         live.Changed += change => Dispatcher.UIThread.Post(() => _ = ChangedElsewhereAsync(change));
         live.Reconnected += () => Dispatcher.UIThread.Post(() => _ = RefreshSafelyAsync());

@@ -36,7 +36,7 @@ public static class Toasts
         {
             (string label, Func<Task> action) = actions[i];
             actionRow.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
-            Button button = Ui.Button(label, async () => { Close(kind); await action(); }, _ => { }, i == 0 ? "primary" : "");
+            Button button = Ui.Button(label, async () => { Close(kind); await action(); }, Ui.Failed, i == 0 ? "primary" : "");
             button.HorizontalAlignment = HorizontalAlignment.Stretch;
             actionRow.Children.Add(Ui.Column(button, i));
         }
@@ -47,7 +47,7 @@ public static class Toasts
         if (onClick is not null)
         {
             content.Cursor = new Cursor(StandardCursorType.Hand);
-            content.PointerReleased += async (_, _) => { Close(kind); await onClick(); };
+            content.PointerReleased += async (_, _) => { Close(kind); try { await onClick(); } catch (Exception error) { Ui.Failed(error.Message); } };
         }
         DispatcherTimer hiding = new() { Interval = TimeSpan.FromSeconds(kind == ToastKind.QuickEntry ? 6 : 10) };
         hiding.Tick += (_, _) => { if (window.IsPointerOver) return; hiding.Stop(); Close(kind); };

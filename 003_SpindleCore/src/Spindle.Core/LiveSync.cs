@@ -39,10 +39,19 @@ public sealed class LiveSync : IAsyncDisposable
         // must learn the id (for echo suppression) and rejoin the active workspace.
         _connection.Reconnected += async _ =>
         {
-            _client.SyncConnectionId = _connection.ConnectionId;
-            if (_workspace is { } workspace)
+            // Behind the gate, so a workspace switch running now is not undone by rejoining the one it left.
+            await _gate.WaitAsync();
+            try
             {
-                await FollowAsync(workspace, CancellationToken.None);
+                _client.SyncConnectionId = _connection.ConnectionId;
+                if (_workspace is { } workspace)
+                {
+                    await FollowAsync(workspace, CancellationToken.None);
+                }
+            }
+            finally
+            {
+                _gate.Release();
             }
 
             Reconnected?.Invoke();

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
@@ -144,7 +145,11 @@ internal static class Ui
   }
 
   public static Button Button(object content, Action action, params string[] classes) =>
-    Button(content, () => { action(); return Task.CompletedTask; }, _ => { }, classes);
+    Button(content, () => { action(); return Task.CompletedTask; }, Failed, classes);
+
+  // Where a button's own view has no place for an error, the main window's notice tells it.
+  public static void Failed(string message) =>
+    ((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow as MainWindow)?.Notify(message);
 
   public static Button IconButton(string icon, string label, Func<Task> action, Action<string> error, params string[] classes) =>
     Button(Icon(icon), action, error, ["icon", .. classes]).Tip(label).Spoken(label);

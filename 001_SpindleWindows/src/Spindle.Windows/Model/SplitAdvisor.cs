@@ -54,6 +54,7 @@ public sealed class SplitAdvisor
 		accountFor = null;
 		learned = null;
 		Revision++;
+		Changed?.Invoke();
 	}
 
 	/// <summary>Discards everything that was read from the logs while keeping the workspace's repository links.</summary>

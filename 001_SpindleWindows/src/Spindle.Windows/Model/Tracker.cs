@@ -13,6 +13,8 @@ public sealed class Tracker(SpindleApiClient api, string file)
 {
     private List<PendingChange> pending = Load(file);
     private readonly SemaphoreSlim sending = new(1, 1);
+    /// <summary>The change on its way to the server: a change made meanwhile waits behind it rather than folding into it.</summary>
+    private Guid? inFlight;
 
     /// <summary>The changes waiting for the server, oldest first.</summary>
     public IReadOnlyList<PendingChange> PendingChanges => pending;
@@ -88,8 +90,10 @@ public sealed class Tracker(SpindleApiClient api, string file)
         var blocked = new HashSet<Guid>();
         foreach (var id in pending.Select(c => c.Id).ToArray())
         {
-            var change = pending.Single(c => c.Id == id);
+            // A create dropped meanwhile, by deleting its entry, is no longer there to send.
+            if (pending.Find(c => c.Id == id) is not { } change) continue;
             if (change.Error is not null || blocked.Contains(change.EntryId)) { blocked.Add(change.EntryId); continue; }
+            inFlight = change.Id;
             try
             {
                 var entry = await Online(() => SendAsync(change));
@@ -105,6 +109,7 @@ public sealed class Tracker(SpindleApiClient api, string file)
                 blocked.Add(change.EntryId);
             }
         }
+        inFlight = null;
         Save();
         return sent;
     }
@@ -177,7 +182,7 @@ public sealed class Tracker(SpindleApiClient api, string file)
     private void Queue(PendingChange change)
     {
         var last = pending.FindLastIndex(c => c.EntryId == change.EntryId);
-        if (last < 0 || pending[last].Error is not null) pending.Add(change);
+        if (last < 0 || pending[last].Error is not null || pending[last].Id == inFlight) pending.Add(change);
         else if (change.Kind == PendingChangeKind.Delete && pending[last].Kind == PendingChangeKind.Create) pending.RemoveAt(last);
         else if (change.Kind == PendingChangeKind.Delete) pending[last] = pending[last] with { Kind = PendingChangeKind.Delete, Desired = null };
         else pending[last] = pending[last] with

@@ -38,7 +38,7 @@ public sealed class BranchRulesEditor : UserControl
         KeyDown += (_, e) =>
         {
             if (e.Key == Key.Escape) owner.Dialogs.Close(null);
-            else if (e.Key == Key.Enter && e.KeyModifiers.HasFlag(KeyModifiers.Control) && Problem() is null) _ = SaveAsync();
+            else if (e.Key == Key.Enter && e.KeyModifiers.HasFlag(KeyModifiers.Control) && Problem() is null) save.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
             else return;
             e.Handled = true;
         };

@@ -195,7 +195,7 @@ public sealed class EntryEditor : UserControl
             buttons.Children.Add(Ui.Named(Ui.Button("Stop timer", () => SaveAsync(true), Fail), "EditorStop"));
         buttons.Children.Add(Ui.Named(Ui.Button(stopping ? "Keep running" : "Cancel", Close), "EditorCancel"));
         buttons.Children.Add(save);
-        Control left = entry is null ? null! : Ui.Named(Ui.Button(Ui.Labeled("IconDelete", "Delete"), DeleteAsync, Fail, "danger"), "EditorDelete");
+        Control left = entry is null ? null! : Ui.Named(Ui.Button(Ui.Labeled("IconDelete", "Delete"), DeleteAsync, owner.Notify, "danger"), "EditorDelete");
         return Ui.Columns("Auto,*", 8, left, buttons);
     }
 
@@ -492,6 +492,7 @@ public sealed class EntryEditor : UserControl
             timeError.IsVisible = true;
             return false;
         }
+        timeError.IsVisible = false;
         endValue = moment;
         ShowDuration();
         RenderSuggestion();

@@ -183,7 +183,7 @@ public sealed class TrayFlyout : Window
     private Control OfferCard(TimeEntryResponse running, SplitSuggestion suggestion)
     {
         var offer = new SplitOffer(running, suggestion);
-        var keep = Ui.Tip(Ui.Button("Keep as is", () => owner.Desktop.KeepAsync(offer), owner.Notify),
+        var keep = Ui.Tip(Ui.Button("Keep as is", async () => { await owner.Desktop.KeepAsync(offer); Render(); }, owner.Notify),
             "Leave the timer on one project and stop suggesting a split for it");
         var accept = Ui.Button(suggestion.Stretches is [_, var second]
             ? "Switch at " + owner.Time.Clock(DateTimeOffset.FromUnixTimeMilliseconds(second.Start))

@@ -50,6 +50,9 @@ public sealed class ActivitySync
     /// <summary>Whether the asks, rather than just how long a session took, are the user's too.</summary>
     public bool IncludesTitles => Account?.Titles ?? false;
 
+    /// <summary>The id made here, kept for the run even where it can't be recorded.</summary>
+    private Guid? made;
+
     /// <summary>Which machine these sessions came from: ours, recorded in the data directory, made once and kept.</summary>
     internal Guid Device()
     {
@@ -62,7 +65,7 @@ public sealed class ActivitySync
         {
         }
 
-        var device = Guid.NewGuid();
+        var device = made ??= Guid.NewGuid();
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(deviceFile)!);

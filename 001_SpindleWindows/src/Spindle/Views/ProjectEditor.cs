@@ -84,6 +84,8 @@ internal static class ProjectEditor
         var estimateField = new FormField("Estimate (hours)", estimate);
         var rateField = new FormField($"Hourly rate ({currency})", rate);
 
+        // A client made by a save that failed after it is used again rather than made twice.
+        ClientResponse? madeClient = null;
         async Task Save()
         {
             nameField.Error = string.IsNullOrWhiteSpace(name.Text) ? "Enter a name." : null;
@@ -111,8 +113,9 @@ internal static class ProjectEditor
                 if (newClient.IsVisible)
                 {
                     if (string.IsNullOrWhiteSpace(newClient.Text)) throw new InvalidOperationException("Enter the new client's name.");
-                    var created = await owner.Api.CreateClientAsync(owner.WorkspaceId, new ClientRequest { Name = newClient.Text.Trim() });
-                    clientId = created.Id;
+                    if (madeClient?.Name != newClient.Text.Trim())
+                        madeClient = await owner.Api.CreateClientAsync(owner.WorkspaceId, new ClientRequest { Name = newClient.Text.Trim() });
+                    clientId = madeClient.Id;
                 }
                 var request = new ProjectRequest
                 {

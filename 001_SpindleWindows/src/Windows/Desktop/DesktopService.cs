@@ -310,7 +310,12 @@ public sealed class DesktopService
             foreach (var change in changes.Reverse()) await owner.Splits.UndoAsync(change);
             owner.Notify("Undone", NoticeKind.Success);
         }
-        catch (Exception error) { owner.Notify(error.Message.Length > 0 ? error.Message : "Couldn't undo."); }
+        catch (Exception error)
+        {
+            // Not undone after all, so it can be tried again from the notice.
+            undone.Remove(changes);
+            owner.Notices.Show(error.Message.Length > 0 ? error.Message : "Couldn't undo.", NoticeKind.Error, ("Undo", () => UndoAsync(changes)));
+        }
     }
 
     /// Leaves the entry whole and remembers so it is not offered again.
@@ -452,7 +457,7 @@ public sealed class DesktopService
     public async Task LoadReviewAsync(IReadOnlyList<DateOnly> days)
     {
         if (days.Count == 0) return;
-        await owner.LoadEntriesAsync(owner.Time.StartOf(days.Min().AddDays(-1)), owner.Time.StartOf(days.Max().AddDays(1)));
+        await owner.LoadEntriesAsync(owner.Time.StartOf(days.Min().AddDays(-1)), owner.Time.StartOf(days.Max().AddDays(2)));
         await owner.Splits.LoadAsync(days);
     }
 

@@ -268,7 +268,7 @@ public sealed class PreferencesStore
         // write it back so later loads read the stored value.
         if (needsCarrying)
         {
-            preferences = preferences with { ReadCopilotLogs = !preferences.AgentLogsEnabled };
+            preferences = preferences with { ReadCopilotLogs = preferences.AgentLogsEnabled };
             try { Save(preferences); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }

@@ -46,7 +46,7 @@ public sealed class NoticeHost : Border
         {
             Hide();
             return button.Value.Run();
-        }, _ => { }, "link"), "NoticeAction");
+        }, error => Show(error, NoticeKind.Error), "link"), "NoticeAction");
         text.Text = message;
         icon.Content = kind == NoticeKind.Error
             ? Ui.Centered(Ui.Icon("IconWarningFilled", "critical"))

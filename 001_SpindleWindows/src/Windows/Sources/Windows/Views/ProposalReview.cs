@@ -406,7 +406,7 @@ public sealed class ProposalReview : UserControl
         if (fields.Work is not null && was != now)
             lines.Children.Add(Line("Project", was + " → " + now));
 
-        if (fields.Description is not null || request.Description != entry.Description)
+        if (fields.Description is not null && request.Description != entry.Description)
             lines.Children.Add(Line("Description",
                 "was “" + (entry.Description.Length == 0 ? "No description" : entry.Description) + "”"));
 
@@ -459,7 +459,8 @@ public sealed class ProposalReview : UserControl
     /// Only this proposal and exactly what it asks for.
     async Task AcceptAsync(AgentProposal proposal)
     {
-        busy.Add(proposal.Id);
+        if (!busy.Add(proposal.Id)) return;
+        Render();
         try
         {
             await owner.MutateAsync(() => inbox.AcceptAsync(proposal));
@@ -509,7 +510,8 @@ public sealed class ProposalReview : UserControl
 
     async Task UndoAsync(ProposalInbox.Done item)
     {
-        busy.Add(item.Proposal.Id);
+        if (!busy.Add(item.Proposal.Id)) return;
+        Render();
         try
         {
             await owner.MutateAsync(() => inbox.UndoAsync(item));

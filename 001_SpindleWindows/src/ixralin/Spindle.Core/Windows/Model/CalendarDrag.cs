@@ -40,7 +40,7 @@ public abstract record CalendarDrag
         Create { } create => create with { Current = CalendarLayout.Snap(minute, CalendarLayout.SnapMinutes) },
         Move { } move => move with
         {
-            Start = Math.Min(24 * 60 - CalendarLayout.SnapMinutes, CalendarLayout.Snap(minute - move.Offset, CalendarLayout.SnapMinutes)),
+            Start = Math.Clamp(CalendarLayout.Snap(minute - move.Offset, CalendarLayout.SnapMinutes), 0, 24 * 60 - CalendarLayout.SnapMinutes),
             Day = rules.IsLocked(day) ? move.Day : day,
             Moved = move.Moved || distance > 4,
         },

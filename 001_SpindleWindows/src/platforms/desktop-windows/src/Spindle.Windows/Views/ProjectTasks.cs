@@ -93,8 +93,11 @@ internal static class ProjectTasks
         {
             if (string.IsNullOrWhiteSpace(newTask.Text)) return;
             var name = newTask.Text.Trim();
-            await After(() => api.CreateTaskAsync(owner.WorkspaceId, projectId, new TaskRequest { Name = name }), "Couldn't add the task.");
-            newTask.Text = "";
+            await After(async () =>
+            {
+                await api.CreateTaskAsync(owner.WorkspaceId, projectId, new TaskRequest { Name = name });
+                newTask.Text = "";
+            }, "Couldn't add the task.");
         }, owner.Notify);
         newTask.KeyDown += (_, e) => { if (e.Key == Key.Enter) { add.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent)); e.Handled = true; } };
         var entry = Ui.Columns("*,Auto", 8, newTask, add);
