@@ -65,16 +65,16 @@ public sealed record DesktopPreferences
     public bool NotifyDayReview { get; init; } = true;
 
     /// <summary>
-    /// Read Claude provider logs for agent-activity drafts (SDM-5). The master
+    /// Read Claude provider logs for agent-activity drafts. The master
     /// switch AgentLogsEnabled overrides each one for all three flows.
     /// </summary>
     public bool ReadClaudeLogs { get; init; } = true;
 
-    /// <summary>Read Codex provider logs for agent-activity drafts (SDM-5).</summary>
+    /// <summary>Read Codex provider logs for agent-activity drafts.</summary>
     public bool ReadCodexLogs { get; init; } = true;
 
     /// <summary>
-    /// Read Copilot provider logs for agent-activity drafts (SDM-5). Ships off:
+    /// Read Copilot provider logs for agent-activity drafts. Ships off:
     /// Copilot's logs record the prompt and files in the clear, so this is a
     /// deliberate turn-on. A file written before this setting existed gets it
     /// derived once by Load, which writes the result back.
@@ -85,13 +85,13 @@ public sealed record DesktopPreferences
     public bool AgentLogsDecided { get; init; }
 
     /// <summary>
-    /// Beta-gated features (SDM-17: past-dated timer starts are the gate's first
+    /// Beta-gated features (past-dated timer starts are the gate's first
     /// feature, shipping off).
     /// </summary>
     public bool BetaFeatures { get; init; }
 
     /// <summary>
-    /// Show agent activity summaries in Spindle (SDM-19): the quick panel's agent
+    /// Show agent activity summaries in Spindle: the quick panel's agent
     /// reply and thinking notes. Spindle's own setting, separate from the
     /// provider log readers, whose drafts these provenance summaries are derived
     /// from. Ships on.
@@ -105,32 +105,32 @@ public sealed record DesktopPreferences
     /// </summary>
     public string QuickEntryShortcut { get; init; } = "Ctrl+Alt+Space";
 
-    /// <summary>Timer shortcut (SDM-18): starts Spindle's primary workspace timer when stopped, stops it when running.</summary>
+    /// <summary>Timer shortcut: starts Spindle's primary workspace timer when stopped, stops it when running.</summary>
     public string ToggleTimerShortcut { get; init; } = "";
 
-    /// <summary>Manual-entry shortcut (SDM-18): opens the desktop entry surface - the existing entry surface, new wiring.</summary>
+    /// <summary>Manual-entry shortcut: opens the desktop entry surface.</summary>
     public string NewEntryShortcut { get; init; } = "";
 
     /// <summary>
-    /// Desktop calendar presentation (SDM-12): whole-day "Save day" stage vs a
+    /// Desktop calendar presentation: whole-day "Save day" stage vs a
     /// saved day. The web's calendar style setting is deliberately not used here.
     /// </summary>
     public bool CalendarDayMode { get; init; }
 
     /// <summary>
-    /// Progress markers for agent-entry splits (SDM-16), keyed by entry id: the
+    /// Progress markers for agent-entry splits, keyed by entry id: the
     /// segment texts for re-split, the first-seen stamp marking the idle pass at
     /// the desktop, Notified set when the desktop raises its one local
     /// notification (desktop only - the companion banner has its own marker),
     /// and Answered set when either client asks the question - the desktop opens
     /// its picker, the companion shows its banner; the splitting client links to
-    /// the web question. SDM-15 history is only ever overwritten by a re-split.
+    /// the web question. Split history is only ever overwritten by a re-split.
     /// </summary>
     public SplitStatements SplitStatements { get; init; } = new();
 
     /// <summary>
     /// Untracked stretches the user dismissed from the day surface's list
-    /// (REQ-12.2), by UntrackedStretch.Key - comma-free, invariant time-of-day
+    /// by UntrackedBlock.Id - comma-free, invariant time-of-day
     /// span. Local to the desktop: the shared prompt queue keeps tracking them
     /// for the web's inbox. Keys rather than raw stretches, so equality is
     /// value-based and the file stores the key alone. Capped at KeptList.Limit.
@@ -138,22 +138,22 @@ public sealed record DesktopPreferences
     public KeptList DismissedUntrackedTime { get; init; } = new();
 
     /// <summary>
-    /// Prompts the user put off (REQ-8.1), by CompletionPrompt.Key - comma-free, time-of-day spans.
+    /// Prompts the user put off, by ReviewItem.Id - comma-free, time-of-day spans.
     /// Local to the desktop: the shared queue keeps the prompt open for the
     /// web's inbox. Capped at KeptList.Limit.
     /// </summary>
     public KeptList ReviewPutOff { get; init; } = new();
 
     /// <summary>
-    /// Set when the user closes the today card without resolving it (REQ-8.6
-    /// dismiss) - today's zero-prompt cards stop interrupting. Local to the
+    /// Set when the user closes the today card without resolving it - today's
+    /// zero-prompt cards stop interrupting. Local to the
     /// desktop: the web still shows the card from localStorage.
     /// </summary>
     public string ReviewCardDismissed { get; init; } = "";
 
     /// <summary>
     /// The local day (yyyy-MM-dd) the end-of-day notification already fired for
-    /// (REQ-8.3: once a day, never repeats).
+    /// (once a day, never repeats).
     /// </summary>
     public string DayReviewOffered { get; init; } = "";
 }
@@ -190,7 +190,7 @@ public sealed class KeptList : List<string>
 }
 
 /// <summary>
-/// Progress markers for agent-entry splits (SDM-16): how far each entry's
+/// Progress markers for agent-entry splits: how far each entry's
 /// desktop split got, so re-splits never duplicate work. A dictionary, keyed
 /// by entry id.
 /// </summary>
@@ -214,10 +214,10 @@ public sealed class SplitStatements : Dictionary<Guid, SplitStatement>
     public override int GetHashCode() => Count;
 }
 
-/// <summary>The split record for one agent entry (SDM-16).</summary>
+/// <summary>The split record for one agent entry.</summary>
 /// <param name="Parts">The segment texts the desktop segmented the entry into.</param>
 /// <param name="At">First-seen stamp: the finished marker for the idle pass, and - once Parts is empty - what marks an entry idle-raised or deferred.</param>
-/// <param name="Answered">Set when either client asks the split question (SDM-16 Q3): the desktop picker here, the companion banner there. Never reset: an untouched entry is never re-asked, on any client.</param>
+/// <param name="Answered">Set when either client asks the split question: the desktop picker here, the companion banner there. Never reset: an untouched entry is never re-asked, on any client.</param>
 public sealed record SplitStatement(
     string Parts,
     DateTimeOffset At,
