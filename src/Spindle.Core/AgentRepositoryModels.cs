@@ -1,6 +1,6 @@
 namespace Spindle.Core;
 
-/// <summary>A repository as agents' logs name it: its identity (where its ledgers file) and its name.</summary>
+/// <summary>A repository as agents' logs name it: its identity (its git origin, or a hash of its path) and its name.</summary>
 public sealed record AgentRepositoryDto
 {
     public required string Identity { get; init; }

@@ -38,8 +38,8 @@ public static class SplitMath
         long allocated = 0;
         for (var i = 0; i < percents.Count; i++)
         {
-            var days = Math.DivRem(seconds, 100, out var secondsLeft);
-            values[i] = days * percents[i] + Math.DivRem(secondsLeft * percents[i], 100, out remainders[i]);
+            var hundreds = Math.DivRem(seconds, 100, out var secondsLeft);
+            values[i] = hundreds * percents[i] + Math.DivRem(secondsLeft * percents[i], 100, out remainders[i]);
             allocated += values[i];
         }
 

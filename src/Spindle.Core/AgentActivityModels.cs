@@ -19,14 +19,14 @@ public sealed record RepositoryLinkRequest
     public BranchRuleDto[] BranchRules { get; init; } = [];
 }
 
-/// <summary>The response to a repository offer: the repository as HQ records
+/// <summary>The response to a repository offer: the repository as the server records
 /// it, with the resulting branch rules alongside.</summary>
 public sealed record RepositoryLinkResponse
 {
-    /// <summary>The repository identity — the name its ledgers file under.</summary>
+    /// <summary>The repository identity — its git origin, or a hash of its path.</summary>
     public required string Identity { get; init; }
 
-    /// <summary>The repository's name in HQ.</summary>
+    /// <summary>The repository's name on the server.</summary>
     public required string Name { get; init; }
 
     /// <summary>The project the repository is linked to; null when it is not
@@ -36,7 +36,7 @@ public sealed record RepositoryLinkResponse
     /// <summary>The workspace carrying the repository.</summary>
     public Guid? WorkspaceId { get; init; }
 
-    /// <summary>The branch rules HQ has for the repository.</summary>
+    /// <summary>The branch rules the server has for the repository.</summary>
     public BranchRuleDto[] BranchRules { get; init; } = [];
 }
 

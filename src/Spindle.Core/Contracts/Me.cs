@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Spindle.Core;
 
 /// <summary>
-/// The signed-in user's identity, memberships, and preferences — returned by GET /api/v1/me.
+/// The signed-in user's identity, memberships, and preferences — returned by GET /api/me.
 /// </summary>
 public sealed record MeResponse
 {

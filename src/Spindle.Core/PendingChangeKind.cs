@@ -11,7 +11,7 @@ public enum PendingChangeKind
     /// <summary>A change to an entry that already exists.</summary>
     Update = 1,
 
-    /// <summary>Ends a running entry at <see cref="LocalPendingChange.StopEndTime"/>.</summary>
+    /// <summary>Ends a running entry at the stop time of <see cref="PendingChange.Desired"/>.</summary>
     Stop = 2,
 
     /// <summary>Removes an entry.</summary>

@@ -2,8 +2,7 @@ namespace Spindle.Core;
 
 
 /// <summary>
-/// A summary of the fields of an entry proposed as a candidate for inclusion in a bottled
-/// record.
+/// A summary of the fields an agent proposes for an entry.
 /// </summary>
 public sealed record ProposedFieldsResponse {
     /// <summary>
@@ -30,8 +29,7 @@ public sealed record ProposedFieldsResponse {
 
 
 /// <summary>
-/// A summary of the project, task, billability, and shares of an entry proposed as a candidate
-/// for inclusion in a bottled record.
+/// A summary of the project, task, billability, and shares an agent proposes for an entry.
 /// </summary>
 public sealed record ProposedWorkResponse {
     /// <summary>

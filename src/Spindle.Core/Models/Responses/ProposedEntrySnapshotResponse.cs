@@ -2,8 +2,7 @@ namespace Spindle.Core;
 
 
 /// <summary>
-/// An authoritative snapshot of a fully-mutable entry proposed as a candidate for inclusion in
-/// a bottled record.
+/// An authoritative snapshot of a fully-mutable entry an agent proposes to change.
 /// </summary>
 public sealed record ProposedEntrySnapshotResponse {
     /// <summary>

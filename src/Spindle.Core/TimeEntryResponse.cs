@@ -66,14 +66,14 @@ public sealed record TimeEntryResponse
 
     /// <summary>
     /// Breakdown of how much time this time entry represents intended to
-    /// be spent on different boards right now.
+    /// be spent on different projects right now.
     /// </summary>
     /// <remarks>
     /// Not all servers support this arbitrary share-spliting and that
     /// is also entirely optional for servers that do support it. A server MUST
-    /// represent one-board-per-time-entry by an empty array here OR by an array
-    /// with one element its <see cref="TimeShareResponse.Percentage"/> of
-    /// <c>100.0</c>.
+    /// represent one-project-per-time-entry by an empty array here OR by an array
+    /// with one element its <see cref="TimeShareResponse.Percent"/> of
+    /// <c>100</c>.
     /// </remarks>
     public TimeShareResponse[] Shares { get; init; } = [];
 
