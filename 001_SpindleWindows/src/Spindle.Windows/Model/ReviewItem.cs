@@ -52,7 +52,7 @@ public abstract record ReviewItem
     /// project.</summary>
     public bool IsTakeable => this switch
     {
-        Split s => s.Offer.Suggestion.Parts.All(p => p.Definite),
+        Split s => s.Offer.Suggestion.Parts.All(p => p.HasTarget),
         Drift => true,
         Untracked u => u.Block.Stretch.Projects.Count > 0,
         _ => false,

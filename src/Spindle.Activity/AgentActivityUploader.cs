@@ -34,7 +34,7 @@ public sealed class AgentActivityUploader {
 
     /// <summary>Runs a pass and returns its outcome. Sessions go out oldest first, a run of up to <see cref="BatchSize"/> with a single request, so a first upload of thousands of sessions is a few dozen requests rather than thousands. The state is saved after each accepted batch, so an interrupted pass only re-sends the batch in flight.</summary>
     public async Task<AgentUploadResult> UploadAsync(DateTimeOffset syncedSince, bool titles, DateTimeOffset now, Func<DateTimeOffset, DateTimeOffset?, CancellationToken, Task<IReadOnlyList<(LocalAgentSession Session, AgentRepository Repository)>>> read, Func<IReadOnlyList<AgentSessionUpload>, CancellationToken, Task> send, CancellationToken cancellationToken = default, IReadOnlySet<AgentSource>? sources = null) {
-        if (_state.SyncedSince != syncedSince || _state.Titles != titles || _state.ParserVersion != 1) {
+        if (_state.SyncedSince != syncedSince || _state.Titles != titles || _state.ParserVersion != AgentLogParser.Version) {
             _state = new State { SyncedSince = syncedSince, Titles = titles };
         }
 
@@ -52,8 +52,8 @@ public sealed class AgentActivityUploader {
         _state.HistoryStart ??= now - History;
         var window      = new[] { _state.HistoryStart.Value, now - Retention }.Max();
 
-        var read1 = await read(window, _state.ScannedAt?.AddMinutes(-1), cancellationToken);
-        var queue = read1.Select(subject => AgentSessionUpload.Create(subject.Session, subject.Repository, titles))
+        var sessions = await read(window, _state.ScannedAt?.AddMinutes(-1), cancellationToken);
+        var queue = sessions.Select(subject => AgentSessionUpload.Create(subject.Session, subject.Repository, titles))
             .OfType<AgentSessionUpload>()
             .Select(upload => (upload, fingerprint: upload.Fingerprint))
             .Where(s => !_state.Sent.TryGetValue(s.upload.SessionId, out var sent) || sent != s.fingerprint)
@@ -119,7 +119,7 @@ public sealed class AgentActivityUploader {
     internal sealed class State {
         public DateTimeOffset? SyncedSince  { get; set; }
         public bool            Titles       { get; set; }
-        public int             ParserVersion { get; set; } = 1;
+        public int             ParserVersion { get; set; } = AgentLogParser.Version;
 
         /// <summary>The earliest this has ever uploaded, kept once set, so the window never slides forward and sessions trimmed from the front of a log are not read again.</summary>
         public DateTimeOffset? HistoryStart { get; set; }

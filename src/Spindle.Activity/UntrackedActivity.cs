@@ -197,8 +197,8 @@ public static class UntrackedActivity
     }
 
     /// <summary>
-    /// Work still in progress, taken before Witness has the records of it: attention
-    /// running past the witnessed end through to now, lasting long enough to be a
+    /// Work still in progress, taken before Spindle has an entry for it: attention
+    /// running past the last tracked end through to now, lasting long enough to be a
     /// choice of work rather than something just beginning.
     /// </summary>
     public static UntrackedStretch? Ongoing(

@@ -14,9 +14,6 @@ public sealed record SplitSuggestionPart(SplitTarget Target, IReadOnlyList<Agent
 
     /// <summary>Whether the part names a project, so it can be taken as it is.</summary>
     public bool HasTarget => Target.ProjectId is not null;
-
-    /// <summary>The same as <see cref="HasTarget"/>.</summary>
-    public bool Definite => HasTarget;
 }
 public sealed record SplitStretch(SplitTarget Target, long Start, long End);
 public sealed record SplitPiece(SplitTarget Target, long Start, long End, AgentRepository Repository)

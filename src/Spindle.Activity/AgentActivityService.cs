@@ -60,7 +60,7 @@ public sealed partial class AgentActivityService
         if (to <= from) return ActivitySnapshot.Empty;
         var first = from.ToUnixTimeMilliseconds();
         var last = to.ToUnixTimeMilliseconds();
-        var windowFrom = new DateTimeOffset(from.UtcDateTime.Date, TimeSpan.Zero).ToUnixTimeMilliseconds() - 15 * 60_000;
+        var windowFrom = new DateTimeOffset(from.UtcDateTime.Date, TimeSpan.Zero).ToUnixTimeMilliseconds() - AttentionTimeline.Gap;
         var windowTo = new DateTimeOffset(to.UtcDateTime.Date.AddDays(1), TimeSpan.Zero).ToUnixTimeMilliseconds();
         var (sessions, errors, generation, _) = await GatherAsync(windowFrom, windowTo, null, cancellationToken);
         var repositoryOf = RepositoryOf(sessions);
@@ -74,17 +74,17 @@ public sealed partial class AgentActivityService
             var repository = repositoryOf(session);
 
             if (session.ParentId is null)
-                touches.AddRange(session.Events.Where(e => e.IsTouch && e.At >= first - 15 * 60_000 && e.At < last)
+                touches.AddRange(session.Events.Where(e => e.IsTouch && e.At >= first - AttentionTimeline.Gap && e.At < last)
                     .Select(e => new AgentTouch(e.At, session.Id, repository, session.Branches)));
 
-            var events = session.Events.Where(e => e.At >= first - 15 * 60_000 && e.At < last + 3 * 60_000).OrderBy(e => e.At).ToArray();
+            var events = session.Events.Where(e => e.At >= first - AttentionTimeline.Gap && e.At < last + AgentSessionUpload.RunGap).OrderBy(e => e.At).ToArray();
 
             if (events.Length == 0) continue;
 
             var start = events[0].At;
             var end = start;
 
-            void NewShift()
+            void AddRun()
             {
                 var left = Math.Max(start, first);
                 var right = Math.Min(end, last);
@@ -93,18 +93,18 @@ public sealed partial class AgentActivityService
 
             foreach (var moment in events.Skip(1))
             {
-                if (moment.At - end > 3 * 60_000) { NewShift(); start = moment.At; }
+                if (moment.At - end > AgentSessionUpload.RunGap) { AddRun(); start = moment.At; }
                 end = moment.At;
             }
 
-            NewShift();
+            AddRun();
         }
 
         // A read cancelled around a source change must not surface as data.
         lock (cacheGate)
             if (generation != this.generation) return ActivitySnapshot.Empty;
 
-        var local = sessions.Values.Select(s => s with { Events = s.Events.Where(e => e.At >= first - 15 * 60_000 && e.At < last).ToArray() }).Where(s => s.Events.Count > 0).ToArray();
+        var local = sessions.Values.Select(s => s with { Events = s.Events.Where(e => e.At >= first - AttentionTimeline.Gap && e.At < last).ToArray() }).Where(s => s.Events.Count > 0).ToArray();
 
         return new(local, AttentionTimeline.Build(touches, first, last), runs.OrderBy(r => r.Start).ToArray(), errors);
     }
@@ -149,7 +149,7 @@ public sealed partial class AgentActivityService
         };
     }
 
-    public async Task<IReadOnlyList<(LocalAgentSession Session, AgentRepository RepositoryIdentity)>> ReadSessionsAsync(DateTimeOffset from, DateTimeOffset? changedSince = null, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<(LocalAgentSession Session, AgentRepository Repository)>> ReadSessionsAsync(DateTimeOffset from, DateTimeOffset? changedSince = null, CancellationToken cancellationToken = default)
     {
         await readGate.WaitAsync(cancellationToken);
         try

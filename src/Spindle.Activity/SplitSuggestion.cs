@@ -212,8 +212,7 @@ public sealed record SplitSuggestion(
                 .ToList();
             if (within.Count == 0) continue;
 
-            var placed = targets.Of(segment);
-            if (placed is not { } target) continue;
+            if (targets.Of(segment) is not { } target) continue;
 
             prompts.AddRange(within
                 .Select(at => new SplitPrompt(target.Target, at)));

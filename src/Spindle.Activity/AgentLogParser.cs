@@ -86,7 +86,7 @@ public sealed partial class AgentLogParser(AgentSource source, long from = long.
                     {
                         var t = Text(block, "type");
                         if (t is "tool_use" or "server_tool_use")
-                            Note(session, Text(block, "type") == "server_tool_use" ? Call.Other : Classify(Text(block, "name")));
+                            Note(session, t == "server_tool_use" ? Call.Other : Classify(Text(block, "name")));
                     }
                 return;
             }
@@ -177,10 +177,10 @@ public sealed partial class AgentLogParser(AgentSource source, long from = long.
     static void Note(Session session, Call call)
     {
         if (call == Call.Neutral || session.Turn is not { } index) return;
-        var kind = call == Call.Other;
-        session.Events[index] = session.Events[index] with { IsTouch = kind };
-        if (session.TurnTitle is { } title) session.Title = kind ? title : "";
-        if (kind) session.Turn = null;
+        var touch = call == Call.Other;
+        session.Events[index] = session.Events[index] with { IsTouch = touch };
+        if (session.TurnTitle is { } title) session.Title = touch ? title : "";
+        if (touch) session.Turn = null;
     }
 
     static Call Classify(string? name, string? ns = null, string? type = null, string? input = null)

@@ -52,16 +52,14 @@ public sealed record AgentSessionUpload(
         runs.Add(new UploadRun(start, end));
         string title = Limited(session.Title.Trim(), TitleMaxLength);
         string source = AgentLogFormat.Of(session.Source).Id;
-        string sessionId = session.Id;
-        string? parentId = session.ParentId;
-        string? parentSessionId = parentId is { Length: > 0 and <= SessionIdMaxLength } parent
+        string? parentSessionId = session.ParentId is { Length: > 0 and <= SessionIdMaxLength } parent
             ? parent : null;
         UploadRepository? uploadRepository = repository is { } r
             ? new UploadRepository(r.Identity, Limited(r.Name, NameMaxLength) is { Length: > 0 } name ? name : "Repository")
             : null;
         return new AgentSessionUpload(
             source,
-            sessionId,
+            session.Id,
             parentSessionId,
             uploadRepository,
             titles && title.Length > 0 ? title : null,
@@ -72,7 +70,7 @@ public sealed record AgentSessionUpload(
                 .Take(MaxBranches)],
             [.. events.Where(static e => e.IsTouch).Select(static e => e.At)],
             [.. runs],
-            ParserVersion: 1);
+            ParserVersion: AgentLogParser.Version);
     }
 
     /// <summary>Cuts the text to at most the given UTF-16 units without splitting a character.</summary>
