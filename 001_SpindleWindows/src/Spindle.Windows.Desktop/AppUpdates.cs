@@ -5,7 +5,7 @@ using Velopack;
 namespace Spindle.Windows.Desktop;
 
 /// <summary>
-/// Updates the app from its release feed (docs/releasing.md) without ever pulling the window
+/// Updates the app from its release feed (the README's "Releases and updates") without ever pulling the window
 /// out from under someone: an update is downloaded in the background, then taken the next time
 /// the app is quitted.
 /// </summary>
@@ -111,7 +111,7 @@ public sealed class AppUpdates
     }
 
     /// <summary>
-    /// "Restart now" from the tray: quits and comes straight back up on the new version.
+    /// "Restart to update" in Settings: quits and comes straight back up on the new version.
     /// </summary>
     public void RestartAfterQuit() => restartAfterQuit = true;
 

@@ -14,7 +14,7 @@ public static class HotKeyText
         if (modifiers.HasFlag(KeyModifiers.Meta)) parts.Add("Win");
         parts.Add(key switch
         {
-            >= Key.D0 and <= Key.D9 => ((int)(key - Key.D0)).ToString(),
+            >= Key.D0 and <= Key.D9 => (key - Key.D0).ToString(),
             _ => key.ToString(),
         });
         return string.Join('+', parts);

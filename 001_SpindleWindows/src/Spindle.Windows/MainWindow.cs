@@ -221,7 +221,7 @@ public sealed class MainWindow : Window
         {
             entries.RemoveAll(e => e.Id == change.EntryId);
             if (change.Baseline is { } entry) entries.Add(entry);
-            Show([.. entries]);
+            SetEntries([.. entries]);
         };
     }
 
@@ -368,7 +368,7 @@ public sealed class MainWindow : Window
         entries.AddRange(read);
         if (current is not null && current.WorkspaceId == WorkspaceId && read.All(r => r.Id != current.Id)) entries.Add(current);
         loaded = loaded is { } range ? (from < range.From ? from : range.From, to > range.To ? to : range.To) : (from, to);
-        Show(entries);
+        SetEntries(entries);
         RefreshViews();
     }
 
@@ -394,7 +394,7 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>Lays what waits on this PC over the entries, newest first.</summary>
-    private void Show(IEnumerable<TimeEntryResponse> list)
+    private void SetEntries(IEnumerable<TimeEntryResponse> list)
     {
         var shown = Tracker?.Apply(list, WorkspaceId) ?? [.. list];
         entries.Clear();
@@ -413,7 +413,7 @@ public sealed class MainWindow : Window
             var entry = change.Id is { } id ? await api.GetTimeEntryAsync(WorkspaceId, id) : null;
             entries.RemoveAll(e => e.Id == change.Id);
             if (entry is not null) entries.Add(entry);
-            Show([.. entries]);
+            SetEntries([.. entries]);
             RefreshViews();
             if (Running?.Id != running) TimerChanged?.Invoke();
         }
@@ -441,12 +441,12 @@ public sealed class MainWindow : Window
     {
         entries.RemoveAll(e => e.Id == entry.Id);
         entries.Add(entry);
-        Show([.. entries]);
+        SetEntries([.. entries]);
     }
 
     public async Task<TimeEntryResponse> CreateEntryAsync(CreateTimeEntryRequest request)
     {
-        ReadOnly();
+        ThrowIfReadOnly();
         var created = await Tracker!.CreateAsync(WorkspaceId, request);
         Put(created);
         return created;
@@ -454,20 +454,20 @@ public sealed class MainWindow : Window
 
     public async Task<TimeEntryResponse> UpdateEntryAsync(TimeEntryResponse entry, TimeEntryRequest request)
     {
-        ReadOnly();
+        ThrowIfReadOnly();
         var wasRunning = entry.Stop is null;
         var updated = await Tracker!.UpdateAsync(entry, request);
         Put(updated);
-        if (wasRunning) Timer(wasRunning && updated.Stop is not null ? updated : null);
+        if (wasRunning) OnTimerChanged(updated.Stop is not null ? updated : null);
         return updated;
     }
 
     public async Task DeleteEntryAsync(TimeEntryResponse entry)
     {
-        ReadOnly();
+        ThrowIfReadOnly();
         await Tracker!.DeleteAsync(entry);
         entries.RemoveAll(e => e.Id == entry.Id);
-        if (entry.Stop is null) Timer(null);
+        if (entry.Stop is null) OnTimerChanged(null);
     }
 
     /// <summary>Starts a timer, stopping the running one where the new one starts.</summary>
@@ -476,7 +476,7 @@ public sealed class MainWindow : Window
         var start = request.Start ?? DateTimeOffset.UtcNow;
         if (Running is not null) await StopAsync(start > Running.Start ? start : DateTimeOffset.UtcNow);
         await MutateAsync(() => CreateEntryAsync(request with { Start = start, Stop = null }));
-        Timer(null);
+        OnTimerChanged(null);
     }
 
     public Task ContinueAsync(TimeEntryResponse entry) => StartAsync(entry.Continuing(DateTimeOffset.UtcNow));
@@ -484,10 +484,10 @@ public sealed class MainWindow : Window
     public async Task StopAsync(DateTimeOffset? at = null)
     {
         if (Running is not { } running) return;
-        ReadOnly();
+        ThrowIfReadOnly();
         TimeEntryResponse stopped = running;
         await MutateAsync(async () => Put(stopped = await Tracker!.StopAsync(running, at ?? DateTimeOffset.UtcNow)));
-        Timer(stopped);
+        OnTimerChanged(stopped);
     }
 
     /// <summary>Changes the running timer through a request built from it.</summary>
@@ -497,13 +497,13 @@ public sealed class MainWindow : Window
         await MutateAsync(() => UpdateEntryAsync(running, change(running.Request())));
     }
 
-    private void Timer(TimeEntryResponse? stopped)
+    private void OnTimerChanged(TimeEntryResponse? stopped)
     {
         TimerChanged?.Invoke();
         if (stopped is not null) Stopped?.Invoke(stopped);
     }
 
-    private void ReadOnly()
+    private void ThrowIfReadOnly()
     {
         if (ReadOnlyOrganization is { } organization)
             throw new InvalidOperationException($"{organization.Name} is read-only: time can't be added or changed.");

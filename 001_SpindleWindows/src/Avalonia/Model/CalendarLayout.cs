@@ -27,8 +27,7 @@ public sealed record DaySegment(
 public static class CalendarLayout
 {
     public const double MinutesPerDay = 1440d;
-    public const double Step = 15d;
-    public const double SnapMinutes = Step;
+    public const double SnapMinutes = 15d;
 
     /// <summary>An axis coordinate as the instant it names. 1440 is spelled as next day midnight.</summary>
     public static DateTimeOffset Instant(DateOnly day, double minute, UserTime time) =>
@@ -37,7 +36,7 @@ public static class CalendarLayout
             : time.At(day, (int)System.Math.Floor(minute) / 60, (int)System.Math.Floor(minute) % 60);
 
     /// <summary>The 15-minute grid, clamped to the day.</summary>
-    public static double Snap(double minutes, double step = Step) =>
+    public static double Snap(double minutes, double step = SnapMinutes) =>
         System.Math.Min(MinutesPerDay, System.Math.Max(0, System.Math.Round(minutes / step, System.MidpointRounding.AwayFromZero) * step));
 
     public static IReadOnlyList<DaySegment> Layout(IEnumerable<TimeEntryResponse> entries, IReadOnlyList<DateOnly> days, UserTime time, DateTimeOffset now)

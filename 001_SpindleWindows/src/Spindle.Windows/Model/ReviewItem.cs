@@ -62,13 +62,13 @@ public abstract record ReviewItem
     {
         int splits = items.Count(i => i is Split),
             drifts = items.Count(i => i is Drift),
-            unt = items.Count(i => i is Untracked);
+            untracked = items.Count(i => i is Untracked);
 
         return string.Join(", ", new[]
         {
-            splits == 1 ? "1 split" : splits > 0 ? $"{splits} splits" : (string?)null,
+            splits == 1 ? "1 split" : splits > 0 ? $"{splits} splits" : null,
             drifts == 1 ? "1 split change" : drifts > 0 ? $"{drifts} split changes" : null,
-            unt == 1 ? "1 untracked stretch" : unt > 0 ? $"{unt} untracked stretches" : null,
+            untracked == 1 ? "1 untracked stretch" : untracked > 0 ? $"{untracked} untracked stretches" : null,
         }.OfType<string>());
     }
 }

@@ -24,7 +24,7 @@ public sealed class SplitAdvisor
 	private readonly Dictionary<string, IReadOnlyList<BranchRule>> rules = new();
 	private readonly HashSet<string> noProject = [];
 	private readonly HashSet<Guid> dismissed = [];
-	private Guid? accountFor;
+	private Guid? linksWorkspace;
 	private (int Revision, Dictionary<string, Guid> Projects)? learned;
 	private const int StatementLimit = 20;
 	internal Func<DateTimeOffset> Now { get; set; } = () => DateTimeOffset.UtcNow;
@@ -51,7 +51,7 @@ public sealed class SplitAdvisor
 		unsent.Clear();
 		names.Clear();
 		dismissed.Clear();
-		accountFor = null;
+		linksWorkspace = null;
 		learned = null;
 		Revision++;
 		Changed?.Invoke();
@@ -73,9 +73,9 @@ public sealed class SplitAdvisor
 		if (!Enabled || owner.Api is not { } api) return;
 
 		var changed = false;
-		if (accountFor != owner.WorkspaceId)
+		if (linksWorkspace != owner.WorkspaceId)
 		{
-			accountFor = owner.WorkspaceId;
+			linksWorkspace = owner.WorkspaceId;
 			try
 			{
 				var links = await api.GetRepositoryLinksAsync();
@@ -430,8 +430,7 @@ public sealed class SplitAdvisor
 			{
 				for (var index = 0; index < stretches.Length - 1; index++)
 				{
-					var (to, _) = stretches[index];
-					var (_, from) = stretches[index];
+					var (to, from) = stretches[index];
 					await owner.CreateEntryAsync(new CreateTimeEntryRequest
 					{
 						Id = added[index], Description = entry.Description,
@@ -515,12 +514,12 @@ public sealed class SplitAdvisor
 		if (entry is null)
 			return string.Join(" · ", suggestion.Parts.Select(p => $"{Name(p.Target)} {p.Percent}%"));
 
-		var hours = Hours(suggestion, entry);
-		return string.Join(" · ", suggestion.Parts.Select((p, i) => $"{Name(p.Target)} {Durations.ShortClock(hours[i])}"));
+		var seconds = PartSeconds(suggestion, entry);
+		return string.Join(" · ", suggestion.Parts.Select((p, i) => $"{Name(p.Target)} {Durations.ShortClock(seconds[i])}"));
 	}
 
 	/// <summary>The whole minutes, in seconds, each part of a suggestion is worth over the entry.</summary>
-	public static long[] Hours(Activity.SplitSuggestion suggestion, TimeEntryResponse entry, DateTimeOffset? now = null)
+	public static long[] PartSeconds(Activity.SplitSuggestion suggestion, TimeEntryResponse entry, DateTimeOffset? now = null)
 	{
 		var end = entry.Stop ?? now ?? DateTimeOffset.UtcNow;
 		var minutes = SplitMath.Allocate((long)Math.Round(Math.Max(0, (end - entry.Start).TotalSeconds) / 60), [.. suggestion.Parts.Select(p => p.Percent)]);
@@ -574,8 +573,8 @@ public sealed class SplitAdvisor
 	/// <summary>Reads the links again, if they have been read.</summary>
 	public async Task ReloadLinksAsync()
 	{
-		if (accountFor is null) return;
-		accountFor = null;
+		if (linksWorkspace is null) return;
+		linksWorkspace = null;
 		await LoadAsync([]);
 	}
 
@@ -680,7 +679,7 @@ public sealed class SplitAdvisor
 
 		var start = DateTimeOffset.FromUnixTimeMilliseconds(stretch.Range.Start);
 		if (owner.Rules.IsLocked(time.Day(start))) return null;
-		return new EarlierStart(running, start, stretch.Projects.Count > 0 ? (Guid?)stretch.Projects[0] : null);
+		return new EarlierStart(running, start, stretch.Projects.Count > 0 ? stretch.Projects[0] : null);
 	}
 
 	/// <summary>The untracked activity going on now while nothing is running, or null.</summary>
@@ -700,7 +699,7 @@ public sealed class SplitAdvisor
 		var projects = Linkable();
 		var links = Links();
 		return UntrackedActivity.Ongoing(cached.Snapshot.Attention, Covered(entries, now), since.ToUnixTimeMilliseconds(),
-			now.ToUnixTimeMilliseconds(), segment => links.Place(segment, projects)?.ProjectId, 15 * 60_000L);
+			now.ToUnixTimeMilliseconds(), segment => links.Place(segment, projects)?.ProjectId, UntrackedActivity.OngoingAttention);
 	}
 
 	/// <summary>The stretches of agent activity with no entry over them on the wanted days that are not locked,
@@ -808,12 +807,12 @@ public sealed class SplitAdvisor
 			CreateTimeEntryRequest[] entriesToCreate = [.. stretches.Select((s, i) =>
 				new CreateTimeEntryRequest
 				{
-					Id = Guid.NewGuid(), ProjectId = s.Item1, TaskId = TaskOn(s.Item1),
-					IsBillable = catalog.Project(s.Item1)?.IsBillable ?? false, Start = i is 0 ? block.Start : s.Item2,
-					Stop = i < stretches.Length - 1 ? stretches[i + 1].Item2 : block.End
+					Id = Guid.NewGuid(), ProjectId = s.ProjectId, TaskId = TaskOn(s.ProjectId),
+					IsBillable = catalog.Project(s.ProjectId)?.IsBillable ?? false, Start = i is 0 ? block.Start : s.Start,
+					Stop = i < stretches.Length - 1 ? stretches[i + 1].Start : block.End
 				})];
-			var breakdown = entriesToCreate.Select(r => Needs("", r.ProjectId, r.TaskId, [], null)).FirstOrDefault(n => n is not null);
-			return (entriesToCreate, breakdown);
+			var needs = entriesToCreate.Select(r => Needs("", r.ProjectId, r.TaskId, [], null)).FirstOrDefault(n => n is not null);
+			return (entriesToCreate, needs);
 		}
 
 		if (take?.Parts is { } parts && parts.Length > 1)
@@ -844,16 +843,16 @@ public sealed class SplitAdvisor
 		bool describesParts = false)
 	{
 		var catalog = owner.Catalog;
-		var named = parts is not null && parts.Count > 1;
-		var missing = owner.Rules.Missing(description, projectId, taskId, tagIds, named, catalog.Project(projectId), describesParts);
+		var isSplit = parts is not null && parts.Count > 1;
+		var missing = owner.Rules.Missing(description, projectId, taskId, tagIds, isSplit, catalog.Project(projectId), describesParts);
 		if (missing.Count > 0) return NeedsWords(missing[0].What, catalog.Project(projectId));
-		if (!named) return null;
+		if (!isSplit) return null;
 
 		// The first part, in order, that the rules find something missing from.
 		var blocked = owner.Rules.MissingInParts(parts!, catalog).OrderBy(m => m.Key).FirstOrDefault();
 		if (blocked.Value is null) return null;
 		var project = catalog.Project(parts![blocked.Key].ProjectId);
-		return blocked.Value == "A description is required in this workspace." ? NeedsWords("description", project)
+		return blocked.Value == EntryRules.DescriptionRequired ? NeedsWords("description", project)
 			: parts[blocked.Key].ProjectId is not null ? NeedsWords("taskId", project)
 			: NeedsWords("projectId", project);
 	}

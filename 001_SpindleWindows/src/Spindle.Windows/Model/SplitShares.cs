@@ -3,7 +3,7 @@ using Spindle.Core;
 namespace Spindle.Windows.Model;
 
 /// <summary>
-/// Percent shares for a split (ADR 008, ADR 010) — shared by the split caption's divider editor and
+/// Percent shares for a split — shared by the split caption's divider editor and
 /// the detail pane's boundary input.
 /// </summary>
 public static class SplitShares
@@ -37,7 +37,7 @@ public static class SplitShares
         return shared.Select(r => r + minimum).ToArray();
     }
 
-    /// Equal shares folding any remainder onto the earliest parts (ADR 008).
+    /// Equal shares folding any remainder onto the earliest parts.
     public static int[] Equal(int count) => Apportion([.. Enumerable.Repeat(1, count)], 100, MinPercent);
 
     /// The parts' percents once the boundary after part <paramref name="index"/> moves to
@@ -55,9 +55,9 @@ public static class SplitShares
         return next;
     }
 
-    /// Parts apportioned (ADR 008) with part <paramref name="index"/> set to <paramref name="value"/>,
+    /// Parts apportioned with part <paramref name="index"/> set to <paramref name="value"/>,
     /// the rest sharing the remainder in their own proportion via <see cref="Apportion"/>. Clamped so
-    /// every other part keeps at least a percent of its own (ADR 010).
+    /// every other part keeps at least a percent of its own.
     public static int[] Setting(IReadOnlyList<int> percents, int index, int value)
     {
         var dragged = Math.Min(100 - (percents.Count - 1), Math.Max(MinPercent, value));
@@ -68,18 +68,17 @@ public static class SplitShares
 
     /// <summary>
     /// Another part, each share scaled down so they keep the same shape: what the newcomer
-    /// takes is divided between them <i>by</i> their own, ties following the earlier parts (ADR 008).
+    /// takes is divided between them <i>by</i> their own, ties following the earlier parts.
     /// </summary>
     public static int[] Adding(IReadOnlyList<int> percents)
     {
         var newcomer = (int)Math.Round(100.0 / (percents.Count + 1), MidpointRounding.AwayFromZero);
         var shared = Apportion(percents, 100 - newcomer, MinPercent);
-        int[] result = [.. shared, newcomer];
-        return result;
+        return [.. shared, newcomer];
     }
 
     /// <summary>
-    /// The remaining parts, each share scaled up so the total stays 100 — no percent lost (ADR 008).
+    /// The remaining parts, each share scaled up so the total stays 100 — no percent lost.
     /// An empty result isn't a split to save, so the caller folds it to non-split.
     /// </summary>
     public static int[] Removing(IReadOnlyList<int> percents, int index)
@@ -93,7 +92,7 @@ public static class SplitShares
         ? 0
         : (int)Math.Round(seconds * 100.0 / total, MidpointRounding.AwayFromZero);
 
-    /// Minutes allocated to each share (ADR 005's Hamilton apportionment, via <see cref="SplitMath"/>):
+    /// Minutes allocated to each share (Hamilton apportionment, via <see cref="SplitMath"/>):
     /// percents that don't add up to 100 or hold a non-positive share — as after a boundary drag that
     /// crossed another — give every part zero.
     public static long[] Minutes(long totalMinutes, IReadOnlyList<int> percents) =>
@@ -102,21 +101,21 @@ public static class SplitShares
             : SplitMath.Allocate(Math.Max(0, totalMinutes), percents);
 
     /// Each of `parts` carries a description — the split describes each one rather than sharing a
-    /// single one (ADR 020).
+    /// single one.
     public static bool DescribesEach(IReadOnlyList<SplitPart> parts) => parts.Count > 1 && parts.Any(p => p.Description is not null);
 
-    /// `parts`' descriptions joined in order into one string (ADR 014) via `SplitMath.JoinDescriptions`.
+    /// `parts`' descriptions joined in order into one string via `SplitMath.JoinDescriptions`.
     public static string JoinedDescriptions(IEnumerable<SplitPart> parts) => SplitMath.JoinDescriptions(parts.Select(p => p.Description));
 
-    /// Each of `parts` gets its own description (ADR 020): the given one, trimmed, goes into the
-    /// largest part's box (ADR 026; ties to the earliest), the rest get an empty one.
+    /// Each of `parts` gets its own description: the given one, trimmed, goes into the
+    /// largest part's box (ties to the earliest), the rest get an empty one.
     public static SplitPart[] DescribingEach(IReadOnlyList<SplitPart> parts, string description)
     {
         var largest = Enumerable.Range(0, parts.Count).Aggregate(0, (best, i) => parts[i].Percent > parts[best].Percent ? i : best);
         return parts.Select((p, i) => p with { Description = i == largest ? description.Trim() : "" }).ToArray();
     }
 
-    /// `parts` with one shared description across them (ADR 020): every part's own description
+    /// `parts` with one shared description across them: every part's own description
     /// cleared, and their descriptions joined into one line.
     public static (SplitPart[], string) SharingOneDescription(IReadOnlyList<SplitPart> parts)
     {

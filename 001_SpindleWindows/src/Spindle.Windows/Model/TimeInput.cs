@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace Spindle.Windows.Model;
 
-/// <summary>A clock time to minute granularity, with the parsing and 12-hour display of ADR 008's boundary input.</summary>
+/// <summary>A clock time to minute granularity, with the parsing and 12-hour display of the boundary input.</summary>
 public readonly record struct ClockTime(int Hours, int Minutes)
 {
     private static readonly Regex Pattern = new(
@@ -11,7 +11,7 @@ public readonly record struct ClockTime(int Hours, int Minutes)
     public int TotalMinutes => Hours * 60 + Minutes;
 
     /// <summary>
-    /// Typing forms (ADR 008): 02:45, 2:45, 245, 2.45, 2,45, 2h45, 2 45, 02:45 pm; a bare hour means
+    /// Typing forms: 02:45, 2:45, 245, 2.45, 2,45, 2h45, 2 45, 02:45 pm; a bare hour means
     /// :00; a single digit after the separator (2:4 → 02:04) reads as typed.
     /// </summary>
     public static ClockTime? Parse(string text)
@@ -54,7 +54,7 @@ public readonly record struct ClockTime(int Hours, int Minutes)
         return new ClockTime(hour, minute);
     }
 
-    /// <summary>The time as a boundary field shows it: 24-hour (ADR 008) or 12-hour with am/pm (ADR 024).</summary>
+    /// <summary>The time as a boundary field shows it: 24-hour or 12-hour with am/pm.</summary>
     public string Field(bool hour12)
     {
         if (!hour12) return $"{Hours:00}:{Minutes:00}";
@@ -62,7 +62,7 @@ public readonly record struct ClockTime(int Hours, int Minutes)
         return $"{commonHour}:{Minutes:00} {(Hours < 12 ? "am" : "pm")}";
     }
 
-    /// <summary>This time moved by the given minutes, around the clock (ADR 008's add-a-part default, ADR 010).</summary>
+    /// <summary>This time moved by the given minutes, around the clock (the add-a-part default).</summary>
     public ClockTime Adding(int minutes)
     {
         var wrapped = ((TotalMinutes + minutes) % (24 * 60) + 24 * 60) % (24 * 60);

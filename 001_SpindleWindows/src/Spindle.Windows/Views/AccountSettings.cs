@@ -72,7 +72,7 @@ public sealed class AccountSettings : UserControl
         var durations = SettingsView.Choice<string>([("hms", "1:30:00"), ("hm", "1:30"), ("decimal", "1.50 h")],
             string.IsNullOrEmpty(preferences.DurationFormat) ? "hms" : preferences.DurationFormat, _ => { }, 160);
 
-        var save2 = Ui.Button("Save", async () =>
+        var savePreferences = Ui.Button("Save", async () =>
         {
             var settings = (await api.GetMeAsync()).Preferences;
             string[] clockValues = ["24h", "12h"];
@@ -138,7 +138,7 @@ public sealed class AccountSettings : UserControl
                 SettingsView.Card(null, "Time format", null, clock),
                 SettingsView.Card(null, "Duration format", null, durations),
                 SettingsView.Footer("How dates, times and durations are shown to you, on every device."),
-                Right(save2)),
+                Right(savePreferences)),
             password,
             SettingsView.Section("Where you're signed in",
                 sessions,

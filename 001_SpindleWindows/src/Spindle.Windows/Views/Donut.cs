@@ -7,10 +7,10 @@ namespace Spindle.Windows.Views;
 /// <summary>A project-composition donut, the headline report's minor visual.</summary>
 public sealed class Donut : Avalonia.Controls.Control
 {
-    private readonly (double hours, string color)[] slices;
+    private readonly (double seconds, string color)[] slices;
     private readonly string total;
 
-    public Donut((double hours, string color)[] slices, string total)
+    public Donut((double seconds, string color)[] slices, string total)
     {
         this.slices = slices;
         this.total = total;
@@ -24,26 +24,26 @@ public sealed class Donut : Avalonia.Controls.Control
         var center = new Point(Bounds.Width / 2, Bounds.Height / 2);
         double outer = diameter / 2;
         double inner = outer * 0.62;
-        double totalHours = slices.Sum(s => s.hours);
+        double totalSeconds = slices.Sum(s => s.seconds);
         IBrush track = this.FindResource(ActualThemeVariant, "TextTertiaryBrush") as IBrush ?? Brushes.Gray;
 
         Point On(double radius, double angle) => new(center.X + radius * Math.Cos(angle), center.Y + radius * Math.Sin(angle));
 
-        if (totalHours <= 0)
+        if (totalSeconds <= 0)
         {
             context.DrawEllipse(null, new Pen(track, outer - inner), center, (outer + inner) / 2, (outer + inner) / 2);
         }
 
         double start = -Math.PI / 2;
         double gap = slices.Length > 1 ? 0.012 : 0;
-        foreach (var (hours, project) in slices)
+        foreach (var (seconds, color) in slices)
         {
-            if (hours <= 0)
+            if (seconds <= 0)
             {
                 continue;
             }
 
-            double sweep = hours / totalHours * Math.PI * 2;
+            double sweep = seconds / totalSeconds * Math.PI * 2;
             double from = start + gap;
             // An arc that ends where it starts draws nothing, so a whole ring stops just short.
             double to = start + Math.Min(sweep, Math.PI * 2 - 0.001) - gap;
@@ -60,7 +60,7 @@ public sealed class Donut : Avalonia.Controls.Control
                     ctx.EndFigure(true);
                 }
 
-                context.DrawGeometry(Ui.ProjectBrush(project) ?? new SolidColorBrush((track as ISolidColorBrush)?.Color ?? Colors.Gray, .5), null, geometry);
+                context.DrawGeometry(Ui.ProjectBrush(color) ?? new SolidColorBrush((track as ISolidColorBrush)?.Color ?? Colors.Gray, .5), null, geometry);
             }
 
             start += sweep;

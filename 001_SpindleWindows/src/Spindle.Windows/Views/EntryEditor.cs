@@ -218,11 +218,11 @@ public sealed class EntryEditor : UserControl
         billable.IsVisible = split is null && stretches is null;
         // Once each project of a split has its own description, the shared one
         // is not shown.
-        var sharesOne = split?.DescribesEach ?? false;
-        descriptionArea.IsVisible = !sharesOne;
+        var describesEach = split?.DescribesEach ?? false;
+        descriptionArea.IsVisible = !describesEach;
         RenderReach();
         if (split is not null && splitField is not null)
-            ((TextBlock)splitField.Children.OfType<TextBlock>().First(t => t.Name == "Label")).Text = sharesOne
+            splitField.Children.OfType<TextBlock>().First(t => t.Name == "Label").Text = describesEach
                 ? Label("Split and described per project", owner.Rules.Settings.RequireProject || owner.Rules.Settings.RequireDescription)
                 : Label("Split between projects", owner.Rules.Settings.RequireProject);
         splitSlot.Content = stretches is not null ? new FormField("Separate entries", StretchList())
@@ -246,11 +246,11 @@ public sealed class EntryEditor : UserControl
                     return Task.CompletedTask;
                 }));
 
-            var split = Ui.Named(Ui.Tip(Ui.Button(
+            var splitButton = Ui.Named(Ui.Tip(Ui.Button(
                 Ui.Row(4, Ui.Centered(Ui.Icon("IconArrowSplit", "small")), Ui.Text("Split", "caption")), () => BeginSplitPicker(button), "link"),
                 "Split this time between projects"), "EditorSplit");
-            split.IsVisible = !locked;
-            var head = Ui.Columns("*,Auto", 8, Ui.Text(Label(needsTask ? "Project and task" : "Project", owner.Rules.Settings.RequireProject || needsTask), "medium"), split);
+            splitButton.IsVisible = !locked;
+            var head = Ui.Columns("*,Auto", 8, Ui.Text(Label(needsTask ? "Project and task" : "Project", owner.Rules.Settings.RequireProject || needsTask), "medium"), splitButton);
             projectField = new FormField("", button);
             projectField.Children[0] = head;
             projectSlot.Content = projectField;
@@ -395,12 +395,12 @@ public sealed class EntryEditor : UserControl
             && shown.TryGetValue(id, out var percent) && Math.Abs(percent - p.Percent) <= 5)) return;
         suggestionSlot.Content = new SuggestionBanner(owner, suggestion, take =>
         {
-            if (take.Stretches is { Length: > 1 } stretches && (entry is null || !EntryParts.IsRunning(entry)))
+            if (take.Stretches is { Length: > 1 } separate && (entry is null || !EntryParts.IsRunning(entry)))
             {
-                this.stretches = stretches;
+                stretches = separate;
                 split = null;
             }
-            else if (take.Parts is { } parts) ShowSplit(parts);
+            else if (take.Parts is { } taken) ShowSplit(taken);
             RenderFields();
             RenderSuggestion();
         }, entry is null ? null : async () => { await owner.Splits.DismissAsync(entry); RenderSuggestion(); },
@@ -570,7 +570,7 @@ public sealed class EntryEditor : UserControl
         if (stop is not null && HasMissing()) { ShowMissing(); return; }
         descriptionField.Error = null;
         var parts = split?.Parts.ToArray() ?? [];
-        if (parts.Length > 1 && (parts.Sum(p => p.Percent) != 100 || parts.Any(p => p.Percent < 1)))
+        if (parts.Length > 1 && (parts.Sum(p => p.Percent) != 100 || parts.Any(p => p.Percent < SplitShares.MinPercent)))
         {
             split!.Error = "Use 2–6 parts totaling 100%.";
             return;
@@ -591,11 +591,11 @@ public sealed class EntryEditor : UserControl
 
     private async Task SaveOneAsync(SplitPart[] parts, DateTimeOffset? stop)
     {
-        var descriptions = SplitShares.DescribesEach(parts);
+        var describesEach = SplitShares.DescribesEach(parts);
         var primary = parts.Length > 1 ? parts.First(p => p.Percent == parts.Max(q => q.Percent)) : null;
         var request = new TimeEntryRequest
         {
-            Description = descriptions ? SplitShares.JoinedDescriptions(parts) : (description.Text ?? "").Trim(),
+            Description = describesEach ? SplitShares.JoinedDescriptions(parts) : (description.Text ?? "").Trim(),
             ProjectId = primary?.ProjectId ?? projectId,
             TaskId = primary is null ? taskId : primary.TaskId,
             TagIds = tagIds,
@@ -607,7 +607,7 @@ public sealed class EntryEditor : UserControl
             Shares = parts.Length > 1 ? parts.Select(p => p.Request()).ToArray() : [],
             // Only where a split says what each of it concerns — absent, the
             // server says nothing about any of them.
-            DescribeParts = parts.Length > 1 ? descriptions : null
+            DescribeParts = parts.Length > 1 ? describesEach : null
         };
         if (entry is null)
         {
@@ -648,16 +648,16 @@ public sealed class EntryEditor : UserControl
         {
             for (var index = 0; index < separate.Length - 1; index++)
             {
-                var share = separate[index];
+                var stretch = separate[index];
                 await owner.CreateEntryAsync(new CreateTimeEntryRequest
                 {
                     Id = Guid.NewGuid(),
                     Description = text,
-                    ProjectId = share.ProjectId,
-                    TaskId = SplitTask(share.ProjectId),
+                    ProjectId = stretch.ProjectId,
+                    TaskId = SplitTask(stretch.ProjectId),
                     TagIds = tagIds,
-                    IsBillable = SplitBillable(share.ProjectId),
-                    Start = index == 0 ? startValue : share.At,
+                    IsBillable = SplitBillable(stretch.ProjectId),
+                    Start = index == 0 ? startValue : stretch.At,
                     Stop = separate[index + 1].At
                 });
             }

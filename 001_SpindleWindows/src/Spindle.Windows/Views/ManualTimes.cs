@@ -98,7 +98,7 @@ public sealed class ManualTimes : UserControl
         var project = owner.Catalog.Project(draft.ProjectId);
         var problems = owner.Rules.Missing(description, draft.ProjectId, draft.TaskId, draft.TagIds, false, project);
         if (problems.Count > 0)
-            throw new InvalidOperationException(problems[0].Item2);
+            throw new InvalidOperationException(problems[0].Message);
         // End slides to now after the add, so capture the times as pickers last knew them.
         var usedEnd = end.Text;
         await owner.MutateAsync(() => owner.CreateEntryAsync(new CreateTimeEntryRequest

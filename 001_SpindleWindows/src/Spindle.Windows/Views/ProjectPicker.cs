@@ -92,13 +92,13 @@ internal static class ProjectPicker
     /// <summary>Projects agents worked in recently that are not archived, each paired with its task when that task is still open and belongs to the project. Pairings [taken] reports as already present are left out.</summary>
     internal static List<(ProjectResponse Project, TaskResponse? Task)> AgentsNow(MainWindow owner, Func<Guid?, Guid?, bool> taken)
     {
-        var Projects = owner.Catalog;
+        var catalog = owner.Catalog;
         var rows = new List<(ProjectResponse, TaskResponse?)>();
         foreach (var placement in owner.Splits.AgentsNow())
         {
-            var project = Projects.Project(placement.ProjectId);
+            var project = catalog.Project(placement.ProjectId);
             if (project is not { ArchivedAt: null }) continue;
-            var task = Projects.Task(placement.TaskId) is { IsDone: false } t && t.ProjectId == project.Id ? t : null;
+            var task = catalog.Task(placement.TaskId) is { IsDone: false } t && t.ProjectId == project.Id ? t : null;
             if (!taken(project.Id, task?.Id)) rows.Add((project, task));
         }
         return rows;

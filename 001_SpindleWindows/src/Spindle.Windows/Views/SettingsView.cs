@@ -24,7 +24,7 @@ public sealed class SettingsView : UserControl, ILivePage
     {
         this.owner = owner;
         tabs = new Segmented([("General", "General"), ("Pomodoro", "Pomodoro"), ("Agents", "Agents"), ("Account", "Account")],
-            owner.PendingCount > 0 ? 0 : 0,
+            0,
             _ => Render());
 
         var title = Ui.Stack(14,
@@ -328,12 +328,12 @@ public sealed class SettingsView : UserControl, ILivePage
     Control ActivitySyncCards()
     {
         var sync = owner.ActivitySync;
-        var lead = Preferences.AgentLogsEnabled;
+        var readsLogs = Preferences.AgentLogsEnabled;
         var syncing = Switch(sync.IsSyncing, on => _ = Flip(on), "AgentActivitySync");
-        syncing.IsEnabled = (lead || sync.IsSyncing) && !sync.IsChanging;
+        syncing.IsEnabled = (readsLogs || sync.IsSyncing) && !sync.IsChanging;
         var titles = Switch(sync.IncludesTitles, on => _ = Flip(true, on), "AgentActivityTitles");
-        titles.IsEnabled = sync.IsSyncing && (lead || sync.IncludesTitles) && !sync.IsChanging;
-        var footer = !lead && sync.IsSyncing
+        titles.IsEnabled = sync.IsSyncing && (readsLogs || sync.IncludesTitles) && !sync.IsChanging;
+        var footer = !readsLogs && sync.IsSyncing
             ? Ui.Margin(Ui.Wrapped("Reading agent logs is off on this device, so it sends nothing new. Turn sync off to delete what was sent.",
                 "caption", "secondary"), 2, 4, 0, 0)
             : null;

@@ -112,8 +112,8 @@ public sealed class ActivitySync
         {
             lastCheck = now;
             await RefreshAccountAsync(api);
-            if (Account is { Sync: true } account && account.SyncedSince is { } since)
-                await UploadAsync(api, me.Id, since, account.Titles, now);
+            if (Account is { Sync: true } settings && settings.SyncedSince is { } since)
+                await UploadAsync(api, me.Id, since, settings.Titles, now);
         }
         finally
         {
@@ -169,7 +169,7 @@ public sealed class ActivitySync
                     Guard();
                     try
                     {
-                        await api.UploadAgentSessionsAsync(device, [.. batch.Cast<object>()], ct);
+                        await api.UploadAgentSessionsAsync(device, [.. batch], ct);
                     }
                     catch (ApiException exception) when (exception.StatusCode == HttpStatusCode.BadRequest)
                     {

@@ -12,9 +12,9 @@ public sealed record ReviewResult(
     DateTimeOffset End,
     IReadOnlyList<(SplitTarget Target, long Seconds)> Parts);
 
-/// <summary>Taking time off an activity: the parts it lands as, and the stretches taken, by mark
+/// <summary>Taking time off an activity: the parts it lands as, and the stretches taken, by project
 /// and start.</summary>
-public sealed record SplitTake(SplitPart[] Parts, (Guid Mark, DateTimeOffset Start)[] Stretches);
+public sealed record SplitTake(SplitPart[] Parts, (Guid ProjectId, DateTimeOffset Start)[] Stretches);
 
 /// <summary>A change already written: what to put back if it was a mistake, and which entries came
 /// from it (what the undo removes).</summary>

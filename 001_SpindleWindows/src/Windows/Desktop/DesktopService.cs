@@ -582,10 +582,10 @@ public sealed class DesktopService
         if (schedule.EndedWorkingDay(now, owner.Time) is not { } day || preferences.DayReviewOffered == $"{day:yyyy-MM-dd}") return;
         dayReviewChecked = now;
         await owner.Splits.LoadAsync([day]);
-        var tasks = Review([day]);
-        if (tasks.Count == 0 || owner.Preferences.DayReviewOffered == $"{day:yyyy-MM-dd}") return;
+        var items = Review([day]);
+        if (items.Count == 0 || owner.Preferences.DayReviewOffered == $"{day:yyyy-MM-dd}") return;
         owner.SavePreferences(owner.Preferences with { DayReviewOffered = $"{day:yyyy-MM-dd}" });
-        Toasts.Show(ToastKind.DayReview, $"Today: {tasks.Count} to review", ReviewItem.Breakdown(tasks) + ".",
+        Toasts.Show(ToastKind.DayReview, $"Today: {items.Count} to review", ReviewItem.Breakdown(items) + ".",
             [("Review", () => owner.OpenReviewAsync(ReviewScope.Day(day)))], () => owner.OpenReviewAsync(ReviewScope.Day(day)));
     }
 }

@@ -80,7 +80,7 @@ public sealed class TimerBar : UserControl
 
     // Moves the cursor into the description box, without selecting it.
     public void FocusDescription() =>
-        Dispatcher.UIThread.Post(() => (owner.Running == null ? description.Box : (Control)runningDescription).Focus());
+        Dispatcher.UIThread.Post(() => (owner.Running == null ? description.Box : runningDescription).Focus());
 
     public void Refresh()
     {
@@ -221,8 +221,6 @@ public sealed class TimerBar : UserControl
 
         return Ui.Row(2, projectButton, tags, money);
     }
-
-    internal Task ChooseProjectAsync(Guid? projectId, Guid? taskId) => SetProjectAsync(projectId, taskId);
 
     private async Task SetProjectAsync(Guid? projectId, Guid? taskId)
     {

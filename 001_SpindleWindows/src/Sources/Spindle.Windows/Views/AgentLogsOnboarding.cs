@@ -73,11 +73,11 @@ public sealed class AgentLogsOnboarding : UserControl
         {
             owner.Notify(exception.Message);
         }
-        Work();
+        ComputeFindings();
         Render();
     }
 
-    private void Work()
+    private void ComputeFindings()
     {
         var splits = owner.Splits;
         var match = splits.Matcher();
@@ -137,7 +137,6 @@ public sealed class AgentLogsOnboarding : UserControl
 
     private Control FoundStep(Findings found)
     {
-        var limit = FindingDays;
         var elsewhere = found.Elsewhere;
         var panel = Ui.Stack(0);
 
@@ -155,8 +154,8 @@ public sealed class AgentLogsOnboarding : UserControl
             var text = elsewhere.Entries > 0 || elsewhere.Unlinked > 0
                 ? "No tracked time went to another project."
                 : found.Repositories.Count == 0
-                    ? $"No agent work in the logs in the last {limit} days."
-                    : $"No tracked time overlaps agent work in the last {limit} days.";
+                    ? $"No agent work in the logs in the last {FindingDays} days."
+                    : $"No tracked time overlaps agent work in the last {FindingDays} days.";
             panel.Children.Add(Ui.Margin(Ui.Wrapped(text, "subtitle"), 0, 10, 0, 0));
         }
 
@@ -306,7 +305,7 @@ public sealed class AgentLogsOnboarding : UserControl
 
         var ways = Ui.Stack(14,
             Way("IconCalendarLtr", "Where suggestions wait", "In the day's review. Open it from the notification area, a day's header in the list or calendar, or the card above the timer the next morning."),
-            Way("IconAlert", "When the app interrupts", $"Only when the timer stops, and only for splits where the logs cover at least {60}% of the time with {2} or more prompts per project."),
+            Way("IconAlert", "When the app interrupts", $"Only when the timer stops, and only for splits where the logs cover at least {SplitSuggestion.StrongCoverage * 100:0}% of the time with {SplitSuggestion.StrongPrompts} or more prompts per project."),
             Way("IconSparkle", "Reading a suggestion", "Ticks are prompts, bars are agent attention, hatched is time the logs don't cover."));
         panel.Children.Add(Ui.Margin(ways, 0, 20, 0, 0));
         return panel;
@@ -318,8 +317,8 @@ public sealed class AgentLogsOnboarding : UserControl
                 new Border { Child = Ui.Icon(icon, "brand"), Width = 30, Height = 30, CornerRadius = new CornerRadius(8) },
                 Border.BackgroundProperty, "BrandTintBrush").Let(tile =>
             {
-                ((Control)tile.Child!).HorizontalAlignment = HorizontalAlignment.Center;
-                ((Control)tile.Child!).VerticalAlignment = VerticalAlignment.Center;
+                tile.Child!.HorizontalAlignment = HorizontalAlignment.Center;
+                tile.Child!.VerticalAlignment = VerticalAlignment.Center;
                 tile.VerticalAlignment = VerticalAlignment.Top;
                 return tile;
             }),

@@ -43,7 +43,7 @@ public sealed class SplitEditor : UserControl
         this.running = running;
         Parts = [.. parts];
 
-        bar = new SplitBar(owner.Catalog, Percents => SetPercents(Percents));
+        bar = new SplitBar(owner.Catalog, percents => SetPercents(percents));
 
         add = Ui.Named(new Button { Content = Ui.Labeled("IconAdd", "Add project") }, "AddSplitProject");
         add.Click += (_, _) => PickerList.Show(add, ProjectPicker.Create(owner, null, null, (project, task) =>
@@ -121,13 +121,13 @@ public sealed class SplitEditor : UserControl
                 rows.Children.Add(DescriptionCompletion.Attach(owner, Description(i),
                     () => part < Parts.Count ? Parts[part].ProjectId : null));
             }
-            if (PartErrors.TryGetValue(i, out var row))
+            if (PartErrors.TryGetValue(i, out var message))
             {
-                rows.Children.Add(Ui.Margin(Ui.Wrapped(row, "critical", "caption"), 8, 0, 0, 4));
+                rows.Children.Add(Ui.Margin(Ui.Wrapped(message, "critical", "caption"), 8, 0, 0, 4));
             }
         }
 
-        add.IsEnabled = Parts.Count < 6;
+        add.IsEnabled = Parts.Count < SplitShares.MaxParts;
         equal.IsEnabled = !Parts.Select(p => p.Percent).SequenceEqual(SplitShares.Equal(Parts.Count));
         oneDescription.IsVisible = DescribesEach;
         Error = error.Text;

@@ -8,7 +8,7 @@ namespace Spindle.Windows.Views;
 
 /// <summary>
 /// Completes the description as the user types, offering the project's own
-/// most-used phrasings (§5.16.6) in a popup under the box.
+/// most-used phrasings in a popup under the box.
 ///
 /// Completions only ever come from the hub: once the box stops changing for
 /// a moment, the hub is asked for the handful of phrasings that match what

@@ -41,9 +41,9 @@ internal static class SuggestionPreview
     internal static Button Spark(
         MainWindow owner, TimeEntryResponse entry, SplitSuggestion suggestion, Func<Task> take)
     {
-        var imagined = suggestion.Strength == SplitStrength.Weak;
+        var weak = suggestion.Strength == SplitStrength.Weak;
         var icon = Ui.Classed(
-            Icon(imagined ? "IconSparkle" : "IconSparkleFilled", imagined ? "secondary" : "brand"),
+            Icon(weak ? "IconSparkle" : "IconSparkleFilled", weak ? "secondary" : "brand"),
             "small");
         var spark = new Button
         {
@@ -120,7 +120,7 @@ internal static class SuggestionPreview
         {
             // Without the repositories' own times, the whole width is split by
             // the parts' percentages.
-            var seconds = SplitAdvisor.Hours(suggestion, entry);
+            var seconds = SplitAdvisor.PartSeconds(suggestion, entry);
             var total = Math.Max(1, suggestion.Parts.Sum(part => part.Percent));
             var at = 0.0;
             for (var index = 0; index < suggestion.Parts.Count; index++)
@@ -148,10 +148,10 @@ internal static class SuggestionPreview
     /// <summary>The day's span and what splits it, in words.</summary>
     internal static string Hint(SplitSuggestion suggestion, TimeEntryResponse entry, MainWindow owner, bool named = true)
     {
-        var hours = SplitAdvisor.Hours(suggestion, entry);
+        var seconds = SplitAdvisor.PartSeconds(suggestion, entry);
         var parts = suggestion.Stretches == null
             ? "Split " + string.Join(" · ", suggestion.Parts.Select((part, index) =>
-                (named ? EvidenceStrip.NameOf(owner, part.Target) + " " : "") + Durations.ShortClock(hours[index])))
+                (named ? EvidenceStrip.NameOf(owner, part.Target) + " " : "") + Durations.ShortClock(seconds[index])))
             : owner.Splits.Title(suggestion);
         return parts + " · " + Action(suggestion);
     }
@@ -306,7 +306,7 @@ internal static class SuggestionPreview
                 var placed = false;
                 foreach (var form in forms)
                 {
-                    var home = placed ? (Rect?)null
+                    var home = placed ? null
                         : spots(form.DesiredSize)
                             .Select(p => new Rect(p, form.DesiredSize))
                             .Cast<Rect?>().FirstOrDefault(r => r!.Value.Left >= 0 && r.Value.Top >= 0

@@ -88,7 +88,7 @@ public sealed class DayReviewView : UserControl
         Follow();
 
         var header = Header();
-        ((Control)header).Margin = new Thickness(24, 20, 24, 16);
+        header.Margin = new Thickness(24, 20, 24, 16);
 
         var footer = new Border { Child = Footer(), Padding = new Thickness(24, 12) };
         var footerBar = Ui.Res(footer, Border.BackgroundProperty, "CardBackgroundSecondaryBrush");
@@ -180,17 +180,16 @@ public sealed class DayReviewView : UserControl
             Height = 4, MinHeight = 4,
             Name = "ReviewProgress",
         };
-        var bar2 = Ui.Spoken(bar, $"Reviewed: {done} of {total} done");
+        var spokenBar = Ui.Spoken(bar, $"Reviewed: {done} of {total} done");
         var words = Ui.Named(Ui.Text($"{done} of {total} done", "caption", "secondary", "mono"), "ReviewProgressText");
-        return Ui.Columns("*,Auto", 12, Ui.Centered(bar2), Ui.Centered(words));
+        return Ui.Columns("*,Auto", 12, Ui.Centered(spokenBar), Ui.Centered(words));
     }
 
     string Title()
     {
         var today = Time.Today();
         if (!Scope.IsWeek) return $"{Time.DayHeading(Scope.Days[0])} · {Time.LongDay(Scope.Days[0])}";
-        var days = Scope.Days;
-        return days[^1] == today && Scope.Days[0] == today.AddDays(-6)
+        return Scope.Days[^1] == today && Scope.Days[0] == today.AddDays(-6)
             ? "The last 7 days"
             : CalendarLayout.Label(Scope.Days);
     }
@@ -226,8 +225,7 @@ public sealed class DayReviewView : UserControl
 
         var close = Ui.Named(Ui.Button("Close", () => owner.Dialogs.Close()), "ReviewClose");
         close.MinWidth = 100;
-        var bar = Ui.Columns("*,Auto", 12, left is null ? null : Ui.Centered(left), close);
-        return bar;
+        return Ui.Columns("*,Auto", 12, left is null ? null : Ui.Centered(left), close);
     }
 
     // MARK: List
@@ -318,7 +316,7 @@ public sealed class DayReviewView : UserControl
         var context = Scope.IsWeek ? [] : owner.Entries
             .Where(e => e.Start < end && (e.Stop ?? now) > start && !own.Contains(e.Id)).ToList();
 
-        foreach (var row in dayItems.Select(i => (starts: i.Start, view: (Control)Row(i)))
+        foreach (var row in dayItems.Select(i => (starts: i.Start, view: Row(i)))
                      .Concat(dayDone.Select(d => (starts: d.Item.Start, view: DoneRow(d))))
                      .Concat(context.Select(e => (starts: e.Start, view: ContextRow(e))))
                      .OrderBy(r => r.starts))
@@ -365,7 +363,7 @@ public sealed class DayReviewView : UserControl
             actions.Children.Add(Ui.Tip(Ui.Named(Ui.Button("Change…", () => Change(item), "primary"),
                 "ReviewChange"), "One click can't save this; open it in the editor (Enter or E)"));
         }
-        foreach (Control bar in actions.Children) bar.IsEnabled = !wait;
+        foreach (Control button in actions.Children) button.IsEnabled = !wait;
         actions.HorizontalAlignment = HorizontalAlignment.Right;
         var right = Ui.Stack(8, clock, actions);
 
@@ -377,10 +375,10 @@ public sealed class DayReviewView : UserControl
             Opacity = wait ? 0.5 : 1,
         }.Res(Border.BorderBrushProperty, selected ? "BrandBrush" : "CardStrokeBrush")
             .Res(Border.BackgroundProperty, selected ? "BrandTintBrush" : "CardBackgroundBrush"), "ReviewItem");
-        var api = Ui.Spoken(result,
+        var card = Ui.Spoken(result,
             $"{(item.Entry is null ? "Untracked time" : "Split")}: {(item.Entry is { } e ? e.Description.Length == 0 ? "No description" : e.Description : "agents were at work")}, {Time.Span(item.Start, item.End)}. Becomes {OutcomeWords(owner.Splits.Outcomes(item))}.");
-        api.PointerPressed += (_, _) => Select(item.Id);
-        return api;
+        card.PointerPressed += (_, _) => Select(item.Id);
+        return card;
     }
 
     /// <summary>The row's heading: the description and the <i>current</i> project, the way an entry reads.</summary>
@@ -557,8 +555,7 @@ public sealed class DayReviewView : UserControl
             Child = grid, Padding = new Thickness(12, 4), CornerRadius = new CornerRadius(8),
             BorderThickness = new Thickness(1), Tag = item.Id,
         }.Res(Border.BorderBrushProperty, "CardStrokeBrush");
-        var result = Ui.Named(deferred ? row : row.Res(Border.BackgroundProperty, "CardBackgroundBrush"), "ReviewDone");
-        return result;
+        return Ui.Named(deferred ? row : row.Res(Border.BackgroundProperty, "CardBackgroundBrush"), "ReviewDone");
     }
 
     /// <summary>An entry already in the log (grey), so changes stand out against it.</summary>

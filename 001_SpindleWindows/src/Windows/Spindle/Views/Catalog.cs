@@ -70,9 +70,9 @@ public abstract class CatalogPage : UserControl, ILoadable
         IEnumerable<(Control[] cells, MenuFlyout? menu, Func<Task>? open)> items)
     {
         var table = new StackPanel();
-        var size = columns + ",Auto";
-        const double indent = 12;
-        var header = Ui.Columns(size, indent,
+        var definitions = columns + ",Auto";
+        const double spacing = 12;
+        var header = Ui.Columns(definitions, spacing,
             [.. headings.Select((h, i) =>
             {
                 var label = Ui.Text(h, "caption", "medium", "secondary");
@@ -89,7 +89,7 @@ public abstract class CatalogPage : UserControl, ILoadable
             var more = Ui.Spoken(Ui.Tip(Ui.Classed(
                 new Button { Content = Ui.Icon("IconMoreHorizontal"), Flyout = menu, IsVisible = menu is not null },
                 "icon", "small", "reveal"), "More"), "More options");
-            var row = Ui.Classed(new Border { Child = Ui.Columns(size, indent, [.. cells, more])! },
+            var row = Ui.Classed(new Border { Child = Ui.Columns(definitions, spacing, [.. cells, more])! },
                 "listRow");
             row.Cursor = new Cursor(open is not null ? StandardCursorType.Hand : StandardCursorType.Arrow);
             if (menu is not null) row.ContextFlyout = Copy(menu);
@@ -101,7 +101,7 @@ public abstract class CatalogPage : UserControl, ILoadable
         body.Content = Ui.Stack(0, header, card);
     }
 
-    /// <summary>Copies a flyout's items into a fresh one, so the gear button and the right-click
+    /// <summary>Copies a flyout's items into a fresh one, so the More button and the right-click
     /// menu don't share (and contend over) a single flyout instance.</summary>
     private static MenuFlyout Copy(MenuFlyout source)
     {

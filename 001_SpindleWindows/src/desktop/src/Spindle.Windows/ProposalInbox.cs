@@ -34,7 +34,7 @@ public sealed class ProposalInbox(MainWindow owner)
 
 	/// <summary>The entry a proposal points at, null for one that asks to add.</summary>
 	public TimeEntryResponse? Entry(Guid? id)
-		=> id is { } entry ? this.owner.Entries.FirstOrDefault(e => e.Id == entry) : null;
+		=> id is { } entryId ? this.owner.Entries.FirstOrDefault(e => e.Id == entryId) : null;
 
 	/// <summary>What saving a proposal would send, against the entry as it is in the
 	/// app right now.</summary>
@@ -135,11 +135,11 @@ public sealed class ProposalInbox(MainWindow owner)
 				proposal.Fields.Start,
 				proposal.Fields.Stop,
 				proposal.Fields.Description,
-				proposal.Fields.Work is { } impact ? new ProposalWork(
-					impact.ProjectId,
-					impact.TaskId,
-					impact.IsBillable,
-					Parts(impact.Shares)) : null),
+				proposal.Fields.Work is { } work ? new ProposalWork(
+					work.ProjectId,
+					work.TaskId,
+					work.IsBillable,
+					Parts(work.Shares)) : null),
 			Reason = proposal.Reason,
 			Client = proposal.Client,
 			ProposedAt = proposal.ProposedAt,

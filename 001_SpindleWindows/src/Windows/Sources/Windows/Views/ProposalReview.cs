@@ -200,7 +200,7 @@ public sealed class ProposalReview : UserControl
         // Only what the day actually holds decides the range, so it never opens on nine
         // o'clock over an evening of work.
         var real = owner.Entries.Where(e => e.Start < dayEnd && (e.Stop ?? now) > dayStart).ToArray();
-        var spans = real.Select(e => (e.Start, e: e.Stop ?? now))
+        var spans = real.Select(e => (e.Start, e.Stop ?? now))
             .Concat(proposals.Select(Range)).ToArray();
 
         var first = spans.Length > 0 ? spans.Min(s => s.Item1) : dayStart.AddHours(9);
@@ -234,19 +234,19 @@ public sealed class ProposalReview : UserControl
 
         foreach (var entry in real)
         {
-            var between = Ui.Tip(
+            var block = Ui.Tip(
                 new Border { CornerRadius = new(4), Background = Ui.ProjectBrush(Catalog.Project(entry.ProjectId)?.Color, 0.35) },
                 entry.Description.Length == 0 ? "No description" : entry.Description);
-            if (between.Background is null)
-                Ui.Res(between, Border.BackgroundProperty, "ChipBackgroundBrush");
-            strip.Add(between, At(entry.Start), At(entry.Stop ?? now), 6, 18, false, 2);
+            if (block.Background is null)
+                Ui.Res(block, Border.BackgroundProperty, "ChipBackgroundBrush");
+            strip.Add(block, At(entry.Start), At(entry.Stop ?? now), 6, 18, false, 2);
         }
 
         foreach (var proposal in proposals)
         {
             var span = Range(proposal);
             var color = Catalog.Project(inbox.Request(proposal).ProjectId)?.Color;
-            strip.Add(ProposalViews.Dashed(color, 4, 1.5, 0.12), At(span.Item1), At(span.Item2), 2, 26, false, 4);
+            strip.Add(ProposalViews.Dashed(color, 4, 1.5, 0.12), At(span.from), At(span.to), 2, 26, false, 4);
         }
 
         return Ui.Named(strip, "ProposalDayStrip");
@@ -448,7 +448,7 @@ public sealed class ProposalReview : UserControl
                 undo);
 
             var sheet = Ui.Res(new Border { Child = row, Padding = new(12, 6), CornerRadius = new(8) }, Border.BackgroundProperty, "SubtleFillHoverBrush");
-            return (Control)Ui.Named(sheet, "ProposalSaved");
+            return Ui.Named(sheet, "ProposalSaved");
         });
 
         return Ui.Stack(6, [Ui.Text("Saved in this review", "strong"), .. rows]);

@@ -58,7 +58,7 @@ public sealed class TagsView(MainWindow owner) : CatalogPage(owner, "Tags", "Lab
                     flyout.Items.Add(CatalogPage.Item("Delete…", "IconDelete", Delete, enabled: true));
                     open = Rename;
                 }
-                return ((Control[])cells, flyout, open);
+                return (cells, flyout, open);
 
                 async Task Rename()
                 {

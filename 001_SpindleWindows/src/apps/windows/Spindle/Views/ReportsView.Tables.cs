@@ -22,7 +22,7 @@ public sealed partial class ReportsView
         content = Ui.Stack(16);
         description = Ui.Named(new TextBox { PlaceholderText = "Description", Width = 180 }, "FilterDescription");
         // Changing a filter rebuilds the bar the box sits in, which takes the focus from it: typing goes on there.
-        description.TextChanged += (sender, e) => { DescriptionChanged(sender, e); description.Focus(); };
+        description.TextChanged += (_, _) => { Changed(); description.Focus(); };
         debounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
         debounce.Tick += DebounceElapsed;
 

@@ -603,8 +603,6 @@ public sealed partial class ReportsView : UserControl, ILoadable
 
     private void NextPeriod() => Shift(1);
 
-    private void DescriptionChanged(object? sender, TextChangedEventArgs e) => Changed();
-
     private async void DebounceElapsed(object? sender, EventArgs e)
     {
         debounce.Stop();
@@ -617,11 +615,11 @@ public sealed partial class ReportsView : UserControl, ILoadable
         if (sort is not { } key) return right ? Right(Ui.Text(label, "caption", "medium", "secondary")) : Ui.Text(label, "caption", "medium", "secondary");
 
         var active = Sort == key;
-        var content = Ui.Row(4, Ui.Text(label, "caption", "medium", active ? "" : "secondary"),
-            active ? Ui.Icon(Descending ? "IconChevronDown" : "IconChevronDown", "small").Classed("secondary") : null);
-        if (active && !Descending) ((Avalonia.Visual)content.Children[^1]).RenderTransform = new Avalonia.Media.RotateTransform(180);
+        var face = Ui.Row(4, Ui.Text(label, "caption", "medium", active ? "" : "secondary"),
+            active ? Ui.Icon("IconChevronDown", "small").Classed("secondary") : null);
+        if (active && !Descending) face.Children[^1].RenderTransform = new Avalonia.Media.RotateTransform(180);
 
-        var button = Ui.Button(content, () =>
+        var button = Ui.Button(face, () =>
         {
             if (Sort == key) Descending = !Descending;
             else { Sort = key; Descending = key is ReportSort.Date or ReportSort.Earned; }

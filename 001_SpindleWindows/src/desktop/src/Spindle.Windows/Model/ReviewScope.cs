@@ -1,7 +1,7 @@
 namespace Spindle.Windows.Model;
 
-// What a review covers: one local day, or a full time-context week containing
-// it.
+// What a review covers: one local day, or the full week containing
+// it, as UserTime counts weeks.
 public sealed record ReviewScope(DateOnly[] Days)
 {
     public bool IsWeek => Days.Length > 1;

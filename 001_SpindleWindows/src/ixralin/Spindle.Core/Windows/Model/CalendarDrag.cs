@@ -40,7 +40,7 @@ public abstract record CalendarDrag
         Create { } create => create with { Current = CalendarLayout.Snap(minute, CalendarLayout.SnapMinutes) },
         Move { } move => move with
         {
-            Start = Math.Clamp(CalendarLayout.Snap(minute - move.Offset, CalendarLayout.SnapMinutes), 0, 24 * 60 - CalendarLayout.SnapMinutes),
+            Start = Math.Clamp(CalendarLayout.Snap(minute - move.Offset, CalendarLayout.SnapMinutes), 0, CalendarLayout.MinutesPerDay - CalendarLayout.SnapMinutes),
             Day = rules.IsLocked(day) ? move.Day : day,
             Moved = move.Moved || distance > 4,
         },
@@ -60,7 +60,7 @@ public abstract record CalendarDrag
     /// <summary>What to draw while dragging: the entry's proposed interval.</summary>
     public DaySegment? Preview() => this switch
     {
-        Move { Moved: true } move => new DaySegment(move.Entry, move.Day, move.Start, Math.Min(move.Start + move.Duration, 24 * 60), false, false),
+        Move { Moved: true } move => new DaySegment(move.Entry, move.Day, move.Start, Math.Min(move.Start + move.Duration, CalendarLayout.MinutesPerDay), false, false),
         Resize { Moved: true } resize => new DaySegment(resize.Entry, resize.Day, resize.Start, resize.End, false, false),
         _ => null,
     };

@@ -44,18 +44,18 @@ public sealed class ClientsView : CatalogPage
             if (client.ArchivedAt is not null) cell.Children.Add(Ui.Classed(new Border { Child = Ui.Text("Archived", "caption") }, "chip"));
             Control[] values = { Ui.Centered(cell),
                 Ui.Centered(Ui.Text(client.ActiveProjectCount == 1 ? "1 active project" : $"{client.ActiveProjectCount} active projects", "secondary")) };
-            MenuFlyout? menu = null; Func<Task>? double_ = null;
+            MenuFlyout? menu = null; Func<Task>? open = null;
             if (owner.IsAdmin)
             {
                 menu = new MenuFlyout();
                 menu.Items.Add(Item("Rename…", "IconEdit", () => Rename(client)));
                 menu.Items.Add(Item(client.ArchivedAt is null ? "Archive" : "Restore", "IconArchive",
-                    () => Change(() => owner.Api.UpdateClientAsync(owner.WorkspaceId, client.Id, new ClientRequest { Name = client.Name, Archived = !(client.ArchivedAt is not null) }), null, "Couldn't change the client.")));
+                    () => Change(() => owner.Api.UpdateClientAsync(owner.WorkspaceId, client.Id, new ClientRequest { Name = client.Name, Archived = client.ArchivedAt is null }), null, "Couldn't change the client.")));
                 menu.Items.Add(new Separator());
                 menu.Items.Add(Item("Delete…", "IconDelete", () => Delete(client)));
-                double_ = () => Rename(client);
+                open = () => Rename(client);
             }
-            return (values, menu, double_);
+            return (values, menu, open);
         }));
     }
 

@@ -14,7 +14,7 @@ internal static class ProjectTasks
         var header = new ContentControl();
         var api = owner.Api;
 
-        ProjectResponse? P() => owner.Catalog.Project(projectId);
+        ProjectResponse? CurrentProject() => owner.Catalog.Project(projectId);
 
         async Task After(Func<Task> change, string failure)
         {
@@ -33,7 +33,7 @@ internal static class ProjectTasks
         void Render()
         {
             list.Children.Clear();
-            var project = P();
+            var project = CurrentProject();
             if (project is null) return;
             header.Content = Ui.Columns("Auto,*,Auto", 10,
                 Ui.Dot(project.Color, 12), Ui.Text(project.Name, "subtitle"),
@@ -103,9 +103,9 @@ internal static class ProjectTasks
         var entry = Ui.Columns("*,Auto", 8, newTask, add);
         entry.IsVisible = owner.Catalog.Project(projectId)?.CanManage ?? false;
 
-        var done2 = Ui.Button("Done", () => owner.Dialogs.Close(true), "primary");
-        done2.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right;
-        var panel = Ui.Stack(14, header, new ScrollViewer { Content = list, MaxHeight = 300 }, entry, done2);
+        var doneButton = Ui.Button("Done", () => owner.Dialogs.Close(true), "primary");
+        doneButton.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right;
+        var panel = Ui.Stack(14, header, new ScrollViewer { Content = list, MaxHeight = 300 }, entry, doneButton);
         panel.Margin = new(24);
         await owner.Dialogs.ShowAsync(panel, 520);
         done();
