@@ -10,8 +10,8 @@ namespace Spindle.Windows.Views;
 /// Completes the description as the user types, offering the project's own
 /// most-used phrasings in a popup under the box.
 ///
-/// Completions only ever come from the hub: once the box stops changing for
-/// a moment, the hub is asked for the handful of phrasings that match what
+/// Completions only ever come from the server: once the box stops changing for
+/// a moment, the server is asked for the handful of phrasings that match what
 /// is there, and the popup appears when it said a helpful thing. Offline,
 /// or with nothing to offer, the popup simply never opens and the box
 /// behaves as before — the completion is a convenience, never a gate.
@@ -109,7 +109,7 @@ public sealed class DescriptionCompletion
             found = [];
         }
 
-        // The box may have moved on while the hub was answering — its candidates
+        // The box may have moved on while the server was answering — its candidates
         // still stem from the old text and must be ignored — or lost focus.
         if (ticket != lookup || !box.IsFocused)
             return;
